@@ -3,11 +3,11 @@ using System.Linq;
 
 class ConvertV2{
 static bool _compact,_packStyles;
-static object Pt(CyveRel.Point2 p){
+static object Pt(CyveRel.CadPoint p){
   return new double[]{p.X,p.Y};
 }
-static object Pts(System.Collections.Generic.IEnumerable<CyveRel.Point2> ps){
-  var r=ps as System.Collections.Generic.IList<CyveRel.Point2>??System.Linq.Enumerable.ToArray(ps);
+static object Pts(System.Collections.Generic.IEnumerable<CyveRel.CadPoint> ps){
+  var r=ps as System.Collections.Generic.IList<CyveRel.CadPoint>??System.Linq.Enumerable.ToArray(ps);
   if(!_compact || r.Count<8) return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(r,Pt));
   // Compact lists of 8 or more points become 16 bytes per point, X then Y as little-endian
   // doubles; shorter lists stay as [x,y] arrays.
@@ -29,31 +29,31 @@ static object Pts(System.Collections.Generic.IEnumerable<CyveRel.Point2> ps){
   }
 }
 static string Hex(int n){return "#"+n.ToString("x6");}
-static object Box(CyveRel.Bounds2 b){return new m<double[],double[]>(new[]{b.MinX,b.MinY},new[]{b.MaxX,b.MaxY});}
+static object Box(CyveRel.CadRect b){return new {min=new[]{b.Left,b.Top},max=new[]{b.Right,b.Bottom}};}
 static System.Collections.Generic.Dictionary<string,object> Ent(CyveRel.CadEntity e){
-  var d=new System.Collections.Generic.Dictionary<string,object>{["t"]=e.Type,["layer"]=e.Layer,["ci"]=e.ColorIndex,["col"]=Hex(CyveRel.CadColors.ResolveArgb(e.ColorRgb)),["core"]=true};
+  var d=new System.Collections.Generic.Dictionary<string,object>{["t"]=e.EntityType,["layer"]=e.Layer,["ci"]=e.ColorIndex,["col"]=Hex(CyveRel.CadColorUtil.ToRgb(e.DisplayColor)),["core"]=true};
   if(_compact&&e.Id>0) d["id"]=e.Id;
   if(!e.Visible) d["hid"]=true;
-  if(e.BlockGroupId>=0) d["blockGroup"]=e.BlockGroupId;
-  if(e.Space!="Model") d["space"]=e.Space;
-  if(e.Ancestors.Count>0) d["ancestors"]=e.Ancestors;
+  if(e.ParentIndex>=0) d["blockGroup"]=e.ParentIndex;
+  if(e.LayoutName!="Model") d["space"]=e.LayoutName;
+  if(e.OwnerLayers.Count>0) d["ancestors"]=e.OwnerLayers;
   // The clip list must already be registered in _clipIds by Convert or Ents, or this lookup
   // throws.
   if(e.Clips.Count>0) d["clipRef"]=_clipIds[e.Clips];
-  switch(e.Type){
-    case "LINE": d["a"]=Pt(e.Vertices[0]);d["b"]=Pt(e.Vertices[1]);break;
+  switch(e.EntityType){
+    case "LINE": d["a"]=Pt(e.Points[0]);d["b"]=Pt(e.Points[1]);break;
     case "CIRCLE": case "ARC":
-      d["c"]=Pt(e.Vertices[0]);d["r"]=e.Radius;d["s"]=e.StartAngle*Math.PI/180;d["e"]=e.EndAngle*Math.PI/180;break;
+      d["c"]=Pt(e.Points[0]);d["r"]=e.Radius;d["s"]=e.StartAngle*Math.PI/180;d["e"]=e.EndAngle*Math.PI/180;break;
     case "TEXT":
-      d["t"]=e.IsMultiline?"MTEXT":"TEXT";
-      d["p"]=Pt(e.Vertices[0]);d["txt"]=e.TextContent;d["h"]=e.TextHeight;
-      d["rot"]=e.TextRotation*Math.PI/180;d["w"]=e.TextWidth;d["ha"]=e.HorizontalAlign;d["va"]=e.VerticalAlign;
+      d["t"]=e.IsMText?"MTEXT":"TEXT";
+      d["p"]=Pt(e.Points[0]);d["txt"]=e.Text;d["h"]=e.TextHeight;
+      d["rot"]=e.Rotation*Math.PI/180;d["w"]=e.WidthFactor;d["ha"]=e.HorizontalAlignment;d["va"]=e.VerticalAlignment;
       d["font"]=e.FontName;
-      d["boxWidth"]=e.TextBoxWidth;
+      d["boxWidth"]=e.BoxWidth;
       d["lineSpacing"]=e.LineSpacing;
       d["fontFile"]=e.FontFile;
       d["bigFontFile"]=e.BigFontFile;
-      d["textStyle"]=e.TextStyleName;
+      d["textStyle"]=e.TextStyle;
       d["fontSubstituted"]=e.FontSubstituted;
       if(e.TextBasis!=null)d["textBasis"]=e.TextBasis;
       break;
@@ -61,30 +61,30 @@ static System.Collections.Generic.Dictionary<string,object> Ent(CyveRel.CadEntit
       d["t"]="IMG";d["bb"]=Box(e.Bounds);
       // The quad is written as q2, the fourth corner q1+q2-q0, then q1 and q0. With q0=(0,0),
       // q1=(4,0), q2=(0,3) the fourth corner is (4,3).
-      var q=e.Vertices;d["quad"]=new object[]{Pt(q[2]),Pt(new CyveRel.Point2(q[1].X+q[2].X-q[0].X,q[1].Y+q[2].Y-q[0].Y)),Pt(q[1]),Pt(q[0])};
-      if(e.OleRecord!=null)d["oleRecord"]=e.OleRecord;
+      var q=e.Points;d["quad"]=new object[]{Pt(q[2]),Pt(new CyveRel.CadPoint(q[1].X+q[2].X-q[0].X,q[1].Y+q[2].Y-q[0].Y)),Pt(q[1]),Pt(q[0])};
+      if(e.RawCodes!=null)d["oleRecord"]=e.RawCodes;
       // A raster that cannot be read or decoded does not stop the export; the entity is kept with
       // imageError in place of src.
-      try{ using(var bmp=e.RasterBytes!=null?CyveRel.RasterDecoder.Decode(e.RasterBytes):CyveRel.RasterDecoder.Decode(System.IO.File.ReadAllBytes(e.RasterFile))) using(var ms=new System.IO.MemoryStream()){ bmp.Save(ms,System.Drawing.Imaging.ImageFormat.Png); d["src"]="data:image/png;base64,"+System.Convert.ToBase64String(ms.ToArray()); } }
+      try{ using(var bmp=e.ImageData!=null?CyveRel.OleImageDecoder.FromPackedDib(e.ImageData):CyveRel.OleImageDecoder.FromPackedDib(System.IO.File.ReadAllBytes(e.ImageFile))) using(var ms=new System.IO.MemoryStream()){ bmp.Save(ms,System.Drawing.Imaging.ImageFormat.Png); d["src"]="data:image/png;base64,"+System.Convert.ToBase64String(ms.ToArray()); } }
       catch(Exception ex){ d["imageError"]=ex.Message; }
       break;
-    case "POINT": d["p"]=Pt(e.Vertices[0]);break;
-    case "REGION": d["t"]="REGION"; d["paths"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.RegionPaths,Pts));break;
+    case "POINT": d["p"]=Pt(e.Points[0]);break;
+    case "REGION": d["t"]="REGION"; d["paths"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.Loops,Pts));break;
     case "FILL":
     case "HATCH":
-      d["t"]="HATCH"; d["paths"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.RegionPaths,Pts));
-      d["solid"]=e.Type=="FILL";d["pat"]=e.PatternName;
+      d["t"]="HATCH"; d["paths"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.Loops,Pts));
+      d["solid"]=e.EntityType=="FILL";d["pat"]=e.HatchPattern;
       d["gradient"]=e.IsGradient;
       if(e.IsGradient){
        d["gradientName"]=e.GradientName;d["gradientColors"]=e.GradientColors;d["gradientAngle"]=e.GradientAngle;d["gradientShift"]=e.GradientShift;
       }
-      d["pl"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.PatternLines,l=>new aa<object,object,object,double[]>(Pt(l.P0),Pt(l.P1),Pt(l.Offset),l.DashArray)));break;
+      d["pl"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.PatternLines,l=>new {o=Pt(l.Origin),d=Pt(l.Direction),step=Pt(l.Offset),dash=l.Dashes}));break;
     default:
-      d["t"]=e.Type=="WIPEOUT"?"WIPEOUT":"PLY"; d["pts"]=Pts(e.Vertices);d["closed"]=e.IsClosed;break;
+      d["t"]=e.EntityType=="WIPEOUT"?"WIPEOUT":"PLY"; d["pts"]=Pts(e.Points);d["closed"]=e.Closed;break;
   }
   // Set after the type switch so every WIPEOUT carries the document frame flag, and with style
   // packing on it stays on the entity.
-  if(e.Type=="WIPEOUT")d["frame"]=_frame;
+  if(e.EntityType=="WIPEOUT")d["frame"]=_frame;
   if(_packStyles){
    var rec=new object[_styleKeys.Length]; int m=0;
    // Style fields move out of the entity into a record, and bit i of the mask marks that key i was
@@ -104,13 +104,13 @@ public static object[] Ents(System.Collections.Generic.IEnumerable<CyveRel.CadEn
   var list=System.Linq.Enumerable.ToList(ents);
   _clipIds.Clear();foreach(var e in list)if(e.Clips.Count>0&&!_clipIds.ContainsKey(e.Clips))_clipIds[e.Clips]=_clipIds.Count;
   // Ents embeds clip polygons inline per entity in place of the shared clipRef index.
-  return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(list,e=>{var d=Ent(e);d["id"]=e.Id;d.Remove("clipRef");if(e.Clips.Count>0)d["clips"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.Clips,cl=>System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(cl.Vertices,Pt))));return (object)d;}));
+  return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(list,e=>{var d=Ent(e);d["id"]=e.Id;d.Remove("clipRef");if(e.Clips.Count>0)d["clips"]=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(e.Clips,cl=>System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(cl.Points,Pt))));return (object)d;}));
 }
-static int Sub(string[] args){ try{ Convert(CyveRel.DrawingLoader.Load(args[0],args.Length>2?args[2]:args[0]), args[1], false, null, false); return 0; } catch(Exception ex){ Console.Error.WriteLine(ex.ToString()); return 1; } }
+internal static int Sub(string[] args){ try{ Convert(CyveRel.DxfImporter.load(args[0],args.Length>2?args[2]:args[0]), args[1], false, null, false); return 0; } catch(Exception ex){ Console.Error.WriteLine(ex.ToString()); return 1; } }
 public static void Convert(CyveRel.CadDocument d,string output,bool compact=false,System.Collections.Generic.List<CyveRel.CadEntity> subset=null,bool packStyles=false){
   // All shared tables are static and reset here, so concurrent conversions would corrupt each
   // other's output.
-  _compact=compact;_packStyles=packStyles;_styles.Clear();_styleIds.Clear();_geometry.Clear();_geometryIds.Clear();_frame=d.Frame;_clipIds.Clear();var ents=subset??d.Entities;
+  _compact=compact;_packStyles=packStyles;_styles.Clear();_styleIds.Clear();_geometry.Clear();_geometryIds.Clear();_frame=d.WipeFrame;_clipIds.Clear();var ents=subset??d.Entities;
   // Clip sets are distinct by list reference, so equal boundaries held in separate lists get
   // separate table entries.
   var clipSets=System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(ents,e=>e.Clips).Where(c=>c.Count>0)).ToArray();for(int ci=0;ci<clipSets.Length;ci++)_clipIds[clipSets[ci]]=ci;
@@ -118,28 +118,28 @@ public static void Convert(CyveRel.CadDocument d,string output,bool compact=fals
   using(var w=new System.IO.StreamWriter(output,false,new System.Text.UTF8Encoding(false)))
   {
    w.Write("{\"v\":2,\"engine\":\"minolin-core-0.7\",\"units\":\"mm\",\"blocks\":");
-   w.Write(json.Serialize(System.Linq.Enumerable.ToDictionary(d.BlockCodes,k=>k.Key,k=>new ab<object[],int,int>(new object[0],k.Value,d.BlockBaseCodes.ContainsKey(k.Key)?d.BlockBaseCodes[k.Key]:0))));
+   w.Write(json.Serialize(System.Linq.Enumerable.ToDictionary(d.BlockSizes,k=>k.Key,k=>new {ents=new object[0],size=k.Value,uses=d.BlockUsage.ContainsKey(k.Key)?d.BlockUsage[k.Key]:0})));
    w.Write(",\"blockGroups\":");w.Write(json.Serialize(d.BlockGroups));
-   w.Write(",\"clipTable\":");w.Write(json.Serialize(System.Linq.Enumerable.Select(clipSets,cs=>System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(cs,c=>Pts(c.Vertices))))));
-   w.Write(",\"layers\":");w.Write(json.Serialize(System.Linq.Enumerable.Select(d.Layers.Values,l=>new ac<string,int,string,bool>(l.Name,l.ColorIndex,Hex(CyveRel.CadColors.ResolveArgb(CyveRel.CadColors.ToArgb(l.ColorIndex,l.PlotColor,System.Drawing.Color.White,System.Drawing.Color.White))),l.Visible))));
-   w.Write(",\"fontInventory\":");w.Write(json.Serialize(CyveRel.FontInventory.ReportJson()));
-   w.Write(",\"activeSpace\":");w.Write(json.Serialize(d.ActiveSpace));
-   w.Write(",\"spaces\":");var orig=d.ActiveSpace;
+   w.Write(",\"clipTable\":");w.Write(json.Serialize(System.Linq.Enumerable.Select(clipSets,cs=>System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(cs,c=>Pts(c.Points))))));
+   w.Write(",\"layers\":");w.Write(json.Serialize(System.Linq.Enumerable.Select(d.Layers.Values,l=>new {name=l.Name,ci=l.ColorIndex,col=Hex(CyveRel.CadColorUtil.ToRgb(CyveRel.CadColorUtil.FromAci(l.ColorIndex,l.TrueColorRgb,System.Drawing.Color.White,System.Drawing.Color.White))),on=l.Visible})));
+   w.Write(",\"fontInventory\":");w.Write(json.Serialize(CyveRel.AATFontHelper.ReportJson()));
+   w.Write(",\"activeSpace\":");w.Write(json.Serialize(d.CurrentSpace));
+   w.Write(",\"spaces\":");var orig=d.CurrentSpace;
    var spaceBounds=new System.Collections.Generic.Dictionary<string,object>();
    // ActiveSpace is switched to read each space's bounds and restored afterwards. With a viewport
    // filter, spaces not in MappedSpaces get null bounds.
-   w.Write(json.Serialize(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(d.Spaces,s=>{ d.ActiveSpace=s; var b=d.ViewportFilter!=null&&!d.MappedSpaces.Contains(s)?null:Box(d.Bounds); spaceBounds[s]=b;return new ad<string,bool,object>(s,d.ViewportFilter==null||d.MappedSpaces.Contains(s),b);}))));
-   d.ActiveSpace=orig;
+   w.Write(json.Serialize(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(d.Layouts,s=>{ d.CurrentSpace=s; var b=d.LayoutLoader!=null&&!d.LoadedLayouts.Contains(s)?null:Box(d.Bounds); spaceBounds[s]=b;return new {name=s,loaded=d.LayoutLoader==null||d.LoadedLayouts.Contains(s),bounds=b};}))));
+   d.CurrentSpace=orig;
    w.Write(",\"nextId\":1000000000");
-   w.Write(",\"warnings\":");w.Write(json.Serialize(d.Warnings));
+   w.Write(",\"warnings\":");w.Write(json.Serialize(d.Messages));
    // Extents fall back to the current bounds when the active space is not among the listed spaces.
    w.Write(",\"extents\":");w.Write(json.Serialize(spaceBounds.ContainsKey(orig)?spaceBounds[orig]:Box(d.Bounds)));
    // Stats count the whole document even when only a subset of entities is written.
-   w.Write(",\"stats\":");w.Write(json.Serialize(new ae<int,int,int,System.Collections.Generic.Dictionary<string,int>>(d.Entities.Count+d.InspectedEntities,d.Entities.Count,d.InspectedEntities,System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.GroupBy(d.Entities,e=>e.Type),g=>g.Key,g=>g.Count()))));
+   w.Write(",\"stats\":");w.Write(json.Serialize(new {total=d.Entities.Count+d.UnsupportedCount,imported=d.Entities.Count,skipped=d.UnsupportedCount,types=System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.GroupBy(d.Entities,e=>e.EntityType),g=>g.Key,g=>g.Count())}));
    w.Write(",\"entities\":[");
    bool first=true;
    // Entities with no vertices are left out, and this includes types that would index Vertices[0].
-   foreach(var e in ents){if(e.Vertices.Count==0)continue;if(!first)w.Write(',');first=false;
+   foreach(var e in ents){if(e.Points.Count==0)continue;if(!first)w.Write(',');first=false;
      // Entities go through WriteValue rather than the serializer, so doubles keep full G17
      // precision.
      var sb=new System.Text.StringBuilder();WriteValue(sb,Ent(e),json);w.Write(sb.ToString());}

@@ -18,7 +18,7 @@ namespace CyveRel
         /// <summary>性能统计（ms）：记录与分组构建、空间索引构建、路径构建的耗时。</summary>
         public double BuildMs, IndexMs, PathBuildMs;
 
-        public RenderCache(Document doc, bool spatialOnly = false)
+        public RenderCache(CadDocument doc, bool spatialOnly = false)
         {
             Stopwatch watch = Stopwatch.StartNew();
             Records = new EntityRecord[doc.Entities.Count];
@@ -27,16 +27,16 @@ namespace CyveRel
 
             for (int i = 0; i < Records.Length; i++)
             {
-                Entity entity = doc.Entities[i];
-                bool isCircular = entity.Type == "CIRCLE" || entity.Type == "ARC";
+                CadEntity entity = doc.Entities[i];
+                bool isCircular = entity.EntityType == "CIRCLE" || entity.EntityType == "ARC";
                 // In spatial-only mode circles and arcs skip tessellation into a loop, and their
                 // stored bounds are used instead.
-                List<Vec2> loop = spatialOnly & isCircular ? null : entity.ToLoop();
+                List<CadPoint> loop = spatialOnly & isCircular ? null : entity.GetOutlinePoints();
                 // Circular, transformed, text and image entities take their bounds from the
                 // entity, since their loop may be null or may not cover what is drawn.
-                AaBox bounds = isCircular || entity.Transforms.Count > 0 || entity.Type == "TEXT" || entity.Type == "IMAGE"
+                CadRect bounds = isCircular || entity.Clips.Count > 0 || entity.EntityType == "TEXT" || entity.EntityType == "IMAGE"
                     ? entity.Bounds
-                    : AaBox.FromPoints(loop);
+                    : CadRect.FromPoints(loop);
 
                 EntityRecord record = new EntityRecord
                 {
@@ -47,7 +47,7 @@ namespace CyveRel
                 };
                 Records[i] = record;
 
-                if (entity.Type == "HATCH")
+                if (entity.EntityType == "HATCH")
                 {
                     try
                     {
@@ -57,15 +57,15 @@ namespace CyveRel
                     }
                     catch (InvalidOperationException)
                     {
-                        record.HatchFailed = true;
+                        record.DynamicPattern = true;
                     }
                 }
 
                 // 只有纯线条实体可以按图层、可见性和颜色合并到同一分组
-                bool stroked = entity.Type != "TEXT" && entity.Type != "IMAGE" && entity.Type != "FILL"
-                    && entity.Type != "HATCH" && entity.Type != "POINT" && entity.Type != "WIPEOUT"
-                    && entity.Type != "REGION";
-                int argb = stroked ? entity.Color.ToArgb() : 0;
+                bool stroked = entity.EntityType != "TEXT" && entity.EntityType != "IMAGE" && entity.EntityType != "FILL"
+                    && entity.EntityType != "HATCH" && entity.EntityType != "POINT" && entity.EntityType != "WIPEOUT"
+                    && entity.EntityType != "REGION";
+                int argb = stroked ? entity.DisplayColor.ToArgb() : 0;
 
                 // A new group starts for every non-stroked entity, after 256 records, or when
                 // layer, visibility, colour, parent layers or transforms differ. Reference
@@ -75,22 +75,22 @@ namespace CyveRel
                     || current.Layer != entity.Layer
                     || current.Visible != entity.Visible
                     || current.StrokeArgb != argb
-                    || ((object)current.ParentLayersSource != (object)entity.ParentLayers
-                        && !current.ParentLayerNames.SequenceEqual(entity.ParentLayers))
-                    || ((object)current.Transforms != (object)entity.Transforms
-                        && !current.Transforms.SequenceEqual(entity.Transforms)))
+                    || ((object)current.ParentLayersSource != (object)entity.OwnerLayers
+                        && !current.ParentLayerNames.SequenceEqual(entity.OwnerLayers))
+                    || ((object)current.Clips != (object)entity.Clips
+                        && !current.Clips.SequenceEqual(entity.Clips)))
                 {
                     current = new RenderGroup
                     {
                         Stroked = stroked,
                         StrokeArgb = argb,
                         Layer = entity.Layer,
-                        ParentLayerNames = entity.ParentLayers.ToArray(),
-                        ParentLayersSource = entity.ParentLayers,
+                        ParentLayerNames = entity.OwnerLayers.ToArray(),
+                        ParentLayersSource = entity.OwnerLayers,
                         Visible = entity.Visible,
                         Bounds = record.Bounds,
-                        Origin = new Vec2(record.Bounds.X, record.Bounds.Y),
-                        Transforms = entity.Transforms
+                        Origin = new CadPoint(record.Bounds.X, record.Bounds.Y),
+                        Clips = entity.Clips
                     };
                     groups.Add(current);
                 }
@@ -102,7 +102,7 @@ namespace CyveRel
                 // from each record's loop. Loops with one point or none produce no line.
                 if (!spatialOnly && stroked && loop.Count > 1)
                 {
-                    int color = entity.Color.ToArgb();
+                    int color = entity.DisplayColor.ToArgb();
                     GraphicsPath path;
                     if (!current.PathsByColor.TryGetValue(color, out path))
                     {
@@ -132,23 +132,23 @@ namespace CyveRel
             PathBuildMs = 0d;
         }
 
-        private static AaBox Union(AaBox a, AaBox b)
+        private static CadRect Union(CadRect a, CadRect b)
         {
             double left = Math.Min(a.Left, b.Left);
             double top = Math.Min(a.Top, b.Top);
-            return new AaBox(left, top,
+            return new CadRect(left, top,
                 Math.Max(a.Right, b.Right) - left,
                 Math.Max(a.Bottom, b.Bottom) - top);
         }
 
-        private static bool Intersects(AaBox a, AaBox b)
+        private static bool Intersects(CadRect a, CadRect b)
         {
             return a.Left <= b.Right && a.Right >= b.Left && a.Top <= b.Bottom && a.Bottom >= b.Top;
         }
 
-        private static SpatialNode BuildIndex(int[] ids, Func<int, AaBox> bounds)
+        private static SpatialNode BuildIndex(int[] ids, Func<int, CadRect> bounds)
         {
-            AaBox[] boxes = new AaBox[ids.Length];
+            CadRect[] boxes = new CadRect[ids.Length];
             // boxes is indexed by group id, not by position in ids, so the ids must be exactly
             // 0..n-1 as passed from the constructor.
             foreach (int id in ids)
@@ -156,7 +156,7 @@ namespace CyveRel
             return BuildNode(ids, 0, ids.Length, boxes);
         }
 
-        private static double Center(AaBox box, bool alongX)
+        private static double Center(CadRect box, bool alongX)
         {
             if (!alongX) return box.Y + box.Height * 0.5;
             return box.X + box.Width * 0.5;
@@ -169,12 +169,12 @@ namespace CyveRel
             ids[j] = tmp;
         }
 
-        private static SpatialNode BuildNode(int[] ids, int start, int count, AaBox[] boxes)
+        private static SpatialNode BuildNode(int[] ids, int start, int count, CadRect[] boxes)
         {
             if (count == 0) return null;
 
             int end = start + count;
-            AaBox box = boxes[ids[start]];
+            CadRect box = boxes[ids[start]];
             for (int i = start + 1; i < end; i++)
                 box = Union(box, boxes[ids[i]]);
 
@@ -238,7 +238,7 @@ namespace CyveRel
             return node;
         }
 
-        private static void Collect(SpatialNode node, AaBox bounds, List<int> result, Func<int, AaBox> get)
+        private static void Collect(SpatialNode node, CadRect bounds, List<int> result, Func<int, CadRect> get)
         {
             if (node == null || !Intersects(node.Bounds, bounds)) return;
 
@@ -254,7 +254,7 @@ namespace CyveRel
             Collect(node.Right, bounds, result, get);
         }
 
-        public List<int> QueryGroups(AaBox bounds)
+        public List<int> QueryGroups(CadRect bounds)
         {
             List<int> result = new List<int>();
             Collect(_root, bounds, result, i => Groups[i].Bounds);
@@ -264,7 +264,7 @@ namespace CyveRel
             return result;
         }
 
-        private void CollectVisible(SpatialNode node, AaBox bounds, double scale,
+        private void CollectVisible(SpatialNode node, CadRect bounds, double scale,
             HashSet<string> hidden, List<int> result)
         {
             // Skips a subtree whose larger side covers under 0.15 pixels at this scale, because
@@ -299,17 +299,17 @@ namespace CyveRel
                 if (parentHidden) continue;
 
                 // 屏幕上过小的文字不再绘制
-                Entity first = group.Records[0].Entity;
+                CadEntity first = group.Records[0].Entity;
                 // Non-stroked groups hold one record, so the first entity stands for the whole
                 // group here.
-                if (!group.Stroked && first.Type == "TEXT" && first.TextHeight * scale < 0.7)
+                if (!group.Stroked && first.EntityType == "TEXT" && first.TextHeight * scale < 0.7)
                     continue;
 
                 result.Add(index);
             }
         }
 
-        public List<int> QueryVisibleGroups(AaBox bounds, double scale, HashSet<string> hidden)
+        public List<int> QueryVisibleGroups(CadRect bounds, double scale, HashSet<string> hidden)
         {
             List<int> result = new List<int>();
             CollectVisible(_root, bounds, scale, hidden, result);
@@ -322,7 +322,7 @@ namespace CyveRel
         /// Returns entity draw indices in ascending order, because groups and their records are
         /// both in entity order.
         /// </summary>
-        public List<int> QueryRecords(AaBox bounds)
+        public List<int> QueryRecords(CadRect bounds)
         {
             List<int> result = new List<int>();
             foreach (int index in QueryGroups(bounds))
@@ -347,22 +347,22 @@ namespace CyveRel
         public sealed class EntityRecord
         {
             public int DrawIndex;
-            public Entity Entity;
-            private List<Vec2> _loopCache;
-            public AaBox Bounds;
+            public CadEntity Entity;
+            private List<CadPoint> _loopCache;
+            public CadRect Bounds;
             public GraphicsPath Path;
-            public Vec2 PathOrigin;
-            public List<Vec2> HatchDots;
-            public bool HatchFailed;
-            public AaBox ViewBounds;
+            public CadPoint PathOrigin;
+            public List<CadPoint> HatchDots;
+            public bool DynamicPattern;
+            public CadRect ViewBounds;
             public double ViewScale;
 
             /// <summary>实体轮廓点；未预先提供时按需计算并缓存。</summary>
-            public List<Vec2> Loop
+            public List<CadPoint> Loop
             {
                 // A null loop, such as a circle in spatial-only mode, is computed on first read
                 // and then cached.
-                get { return _loopCache ?? (_loopCache = Entity.ToLoop()); }
+                get { return _loopCache ?? (_loopCache = Entity.GetOutlinePoints()); }
                 set { _loopCache = value; }
             }
 
@@ -376,14 +376,14 @@ namespace CyveRel
                 // origin, so hatch coordinates stay small as floats.
                 PathOrigin = strokes.Segments.Count > 0 ? strokes.Segments[0]
                     : strokes.Dots.Count > 0 ? strokes.Dots[0]
-                    : new Vec2(Bounds.X, Bounds.Y);
+                    : new CadPoint(Bounds.X, Bounds.Y);
                 HatchDots = strokes.Dots;
 
                 // Segments come in start/end pairs; an unpaired last point is ignored.
                 for (int i = 0; i + 1 < strokes.Segments.Count; i += 2)
                 {
-                    Vec2 from = strokes.Segments[i];
-                    Vec2 to = strokes.Segments[i + 1];
+                    CadPoint from = strokes.Segments[i];
+                    CadPoint to = strokes.Segments[i + 1];
                     Path.StartFigure();
                     Path.AddLine(
                         (float)(from.X - PathOrigin.X), (float)(from.Y - PathOrigin.Y),
@@ -394,12 +394,12 @@ namespace CyveRel
 
         public sealed class RenderGroup : IDisposable
         {
-            public Vec2 Origin;
-            public AaBox Bounds;
+            public CadPoint Origin;
+            public CadRect Bounds;
             public string Layer;
             public string[] ParentLayerNames;
             public bool Visible;
-            public List<Transform2D> Transforms;
+            public List<ClipBoundary> Clips;
             public bool Stroked;
             internal List<string> ParentLayersSource;
             internal int StrokeArgb;
@@ -416,10 +416,10 @@ namespace CyveRel
 
                 foreach (EntityRecord record in Records)
                 {
-                    Entity entity = record.Entity;
+                    CadEntity entity = record.Entity;
                     if (!entity.Visible || record.Loop.Count < 2) continue;
 
-                    int color = entity.Color.ToArgb();
+                    int color = entity.DisplayColor.ToArgb();
                     GraphicsPath path;
                     if (!PathsByColor.TryGetValue(color, out path))
                     {
@@ -450,7 +450,7 @@ namespace CyveRel
         /// </summary>
         private sealed class SpatialNode
         {
-            public AaBox Bounds;
+            public CadRect Bounds;
             public SpatialNode Left, Right;
             public int[] Indices;
         }
@@ -513,11 +513,11 @@ namespace CyveRel
         {
             _tess = gluNewTess();
             if (_tess == IntPtr.Zero)
-                throw new InvalidOperationException(Strings.TessellatorInitFailed);
+                throw new InvalidOperationException(UiText.TessellatorInitFailed);
 
-            _begin = mode => gl.glBegin(mode);
-            _vertex = vertex => gl.glVertex3dv(vertex);
-            _end = gl.glEnd;
+            _begin = mode => NativeMethods.glBegin(mode);
+            _vertex = vertex => NativeMethods.glVertex3dv(vertex);
+            _end = NativeMethods.glEnd;
             // GLU reports errors through this callback rather than a return value, so the code is
             // stored and checked after gluTessEndPolygon.
             _error = code => _error_code = code;
@@ -542,16 +542,16 @@ namespace CyveRel
             return ptr;
         }
 
-        internal void Tessellate(IEnumerable<List<Vec2>> loops)
+        internal void Tessellate(IEnumerable<List<CadPoint>> loops)
         {
             _error_code = 0;
 
-            List<List<Vec2>> contours = new List<List<Vec2>>();
+            List<List<CadPoint>> contours = new List<List<CadPoint>>();
             int totalVertices = 0;
 
             // Loops with fewer than three points cannot bound an area and are dropped; if none
             // remain, nothing is drawn and no GLU call is made.
-            foreach (List<Vec2> loop in loops)
+            foreach (List<CadPoint> loop in loops)
                 if (loop.Count >= 3)
                 {
                     contours.Add(loop);
@@ -567,8 +567,8 @@ namespace CyveRel
             int q = 0;
 
             // 坐标写入固定的双精度数组，细分期间不会被垃圾回收移动
-            foreach (List<Vec2> contour in contours)
-                foreach (Vec2 p in contour)
+            foreach (List<CadPoint> contour in contours)
+                foreach (CadPoint p in contour)
                 {
                     coords[q++] = p.X;
                     coords[q++] = p.Y;
@@ -587,7 +587,7 @@ namespace CyveRel
                 q = 0;
                 gluTessBeginPolygon(_tess, IntPtr.Zero);
 
-                foreach (List<Vec2> contour in contours)
+                foreach (List<CadPoint> contour in contours)
                 {
                     gluTessBeginContour(_tess);
 

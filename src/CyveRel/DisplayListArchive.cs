@@ -29,43 +29,43 @@ namespace CyveRel
             using (var stream = File.OpenRead(path))
                 return Convert.ToBase64String(hasher.ComputeHash(stream));
         }
-        static string[] Dependencies(DisplayListModel model)
+        static string[] Dependencies(CadDocument model)
         {
             // Paths are compared case-insensitively but symbol names ordinally, so two symbol
             // spellings that differ only in case can still resolve to a single path entry.
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var symbols = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var primitive in model.Primitives)
+            foreach (var primitive in model.Entities)
             {
-                if (!string.IsNullOrEmpty(primitive.SourcePath)) paths.Add(primitive.SourcePath);
-                if (!string.IsNullOrEmpty(primitive.SymbolFile)) symbols.Add(primitive.SymbolFile);
-                if (!string.IsNullOrEmpty(primitive.ObjectSymbolFile)) symbols.Add(primitive.ObjectSymbolFile);
+                if (!string.IsNullOrEmpty(primitive.ImageFile)) paths.Add(primitive.ImageFile);
+                if (!string.IsNullOrEmpty(primitive.FontFile)) symbols.Add(primitive.FontFile);
+                if (!string.IsNullOrEmpty(primitive.BigFontFile)) symbols.Add(primitive.BigFontFile);
             }
             foreach (var symbolPath in symbols)
             {
-                var componentPath = ComponentLibrary.GetComponentPath(symbolPath);
+                var componentPath = AATFontHelper.FindFont(symbolPath, "");
                 if (!string.IsNullOrEmpty(componentPath)) paths.Add(componentPath);
             }
             // The paths are sorted so that the dependency list, and so both the saved data and the
             // input hash, do not depend on primitive or set order.
             return paths.OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToArray();
         }
-        public static string ComputeInputFingerprint(DisplayListModel model)
+        public static string ComputeInputFingerprint(CadDocument model)
         {
             // The leading tag is hashed in with the inputs, so changing it invalidates every input
             // fingerprint computed before the change.
-            var parts = new List<string> { "display-v5", Fingerprint(model.FormatPath), ComponentLibrary.GetRuntimeFingerprint(),
-                model.Primitives.Count.ToString(), string.Join("|", model.OpenedOptionSet.OrderBy(s => s, StringComparer.OrdinalIgnoreCase)) };
+            var parts = new List<string> { "display-v5", Fingerprint(model.FilePath), AATFontHelper.GetRuntimeFingerprint(),
+                model.Entities.Count.ToString(), string.Join("|", model.LoadedLayouts.OrderBy(s => s, StringComparer.OrdinalIgnoreCase)) };
             parts.AddRange(Dependencies(model).Select(Fingerprint));
             using (var sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(string.Join("\n", parts))));
         }
 
-        public static bool Save(DisplayListModel model, string path)
+        public static bool Save(CadDocument model, string path)
         {
             // The save is refused when any opened option is missing from the option set. The
             // loader rebuilds the set from the opened options, so a mismatched pair would not
             // survive a round trip.
-            if (string.IsNullOrEmpty(path) || model.OpenedOptions.Any(option => !model.OpenedOptionSet.Contains(option))) return false;
+            if (string.IsNullOrEmpty(path) || model.Layouts.Any(option => !model.LoadedLayouts.Contains(option))) return false;
             // The file is written under a unique temporary name and then moved into place, so a
             // failed write never leaves a half-written file at the target path.
             string temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -76,18 +76,18 @@ namespace CyveRel
                 {
                     writer.Write(Magic);
                     var strings = new StringTable { Writer = writer };
-                    strings.Write(ComponentLibrary.GetRuntimeFingerprint());
+                    strings.Write(AATFontHelper.GetRuntimeFingerprint());
                     var dependencies = Dependencies(model);
                     // Each dependency fingerprint follows the list in the same order, and Load
                     // compares them pairwise against the files as they are now.
                     strings.Write(dependencies); foreach (var dependency in dependencies) strings.Write(Fingerprint(dependency));
-                    strings.Write(model.OpenedOptions); strings.Write(model.FullFormatPath); strings.Write(model.VariantOption); strings.Write(model.FormatPath);
-                    writer.Write(model.HasCenter); writer.Write(model.CenterKind); strings.Write(model.IncludedOptions);
-                    strings.Write(model.BaseDataOffsets); strings.Write(model.SelectedDataOffsets);
-                    writer.Write(model.RawGeometryRuns.Count); foreach (var run in model.RawGeometryRuns) strings.Write(run);
-                    writer.Write(model.AuthorityPoses.Count); foreach (var pose in model.AuthorityPoses.Values) { strings.Write(pose.VariantOption); writer.Write(pose.AuthorityRow); writer.Write(pose.AuthorityColumn); writer.Write(pose.AuthorityAccepted); }
-                    writer.Write(model.Primitives.Count);
-                    foreach (var p in model.Primitives) strings.WritePrimitive(p);
+                    strings.Write(model.Layouts); strings.Write(model.Name); strings.Write(model.CurrentSpace); strings.Write(model.FilePath);
+                    writer.Write(model.WipeFrame); writer.Write(model.UnsupportedCount); strings.Write(model.Messages);
+                    strings.Write(model.BlockSizes); strings.Write(model.BlockUsage);
+                    writer.Write(model.BlockGroups.Count); foreach (var run in model.BlockGroups) strings.Write(run);
+                    writer.Write(model.Layers.Count); foreach (var pose in model.Layers.Values) { strings.Write(pose.Name); writer.Write(pose.ColorIndex); writer.Write(pose.TrueColorRgb); writer.Write(pose.Visible); }
+                    writer.Write(model.Entities.Count);
+                    foreach (var p in model.Entities) strings.WritePrimitive(p);
                     // The magic number is repeated at the end so that a truncated file is detected
                     // when it is loaded.
                     writer.Write(Magic);
@@ -103,7 +103,7 @@ namespace CyveRel
             catch { return false; }
             finally { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
         }
-        public static DisplayListModel Load(string path, string original)
+        public static CadDocument Load(string path, string original)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
             try
@@ -111,28 +111,29 @@ namespace CyveRel
                 // A checksum file that is missing, or that does not match, makes ReadAllText throw
                 // or the comparison fail. Either way the load returns null.
                 if (File.ReadAllText(path + ".sha256") != ComputeSha256(path)) return null;
-                ComponentLibrary.PreflightLogicalSource(original);
+                AATFontHelper.SetDrawingPath(original);
                 using (var reader = new BinaryReader(File.OpenRead(path)))
                 {
                     if (reader.ReadInt32() != Magic) return null;
                     var strings = new StringTable { Reader = reader };
-                    if (strings.ReadString() != ComponentLibrary.GetRuntimeFingerprint()) return null;
+                    if (strings.ReadString() != AATFontHelper.GetRuntimeFingerprint()) return null;
                     var dependencies = strings.ReadStrings(); foreach (var dependency in dependencies) if (strings.ReadString() != Fingerprint(dependency)) return null;
-                    var model = new DisplayListModel();
-                    model.OpenedOptions = strings.ReadStrings().ToList();
-                    model.OpenedOptionSet = new HashSet<string>(model.OpenedOptions, StringComparer.OrdinalIgnoreCase);
-                    model.FullFormatPath = strings.ReadString();
-                    model.VariantOption = strings.ReadString();
+                    var model = new CadDocument();
+                    model.Layouts = strings.ReadStrings().ToList();
+                    model.LoadedLayouts = new HashSet<string>(model.Layouts, StringComparer.OrdinalIgnoreCase);
+                    model.Name = strings.ReadString();
+                    model.CurrentSpace = strings.ReadString();
                     // The stored format path must equal the one requested. Otherwise a cache file
                     // that was copied or renamed could load another drawing's data.
-                    model.FormatPath = strings.ReadString(); if (model.FormatPath != original) return null;
-                    model.HasCenter = reader.ReadBoolean(); model.CenterKind = reader.ReadInt32();
-                    model.IncludedOptions = strings.ReadStrings().ToList();
-                    model.BaseDataOffsets = strings.ReadIndices(); model.SelectedDataOffsets = strings.ReadIndices();
-                    int runs = strings.Count(); for (int i = 0; i < runs; i++) model.RawGeometryRuns.Add(strings.ReadStrings());
-                    int poses = strings.Count(); for (int i = 0; i < poses; i++) { var pose = new AuthorityPose { VariantOption = strings.ReadString(), AuthorityRow = reader.ReadInt32(), AuthorityColumn = reader.ReadInt32(), AuthorityAccepted = reader.ReadBoolean() }; model.AuthorityPoses[pose.VariantOption] = pose; }
-                    int count = strings.Count(); model.Primitives = new List<DisplayPrimitive>(count);
-                    for (int i = 0; i < count; i++) model.Primitives.Add(strings.ReadPrimitive());
+                    model.FilePath = strings.ReadString(); if (model.FilePath != original) return null;
+                    model.WipeFrame = reader.ReadBoolean(); model.UnsupportedCount = reader.ReadInt32();
+                    model.Messages = strings.ReadStrings().ToList();
+                    model.BlockSizes = strings.ReadIndices(); model.BlockUsage = strings.ReadIndices();
+                    int runs = strings.Count(); for (int i = 0; i < runs; i++) model.BlockGroups.Add(strings.ReadStrings());
+                    int poses = strings.Count(); for (int i = 0; i < poses; i++) { var pose = new CadLayerInfo { Name = strings.ReadString(), ColorIndex = reader.ReadInt32(), TrueColorRgb = reader.ReadInt32(), Visible = reader.ReadBoolean() }; model.Layers[pose.Name] = pose; }
+                    int count = strings.Count(); model.Entities = new List<CadEntity>(count);
+                    for (int i = 0; i < count; i++) model.Entities.Add(strings.ReadPrimitive());
+                    for (int i = 0; i < count; i++) model.Entities[i].Id = i + 1;
                     // Besides the trailing magic, the stream must be fully consumed, so any extra
                     // bytes cause the cache to be rejected.
                     if (reader.ReadInt32() != Magic || reader.BaseStream.Position != reader.BaseStream.Length) return null;
@@ -170,10 +171,10 @@ namespace CyveRel
                 if (~index != strings.Count) throw new InvalidDataException();
                 string s = Reader.ReadString(); strings.Add(s); return s;
             }
-            public void Point(DisplayPoint p) { Writer.Write(p.X); Writer.Write(p.Y); }
-            public DisplayPoint Point() { return new DisplayPoint(Reader.ReadDouble(), Reader.ReadDouble()); }
-            public void Points(List<DisplayPoint> p) { Writer.Write(p.Count); foreach (DisplayPoint b in p) Point(b); }
-            public List<DisplayPoint> Points() { int n = Count(); List<DisplayPoint> v = new List<DisplayPoint>(n); for (int i = 0; i < n; i++) v.Add(Point()); return v; }
+            public void Point(CadPoint p) { Writer.Write(p.X); Writer.Write(p.Y); }
+            public CadPoint Point() { return new CadPoint(Reader.ReadDouble(), Reader.ReadDouble()); }
+            public void Points(List<CadPoint> p) { Writer.Write(p.Count); foreach (CadPoint b in p) Point(b); }
+            public List<CadPoint> Points() { int n = Count(); List<CadPoint> v = new List<CadPoint>(n); for (int i = 0; i < n; i++) v.Add(Point()); return v; }
             /// <summary>
             /// The length cap rejects negative or corrupt counts before any allocation is made from
             /// them.
@@ -190,64 +191,64 @@ namespace CyveRel
             public void Write(Dictionary<string, int> d) { Writer.Write(d.Count); foreach (var kv in d) { Write(kv.Key); Writer.Write(kv.Value); } }
             public Dictionary<string, int> ReadIndices() { int n = Count(); var d = new Dictionary<string, int>();
                 for (int i = 0; i < n; i++) d[ReadString()] = Reader.ReadInt32(); return d; }
-            public void WritePrimitive(DisplayPrimitive p)
+            public void WritePrimitive(CadEntity p)
             {
-                Writer.Write(p.Kind); Write(p.Label); Write(p.FaceKey); Write(p.SegmentInstance); Write(p.TransformKey); Write(p.ComponentName);
-                Write(p.SourcePath); Write(p.LayerName); Write(p.SymbolFile); Write(p.ObjectSymbolFile); Writer.Write(p.MirrorY); Write(p.Transform);
+                Writer.Write(p.HatchStyle); Write(p.Text); Write(p.EntityType); Write(p.LayoutName); Write(p.TextStyle); Write(p.FontName);
+                Write(p.ImageFile); Write(p.Layer); Write(p.FontFile); Write(p.BigFontFile); Writer.Write(p.Fit); Write(p.TextBasis);
                 // A null sample and an empty sample are both written as 0, and both read back as
                 // null.
-                Writer.Write(p.Sample == null ? 0 : p.Sample.Length); if (p.Sample != null) Writer.Write(p.Sample);
-                Writer.Write(p.Contours.Count); foreach (var contour in p.Contours) Points(contour);
-                Write(p.ObjectKind); Writer.Write(p.BaseDataIndex); Writer.Write(p.IsReference); Write(p.ReferenceName);
+                Writer.Write(p.ImageData == null ? 0 : p.ImageData.Length); if (p.ImageData != null) Writer.Write(p.ImageData);
+                Writer.Write(p.Loops.Count); foreach (var contour in p.Loops) Points(contour);
+                Write(p.HatchPattern); Writer.Write(p.ParentIndex); Writer.Write(p.IsMText); Write(p.GradientName);
                 // Here -1 again marks null, unlike the sample field above.
-                Writer.Write(p.ReferenceStubOffsets == null ? -1 : p.ReferenceStubOffsets.Length); if (p.ReferenceStubOffsets != null) foreach (var offset in p.ReferenceStubOffsets) Writer.Write(offset);
-                Writer.Write(p.OriginX); Writer.Write(p.OriginY);
-                Writer.Write(p.Arcs.Count); foreach (var arc in p.Arcs) { Point(arc.Start); Point(arc.Middle); Point(arc.End); Write(arc.Parameters); }
-                Writer.Write(p.IndexedLabels == null ? -1 : p.IndexedLabels.Count); if (p.IndexedLabels != null) foreach (var label in p.IndexedLabels) { Writer.Write(label.Key); Write(label.Value); }
-                Writer.Write(p.ValueIndex); Writer.Write(p.LineIndex); Writer.Write(p.IsHole); Writer.Write(p.BaseWidth); Writer.Write(p.BaseHeight); Writer.Write(p.SelectionOnly);
-                Points(p.Points); Write(p.Tags);
-                Writer.Write(p.M11); Writer.Write(p.M12); Writer.Write(p.M21); Writer.Write(p.M22); Writer.Write(p.Dx); Writer.Write(p.Dy);
-                Writer.Write(p.AuthorityRow); Writer.Write(p.AuthorityColumn); Writer.Write(p.AuthorityAcceptanceSeen); Writer.Write(p.AuthorityAccepted);
+                Writer.Write(p.GradientColors == null ? -1 : p.GradientColors.Length); if (p.GradientColors != null) foreach (var offset in p.GradientColors) Writer.Write(offset);
+                Writer.Write(p.GradientAngle); Writer.Write(p.GradientShift);
+                Writer.Write(p.PatternLines.Count); foreach (var arc in p.PatternLines) { Point(arc.Origin); Point(arc.Direction); Point(arc.Offset); Write(arc.Dashes); }
+                Writer.Write(p.RawCodes == null ? -1 : p.RawCodes.Count); if (p.RawCodes != null) foreach (var label in p.RawCodes) { Writer.Write(label.Key); Write(label.Value); }
+                Writer.Write(p.ColorIndex); Writer.Write(p.TrueColor); Writer.Write(p.Closed); Writer.Write(p.BoxWidth); Writer.Write(p.TextHeight); Writer.Write(p.FontSubstituted);
+                Points(p.Points); Write(p.OwnerLayers);
+                Writer.Write(p.Radius); Writer.Write(p.StartAngle); Writer.Write(p.EndAngle); Writer.Write(p.Rotation); Writer.Write(p.WidthFactor); Writer.Write(p.LineSpacing);
+                Writer.Write(p.HorizontalAlignment); Writer.Write(p.VerticalAlignment); Writer.Write(p.Visible); Writer.Write(p.IsGradient);
                 int pointIndex;
-                if (pointListIndices.TryGetValue(p.PointSources, out pointIndex)) { Writer.Write(pointIndex); return; }
+                if (pointListIndices.TryGetValue(p.Clips, out pointIndex)) { Writer.Write(pointIndex); return; }
                 // Point-source lists are shared by reference identity, not by content, because the
                 // dictionary uses the default comparer for List. Primitives holding the same list
                 // instance write it once, and later primitives refer back to it by index. The
                 // negative-index scheme is the same as the one used for strings.
-                Writer.Write(~pointListIndices.Count); pointListIndices[p.PointSources] = pointListIndices.Count;
-                Writer.Write(p.PointSources.Count); foreach (var source in p.PointSources) Points(source.Points);
+                Writer.Write(~pointListIndices.Count); pointListIndices[p.Clips] = pointListIndices.Count;
+                Writer.Write(p.Clips.Count); foreach (var source in p.Clips) Points(source.Points);
             }
-            public DisplayPrimitive ReadPrimitive()
+            public CadEntity ReadPrimitive()
             {
-                var p = new DisplayPrimitive(); p.Kind = Reader.ReadInt32(); p.Label = ReadString(); p.FaceKey = ReadString(); p.SegmentInstance = ReadString(); p.TransformKey = ReadString(); p.ComponentName = ReadString();
-                p.SourcePath = ReadString(); p.LayerName = ReadString(); p.SymbolFile = ReadString(); p.ObjectSymbolFile = ReadString(); p.MirrorY = Reader.ReadBoolean(); p.Transform = ReadDoubles();
+                var p = new CadEntity(); p.HatchStyle = Reader.ReadInt32(); p.Text = ReadString(); p.EntityType = ReadString(); p.LayoutName = ReadString(); p.TextStyle = ReadString(); p.FontName = ReadString();
+                p.ImageFile = ReadString(); p.Layer = ReadString(); p.FontFile = ReadString(); p.BigFontFile = ReadString(); p.Fit = Reader.ReadBoolean(); p.TextBasis = ReadDoubles();
                 // ReadBytes can return fewer bytes at the end of the stream, so a short read is
                 // turned into an error.
-                int sample = Count(); if (sample > 0) { p.Sample = Reader.ReadBytes(sample); if (p.Sample.Length != sample) throw new EndOfStreamException(); }
-                int contours = Count(); for (int i = 0; i < contours; i++) p.Contours.Add(Points());
-                p.ObjectKind = ReadString(); p.BaseDataIndex = Reader.ReadInt32(); p.IsReference = Reader.ReadBoolean(); p.ReferenceName = ReadString();
+                int sample = Count(); if (sample > 0) { p.ImageData = Reader.ReadBytes(sample); if (p.ImageData.Length != sample) throw new EndOfStreamException(); }
+                int contours = Count(); for (int i = 0; i < contours; i++) p.Loops.Add(Points());
+                p.HatchPattern = ReadString(); p.ParentIndex = Reader.ReadInt32(); p.IsMText = Reader.ReadBoolean(); p.GradientName = ReadString();
                 int offsets = Reader.ReadInt32();
-                if (offsets >= 0) { if (offsets > 1000000) throw new InvalidDataException(); p.ReferenceStubOffsets = new int[offsets]; for (int i = 0; i < offsets; i++) p.ReferenceStubOffsets[i] = Reader.ReadInt32(); }
-                p.OriginX = Reader.ReadDouble(); p.OriginY = Reader.ReadDouble();
-                int arcs = Count(); for (int i = 0; i < arcs; i++) p.Arcs.Add(new DisplayArc { Start = Point(), Middle = Point(), End = Point(), Parameters = ReadDoubles() });
+                if (offsets >= 0) { if (offsets > 1000000) throw new InvalidDataException(); p.GradientColors = new int[offsets]; for (int i = 0; i < offsets; i++) p.GradientColors[i] = Reader.ReadInt32(); }
+                p.GradientAngle = Reader.ReadDouble(); p.GradientShift = Reader.ReadDouble();
+                int arcs = Count(); for (int i = 0; i < arcs; i++) p.PatternLines.Add(new Hatch { Origin = Point(), Direction = Point(), Offset = Point(), Dashes = ReadDoubles() });
                 int labels = Reader.ReadInt32();
-                if (labels >= 0) { if (labels > 100000000) throw new InvalidDataException(); p.IndexedLabels = new List<KeyValuePair<int, string>>(labels); for (int i = 0; i < labels; i++) p.IndexedLabels.Add(new KeyValuePair<int, string>(Reader.ReadInt32(), ReadString())); }
-                p.ValueIndex = Reader.ReadInt32(); p.LineIndex = Reader.ReadInt32(); p.IsHole = Reader.ReadBoolean(); p.BaseWidth = Reader.ReadDouble(); p.BaseHeight = Reader.ReadDouble(); p.SelectionOnly = Reader.ReadBoolean();
-                p.Points = Points(); p.Tags = ReadStrings().ToList();
-                p.M11 = Reader.ReadDouble(); p.M12 = Reader.ReadDouble(); p.M21 = Reader.ReadDouble(); p.M22 = Reader.ReadDouble(); p.Dx = Reader.ReadDouble(); p.Dy = Reader.ReadDouble();
-                p.AuthorityRow = Reader.ReadInt32(); p.AuthorityColumn = Reader.ReadInt32(); p.AuthorityAcceptanceSeen = Reader.ReadBoolean(); p.AuthorityAccepted = Reader.ReadBoolean();
+                if (labels >= 0) { if (labels > 100000000) throw new InvalidDataException(); p.RawCodes = new List<KeyValuePair<int, string>>(labels); for (int i = 0; i < labels; i++) p.RawCodes.Add(new KeyValuePair<int, string>(Reader.ReadInt32(), ReadString())); }
+                p.ColorIndex = Reader.ReadInt32(); p.TrueColor = Reader.ReadInt32(); p.Closed = Reader.ReadBoolean(); p.BoxWidth = Reader.ReadDouble(); p.TextHeight = Reader.ReadDouble(); p.FontSubstituted = Reader.ReadBoolean();
+                p.Points = Points(); p.OwnerLayers = ReadStrings().ToList();
+                p.Radius = Reader.ReadDouble(); p.StartAngle = Reader.ReadDouble(); p.EndAngle = Reader.ReadDouble(); p.Rotation = Reader.ReadDouble(); p.WidthFactor = Reader.ReadDouble(); p.LineSpacing = Reader.ReadDouble();
+                p.HorizontalAlignment = Reader.ReadInt32(); p.VerticalAlignment = Reader.ReadInt32(); p.Visible = Reader.ReadBoolean(); p.IsGradient = Reader.ReadBoolean();
                 int pointIndex = Reader.ReadInt32();
                 // A back-reference makes this primitive share the very list instance that was read
                 // earlier, which restores the sharing that existed when the model was saved.
-                if (pointIndex >= 0) p.PointSources = pointLists[pointIndex];
+                if (pointIndex >= 0) p.Clips = pointLists[pointIndex];
                 else {
                     if (~pointIndex != pointLists.Count) throw new InvalidDataException();
-                    int lists = Count(); for (int i = 0; i < lists; i++) p.PointSources.Add(new DisplayPointSource(Points())); pointLists.Add(p.PointSources);
+                    int lists = Count(); for (int i = 0; i < lists; i++) p.Clips.Add(new ClipBoundary(Points())); pointLists.Add(p.Clips);
                 }
                 return p;
             }
-            readonly Dictionary<List<DisplayPointSource>, int> pointListIndices = new Dictionary<List<DisplayPointSource>, int>();
-            readonly List<List<DisplayPointSource>> pointLists = new List<List<DisplayPointSource>>();
+            readonly Dictionary<List<ClipBoundary>, int> pointListIndices = new Dictionary<List<ClipBoundary>, int>();
+            readonly List<List<ClipBoundary>> pointLists = new List<List<ClipBoundary>>();
         }
     }
 }

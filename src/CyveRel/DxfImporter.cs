@@ -42,39 +42,39 @@ namespace CyveRel {
             return b.ToString();
         }
 
-        private static void addBulge(List<Vec2> output, Vec2 from, Vec2 to, double bulge) {
+        private static void addBulge(List<CadPoint> output, CadPoint from, CadPoint to, double bulge) {
             // A zero bulge is a straight segment. Coincident points have no arc to draw. In both
             // cases nothing is added.
             if (Math.Abs(bulge) < 1e-12) {
                 return;
             }
-            if (Prim.distance(from, to) < 1e-12) {
+            if (CadEntity.Distance(from, to) < 1e-12) {
                 return;
             }
             // Center of the arc through the two points with bulge = tan(theta/4). Bulge 1 is a
             // half circle: from (0,0) to (2,0) the center is (1,0), with radius 1.
-            double theta = 4 * Math.Atan(bulge), midx = (from.x + to.x) / 2 - (to.y - from.y) * (1 - bulge * bulge) / (4 * bulge),
-                midy = (from.y + to.y) / 2 + (to.x - from.x) * (1 - bulge * bulge) / (4 * bulge);
-            double radius = Prim.distance(new Vec2(midx, midy), from), start = Math.Atan2(from.y - midy, from.x - midx);
+            double theta = 4 * Math.Atan(bulge), midx = (from.X + to.X) / 2 - (to.Y - from.Y) * (1 - bulge * bulge) / (4 * bulge),
+                midy = (from.Y + to.Y) / 2 + (to.X - from.X) * (1 - bulge * bulge) / (4 * bulge);
+            double radius = CadEntity.Distance(new CadPoint(midx, midy), from), start = Math.Atan2(from.Y - midy, from.X - midx);
             // One step per 2 degrees of sweep, at least 2. A half circle gives 90 steps.
             int steps = Math.Max(2, (int)Math.Ceiling(Math.Abs(theta) * 90 / Math.PI));
             // Only interior points are added. The caller adds both endpoints itself.
             for (int i = 1; i < steps; i++) {
                 double t = start + theta * i / steps;
-                output.Add(new Vec2(midx + radius * Math.Cos(t), midy + radius * Math.Sin(t)));
+                output.Add(new CadPoint(midx + radius * Math.Cos(t), midy + radius * Math.Sin(t)));
             }
         }
 
-        public static DxfData load(string path) {
+        public static CadDocument load(string path) {
             return load(path, path);
         }
 
-        public static DxfData load(string path, string originalPath) {
+        public static CadDocument load(string path, string originalPath) {
             return load(path, originalPath, false);
         }
 
-        public static DxfData load(string path, string originalPath, bool lazySpaces) {
-            FontFiles.setDrawingPath(originalPath);
+        public static CadDocument load(string path, string originalPath, bool lazySpaces) {
+            AATFontHelper.SetDrawingPath(originalPath);
             Dictionary<string, List<Record>> sections;
             try {
                 // The file is read first as strict UTF-8, which throws on invalid bytes. In that
@@ -86,9 +86,9 @@ namespace CyveRel {
             // ENTITIES must exist even if it is empty. Later code indexes sections["ENTITIES"]
             // without a check.
             if (!sections.ContainsKey("ENTITIES")) {
-                throw new InvalidDataException(ImportMessages.MissingEntities);
+                throw new InvalidDataException(UiText.MissingEntities);
             }
-            DxfData data = new DxfData { name = Path.GetFileNameWithoutExtension(originalPath), filePath = originalPath };
+            CadDocument data = new CadDocument { Name = Path.GetFileNameWithoutExtension(originalPath), FilePath = originalPath };
             Collector collector = new Collector { data = data };
             List<Record> records;
             if (sections.TryGetValue("TABLES", out records)) {
@@ -138,17 +138,17 @@ namespace CyveRel {
             }
             if (sections.TryGetValue("OBJECTS", out records)) {
                 foreach (Record variables in records.Where(r => r.type == "WIPEOUTVARIABLES")) {
-                    data.wipeoutFrames = variables.num(70, 0) != 0;
+                    data.WipeFrame = variables.num(70, 0) != 0;
                 }
             }
             if (sections.TryGetValue("TABLES", out records)) {
                 foreach (Record layerRecord in records.Where(r => r.type == "LAYER")) {
                     string name = layerRecord.s(2, "0");
-                    data.layerDefs[name] = new Layer {
-                        name = name,
-                        aci = Math.Abs(layerRecord.num(62, 7)),
-                        trueColor = layerRecord.num(420, -1),
-                        visible = layerRecord.num(62, 7) >= 0 && (layerRecord.num(70, 0) & 1) == 0
+                    data.Layers[name] = new CadLayerInfo {
+                        Name = name,
+                        ColorIndex = Math.Abs(layerRecord.num(62, 7)),
+                        TrueColorRgb = layerRecord.num(420, -1),
+                        Visible = layerRecord.num(62, 7) >= 0 && (layerRecord.num(70, 0) & 1) == 0
                     };
                 }
             }
@@ -172,7 +172,7 @@ namespace CyveRel {
                     groupPolylines(defined.records);
                 }
                 foreach (KeyValuePair<string, Block> entry in collector.blocks) {
-                    data.blockSizes[entry.Key] = entry.Value.records.Count;
+                    data.BlockSizes[entry.Key] = entry.Value.records.Count;
                 }
             }
             // Model space and layout entities come from this one list. collectAll splits them by
@@ -182,8 +182,8 @@ namespace CyveRel {
             collector.collectAll(records, lazySpaces);
             // A file that yields no shapes is an error. The message lists the import issues
             // recorded so far.
-            if (data.prims.Count == 0) {
-                throw new InvalidDataException(ImportMessages.NoEntities + string.Join("；", data.issues.ToArray()));
+            if (data.Entities.Count == 0) {
+                throw new InvalidDataException(UiText.NoEntities + string.Join("；", data.Messages.ToArray()));
             }
             return data;
         }
@@ -201,7 +201,7 @@ namespace CyveRel {
                     // Only the first line is checked for the binary marker. Any other binary
                     // content then fails as an invalid group code.
                     if (line == 1 && codeLine.StartsWith("AutoCAD Binary DXF")) {
-                        throw new NotSupportedException(ImportMessages.BinaryDxf);
+                        throw new NotSupportedException(UiText.BinaryDxf);
                     }
                     // A blank last line is accepted as the end of the file. Any other blank
                     // group-code line fails to parse as an integer.
@@ -226,7 +226,7 @@ namespace CyveRel {
                     // appends to the existing list.
                     if (expectName) {
                         if (code != 2) {
-                            throw new InvalidDataException(ImportMessages.BadSection);
+                            throw new InvalidDataException(UiText.BadSection);
                         }
                         section = value;
                         expectName = false;
@@ -253,7 +253,7 @@ namespace CyveRel {
             }
             // A file that ends right after SECTION has no name, so it is rejected.
             if (expectName) {
-                throw new InvalidDataException(ImportMessages.BadSection);
+                throw new InvalidDataException(UiText.BadSection);
             }
             return sections;
         }
@@ -355,7 +355,7 @@ namespace CyveRel {
                 layer = s(8, "0");
                 colorInt = num(62, 256);
                 // The field named aci is read from group 420, and colorInt from 62 with 256 as the
-                // default. Both are passed to ColorMap in that order.
+                // default. Both are passed to CadColorUtil in that order.
                 aci = num(420, -1);
                 visible = num(60, 0) == 0;
                 // A negative group 230 on an entity is later applied as a mirror in x.
@@ -427,10 +427,10 @@ namespace CyveRel {
             /// only limits values to 1e100.
             /// </summary>
             public int num(int c, int fallback) { return checked((int)af(c, fallback)); }
-            public Vec2 point(int c) { return new Vec2(af(c, 0), af(c + 10, 0)); }
+            public CadPoint point(int c) { return new CadPoint(af(c, 0), af(c + 10, 0)); }
         }
 
-        private sealed class Block { public Vec2 basePoint; public List<Record> records = new List<Record>(); }
+        private sealed class Block { public CadPoint basePoint; public List<Record> records = new List<Record>(); }
 
         /// <summary>
         /// A 2x3 affine matrix in column form: x' = m00*x + m01*y + m02.
@@ -440,14 +440,14 @@ namespace CyveRel {
             public static Tr identity {
                 get { return new Tr { m00 = 1, m11 = 1 }; }
             }
-            public Vec2 apply(Vec2 p) {
-                return new Vec2(m00 * p.x + m01 * p.y + m02, m10 * p.x + m11 * p.y + m12);
+            public CadPoint apply(CadPoint p) {
+                return new CadPoint(m00 * p.X + m01 * p.Y + m02, m10 * p.X + m11 * p.Y + m12);
             }
             /// <summary>
             /// Applies only the linear part, for directions and offsets.
             /// </summary>
-            public Vec2 vector(Vec2 p) {
-                return new Vec2(m00 * p.x + m01 * p.y, m10 * p.x + m11 * p.y);
+            public CadPoint vector(CadPoint p) {
+                return new CadPoint(m00 * p.X + m01 * p.Y, m10 * p.X + m11 * p.Y);
             }
             /// <summary>
             /// Returns this * child, so the child transform is applied to a point first.
@@ -466,28 +466,29 @@ namespace CyveRel {
             /// Maps block space to the parent: subtract the base point, scale, rotate, then move to
             /// the insertion point. The column and row spacing is rotated with the block.
             /// </summary>
-            public static Tr insert(Record r, Vec2 origin, int column, int row) {
+            public static Tr insert(Record r, CadPoint origin, int column, int row) {
                 double rad = r.af(50, 0) * Math.PI / 180, scaleX = r.af(41, 1), scaleY = r.af(42, 1);
                 double cos = Math.Cos(rad), sin = Math.Sin(rad);
                 Tr local = new Tr { m00 = cos * scaleX, m10 = sin * scaleX,
                     m01 = -sin * scaleY, m11 = cos * scaleY };
                 // The base point is scaled and rotated too, so block point basePoint lands exactly
                 // on the insertion point.
-                Vec2 baseOffset = local.vector(new Vec2(-origin.x, -origin.y));
-                Vec2 spacing = r.point(10);
+                CadPoint baseOffset = local.vector(new CadPoint(-origin.X, -origin.Y));
+                CadPoint spacing = r.point(10);
                 double dx = column * r.af(44, 0), dy = row * r.af(45, 0);
-                local.m02 = spacing.x + baseOffset.x + cos * dx - sin * dy;
-                local.m12 = spacing.y + baseOffset.y + sin * dx + cos * dy;
+                local.m02 = spacing.X + baseOffset.X + cos * dx - sin * dy;
+                local.m12 = spacing.Y + baseOffset.Y + sin * dx + cos * dy;
                 return local;
             }
         }
 
         private sealed class Collector {
-            public DxfData data;
-            private Prim[] modelPrims;
-            private Rect2D[] modelBounds;
+            public CadDocument data;
+            private CadEntity[] modelPrims;
+            private CadRect[] modelBounds;
             private Dictionary<string, List<Record>> spaces;
             private int memoryCounter;
+            private int lastId;
 
             [DllImport("kernel32.dll", EntryPoint = "GlobalMemoryStatusEx", SetLastError = true)]
             private static extern bool GlobalMemoryStatusEx(ref MemoryStatus state);
@@ -497,20 +498,20 @@ namespace CyveRel {
             /// message.
             /// </summary>
             public void issue(string message) {
-                if (!data.issues.Contains(message)) {
-                    data.issues.Add(message);
+                if (!data.Messages.Contains(message)) {
+                    data.Messages.Add(message);
                 }
             }
 
             public void warn(string message) {
-                data.unsupportedCount++;
+                data.UnsupportedCount++;
                 issue(message);
             }
 
             private Color getColor(string name) {
-                Layer layer;
-                return !data.layerDefs.TryGetValue(name, out layer) ? Color.White :
-                    ColorMap.FromEntity(layer.aci, layer.trueColor, Color.White, Color.White);
+                CadLayerInfo layer;
+                return !data.Layers.TryGetValue(name, out layer) ? Color.White :
+                    CadColorUtil.FromAci(layer.ColorIndex, layer.TrueColorRgb, Color.White, Color.White);
             }
 
             /// <summary>
@@ -519,16 +520,16 @@ namespace CyveRel {
             /// those inserts.
             /// </summary>
             public void collect(List<Record> records, Tr transform, string parentLayer, Color parentColor,
-                bool visible, List<string> visibility, HashSet<string> stack, List<Clip> clips) {
+                bool visible, List<string> visibility, HashSet<string> stack, List<ClipBoundary> clips) {
                 // Each distinct nesting path of block names gets one index into clipPaths, shared
                 // by every shape inside it. Top-level shapes get -1.
                 int stackRoot = -1;
                 if (stack.Count > 0) {
                     string key = string.Join("\u001f", System.Linq.Enumerable.ToArray(stack));
                     if (!spaceRoots.TryGetValue(key, out stackRoot)) {
-                        stackRoot = data.clipPaths.Count;
+                        stackRoot = data.BlockGroups.Count;
                         spaceRoots[key] = stackRoot;
-                        data.clipPaths.Add(System.Linq.Enumerable.ToArray(stack));
+                        data.BlockGroups.Add(System.Linq.Enumerable.ToArray(stack));
                     }
                 }
                 foreach (Record r in records) {
@@ -545,10 +546,10 @@ namespace CyveRel {
                     }
                     // Layers that are used but not defined are added with default settings, so
                     // every shape's layer has an entry.
-                    if (!data.layerDefs.ContainsKey(layer)) {
-                        data.layerDefs[layer] = new Layer { name = layer };
+                    if (!data.Layers.ContainsKey(layer)) {
+                        data.Layers[layer] = new CadLayerInfo { Name = layer };
                     }
-                    Color current = ColorMap.FromEntity(r.colorInt, r.aci, getColor(layer), parentColor);
+                    Color current = CadColorUtil.FromAci(r.colorInt, r.aci, getColor(layer), parentColor);
                     bool childVisible = visible && r.visible;
                     if (r.type == "DIMENSION") {
                         string blockName = r.s(2, "");
@@ -579,10 +580,10 @@ namespace CyveRel {
                         }
                         int cols = Math.Max(1, r.num(70, 1)), rows = Math.Max(1, r.num(71, 1));
                         int arrayCount;
-                        data.blockUsage.TryGetValue(inserted, out arrayCount);
+                        data.BlockUsage.TryGetValue(inserted, out arrayCount);
                         // Usage is counted before the size and scale checks, so skipped arrays
                         // still count.
-                        data.blockUsage[inserted] = arrayCount + cols * rows;
+                        data.BlockUsage[inserted] = arrayCount + cols * rows;
                         // long math avoids overflow. Arrays with more than 10000 copies are
                         // skipped.
                         if ((long)cols * rows > 10000) {
@@ -607,8 +608,8 @@ namespace CyveRel {
                                 Tr local = containerTransform.then(Tr.insert(r, block.basePoint, col, row));
                                 // Each copy gets its own list, so one copy's clip does not leak
                                 // into its siblings.
-                                List<Clip> childClips = new List<Clip>(clips);
-                                Clip clip = insertClip(r, local);
+                                List<ClipBoundary> childClips = new List<ClipBoundary>(clips);
+                                ClipBoundary clip = insertClip(r, local);
                                 if (clip != null) {
                                     childClips.Add(clip);
                                 }
@@ -634,31 +635,31 @@ namespace CyveRel {
                     // The geometry is built once per Record and then copied per placement. The
                     // unsupportedCount is restored afterwards and one count per null use is added
                     // back below.
-                    Prim prototype;
+                    CadEntity prototype;
                     if (!normalizedPrototypes.TryGetValue(r, out prototype)) {
-                        int beforePrototype = data.unsupportedCount;
+                        int beforePrototype = data.UnsupportedCount;
                         prototype = normalize(r);
-                        data.unsupportedCount = beforePrototype;
+                        data.UnsupportedCount = beforePrototype;
                         normalizedPrototypes[r] = prototype;
                     }
                     if (prototype == null) {
-                        data.unsupportedCount++;
+                        data.UnsupportedCount++;
                         continue;
                     }
                     // A shallow copy shares the prototype's lists; transformed then reassigns or
                     // mutates them.
-                    Prim e = prototype.shallowCopy();
+                    CadEntity e = prototype.CloneGeometry();
                     if (r.type == "ATTRIB" || r.type == "ATTDEF") {
                         childVisible = childVisible && (r.num(70, 0) & 1) == 0;
                     }
-                    e.layer = layer;
-                    e.color = ColorMap.toArgb(current);
-                    e.colorInt = 256;
-                    e.visible = childVisible;
-                    e.visibility = visibility;
-                    e.clips = clips;
-                    e.space = importSpace;
-                    e.entityRoot = stackRoot;
+                    e.Layer = layer;
+                    e.TrueColor = CadColorUtil.ToRgb(current);
+                    e.ColorIndex = 256;
+                    e.Visible = childVisible;
+                    e.OwnerLayers = visibility;
+                    e.Clips = clips;
+                    e.LayoutName = importSpace;
+                    e.ParentIndex = stackRoot;
                     Tr placement = transform;
                     if (r.extrude) {
                         placement = placement.then(new Tr { m00 = -1, m11 = 1 });
@@ -667,26 +668,27 @@ namespace CyveRel {
                     // A shape whose box lies fully outside any one clip box is dropped. Partial
                     // overlaps are kept for the renderer.
                     if (clips.Count > 0) {
-                        Rect2D bounds = e.currentBounds;
-                        if (clips.Any(c => bounds.MaxX < c.bounds.MinX || bounds.MinX > c.bounds.MaxX ||
-                                bounds.MinY > c.bounds.MaxY || bounds.MaxY < c.bounds.MinY)) {
+                        CadRect bounds = e.GeometryBounds;
+                        if (clips.Any(c => bounds.Right < c.Bounds.Left || bounds.Left > c.Bounds.Right ||
+                                bounds.Top > c.Bounds.Bottom || bounds.Bottom < c.Bounds.Top)) {
                             continue;
                         }
                     }
-                    data.prims.Add(e);
+                    e.Id = ++lastId;
+                    data.Entities.Add(e);
                 }
             }
 
-            private Prim normalize(Record r) {
-                Prim e = new Prim { type = r.type };
+            private CadEntity normalize(Record r) {
+                CadEntity e = new CadEntity { EntityType = r.type };
                 if (r.type == "LINE") {
-                    e.pts.AddRange(new[] { r.point(10), r.point(11) });
+                    e.Points.AddRange(new[] { r.point(10), r.point(11) });
                 } else if (r.type == "CIRCLE" || r.type == "ARC") {
-                    e.pts.Add(r.point(10));
-                    e.r = r.af(40, 0);
-                    e.a0 = r.af(50, 0);
-                    e.a1 = r.af(51, 360);
-                    if (e.r <= 0) { warn(r.type + " 半径无效。"); return null; }
+                    e.Points.Add(r.point(10));
+                    e.Radius = r.af(40, 0);
+                    e.StartAngle = r.af(50, 0);
+                    e.EndAngle = r.af(51, 360);
+                    if (e.Radius <= 0) { warn(r.type + " 半径无效。"); return null; }
                 } else if (r.type == "LWPOLYLINE" || r.type == "POLYLINE") {
                     // Flag bits 8, 16 and 64 mark 3D polylines and meshes.
                     if (r.type == "POLYLINE" && (r.num(70, 0) & 88) != 0) {
@@ -694,12 +696,12 @@ namespace CyveRel {
                         return null;
                     }
                     // A polyline with any nonzero width becomes a filled ribbon instead of a line.
-                    Prim sourceArc = widePolyline(r);
+                    CadEntity sourceArc = widePolyline(r);
                     if (sourceArc != null) {
                         return sourceArc;
                     }
 
-                    List<Vec2> verts = new List<Vec2>();
+                    List<CadPoint> verts = new List<CadPoint>();
                     List<double> bulges = new List<double>();
                     if (r.type == "POLYLINE") {
                         foreach (Record v in r.subs) {
@@ -712,21 +714,21 @@ namespace CyveRel {
                         double px = 0, py = 0, wd = 0; bool started = false;
                         foreach (Pair p in r.values) {
                             if (p.c == 10) {
-                                if (started) { verts.Add(new Vec2(px, py)); bulges.Add(wd); }
+                                if (started) { verts.Add(new CadPoint(px, py)); bulges.Add(wd); }
                                 px = parseNumber(p.v); py = 0; wd = 0; started = true;
                             } else if (p.c == 20 && started) { py = parseNumber(p.v); }
                             else if (p.c == 42 && started) { wd = parseNumber(p.v); }
                         }
-                        if (started) { verts.Add(new Vec2(px, py)); bulges.Add(wd); }
+                        if (started) { verts.Add(new CadPoint(px, py)); bulges.Add(wd); }
                     }
                     if (verts.Count < 2) { warn("跳过顶点不足的多段线。"); return null; }
-                    e.type = "LWPOLYLINE";
-                    e.closed = (r.num(70, 0) & 1) != 0;
+                    e.EntityType = "LWPOLYLINE";
+                    e.Closed = (r.num(70, 0) & 1) != 0;
                     for (int i = 0; i < verts.Count; i++) {
-                        e.pts.Add(verts[i]);
+                        e.Points.Add(verts[i]);
                         // The closing segment gets a bulge only when the polyline is closed.
-                        if (i < verts.Count - 1 || e.closed) {
-                            addBulge(e.pts, verts[i], verts[(i + 1) % verts.Count], bulges[i]);
+                        if (i < verts.Count - 1 || e.Closed) {
+                            addBulge(e.Points, verts[i], verts[(i + 1) % verts.Count], bulges[i]);
                         }
                     }
                     if (r.af(43, 0) != 0 ||
@@ -734,7 +736,7 @@ namespace CyveRel {
                         issue("POLYLINE 起终点全宽未按 AutoCAD 外推半宽处理。");
                     }
                 } else if (r.type == "ELLIPSE") {
-                    Vec2 c = r.point(10), m = r.point(11);
+                    CadPoint c = r.point(10), m = r.point(11);
                     // Missing start and end parameters give a full ellipse. The sweep is wrapped
                     // into (0, 2pi].
                     double ratio = r.af(40, 1), a0 = r.af(41, 0), a1 = r.af(42, Math.PI * 2) - a0;
@@ -742,28 +744,28 @@ namespace CyveRel {
                     a1 = Math.Min(a1, Math.PI * 2);
                     // One sample per 2 degrees, at least 8. Both ends are included.
                     int steps = Math.Max(8, (int)Math.Ceiling(a1 * 90 / Math.PI));
-                    e.type = "LWPOLYLINE"; e.closed = Math.Abs(a1 - Math.PI * 2) < 1e-9;
+                    e.EntityType = "LWPOLYLINE"; e.Closed = Math.Abs(a1 - Math.PI * 2) < 1e-9;
                     for (int n = 0; n <= steps; n++) {
                         double t = a0 + a1 * n / steps;
                         // The minor axis is the major axis turned 90 degrees and scaled by ratio.
-                        e.pts.Add(new Vec2(c.x + m.x * Math.Cos(t) - m.y * ratio * Math.Sin(t),
-                            c.y + m.y * Math.Cos(t) + m.x * ratio * Math.Sin(t)));
+                        e.Points.Add(new CadPoint(c.X + m.X * Math.Cos(t) - m.Y * ratio * Math.Sin(t),
+                            c.Y + m.Y * Math.Cos(t) + m.X * ratio * Math.Sin(t)));
                     }
                 } else if (r.type == "TEXT" || r.type == "ATTRIB" || r.type == "ATTDEF") {
-                    e.type = "TEXT"; e.pts.Add(r.point(10));
-                    e.text = sanitize(r.s(1, "")); e.height = r.af(40, 20);
-                    e.rotation = r.af(50, 0); e.widthFactor = r.af(41, 1);
-                    if (e.height <= 0 || e.widthFactor <= 0) { warn("TEXT 字高或宽度比例无效。"); return null; }
-                    e.textHa = r.num(72, 0); e.textVa = r.num(r.type == "TEXT" ? 73 : 74, 0);
+                    e.EntityType = "TEXT"; e.Points.Add(r.point(10));
+                    e.Text = sanitize(r.s(1, "")); e.TextHeight = r.af(40, 20);
+                    e.Rotation = r.af(50, 0); e.WidthFactor = r.af(41, 1);
+                    if (e.TextHeight <= 0 || e.WidthFactor <= 0) { warn("TEXT 字高或宽度比例无效。"); return null; }
+                    e.HorizontalAlignment = r.num(72, 0); e.VerticalAlignment = r.num(r.type == "TEXT" ? 73 : 74, 0);
                     // Any non-default justification anchors the text at the second point (11).
-                    if (e.textHa != 0 || e.textVa != 0) {
-                        e.pts[0] = r.point(11);
+                    if (e.HorizontalAlignment != 0 || e.VerticalAlignment != 0) {
+                        e.Points[0] = r.point(11);
                     }
                     // Fit alignment (4) is drawn as centered on the middle, with the fit flag set.
-                    if (e.textHa == 4) {
-                        e.fit = true; e.textHa = 1; e.textVa = 2;
-                    } else if (e.textHa > 2) {
-                        issue("文字水平对齐模式异常，已按左对齐处理。"); e.textHa = 0;
+                    if (e.HorizontalAlignment == 4) {
+                        e.Fit = true; e.HorizontalAlignment = 1; e.VerticalAlignment = 2;
+                    } else if (e.HorizontalAlignment > 2) {
+                        issue("文字水平对齐模式异常，已按左对齐处理。"); e.HorizontalAlignment = 0;
                     }
                     applyStyle(e, r.s(7, "Standard"));
                     applyGlyphs(e);
@@ -771,14 +773,14 @@ namespace CyveRel {
                     // 15 degrees and height 10 add about 2.68. Flags 2 and 4 mirror the horizontal
                     // and the vertical basis.
                     if (r.af(51, 0) != 0 || r.num(71, 0) != 0) {
-                        double[] basis = TextLayout.normalizeTextBasis(e);
+                        double[] basis = TextGlyphRenderer.GlyphMatrix(e);
                         double obl = Math.Tan(r.af(51, 0) * Math.PI / 180);
-                        double angle = e.rotation * Math.PI / 180;
-                        basis[2] += Math.Cos(angle) * e.height * obl;
-                        basis[3] += Math.Sin(angle) * e.height * obl;
+                        double angle = e.Rotation * Math.PI / 180;
+                        basis[2] += Math.Cos(angle) * e.TextHeight * obl;
+                        basis[3] += Math.Sin(angle) * e.TextHeight * obl;
                         if ((r.num(71, 0) & 2) != 0) { basis[0] = -basis[0]; basis[1] = -basis[1]; }
                         if ((r.num(71, 0) & 4) != 0) { basis[2] = -basis[2]; basis[3] = -basis[3]; }
-                        e.textBasis = basis;
+                        e.TextBasis = basis;
                     }
                 } else {
                     return normalize3dPrototype(r);
@@ -786,14 +788,14 @@ namespace CyveRel {
                 return e;
             }
 
-            private void transformed(Prim e, Tr t) {
+            private void transformed(CadEntity e, Tr t) {
                 // The identity leaves the shape unchanged, so the work is skipped.
                 if (t.m00 == 1 && t.m01 == 0 && t.m10 == 0 && t.m11 == 1 && t.m02 == 0 && t.m12 == 0) {
                     return;
                 }
                 double colA = 0, colB = 0, cross = 0;
                 bool uniformClosed = false;
-                if (e.type == "TEXT" || e.type == "CIRCLE" || e.type == "ARC") {
+                if (e.EntityType == "TEXT" || e.EntityType == "CIRCLE" || e.EntityType == "ARC") {
                     colA = Math.Sqrt(t.m00 * t.m00 + t.m10 * t.m10);
                     colB = Math.Sqrt(t.m01 * t.m01 + t.m11 * t.m11);
                     double dot = t.m00 * t.m01 + t.m10 * t.m11;
@@ -802,64 +804,64 @@ namespace CyveRel {
                     // keep their native form.
                     uniformClosed = Math.Abs(colA - colB) < 1e-9 * Math.Max(1, colA) && Math.Abs(dot) < 1e-9 * Math.Max(1, colA * colB);
                 }
-                if (e.type == "TEXT") {
-                    double[] basis = TextLayout.normalizeTextBasis(e);
+                if (e.EntityType == "TEXT") {
+                    double[] basis = TextGlyphRenderer.GlyphMatrix(e);
                     // A mirror, a non-uniform scale or an existing basis is kept as explicit basis
                     // vectors.
-                    if (e.textBasis != null || cross < 0 || !uniformClosed) {
-                        Vec2 insert = t.vector(new Vec2(basis[0], basis[1])), align = t.vector(new Vec2(basis[2], basis[3]));
-                        e.textBasis = new[] { insert.x, insert.y, align.x, align.y };
+                    if (e.TextBasis != null || cross < 0 || !uniformClosed) {
+                        CadPoint insert = t.vector(new CadPoint(basis[0], basis[1])), align = t.vector(new CadPoint(basis[2], basis[3]));
+                        e.TextBasis = new[] { insert.X, insert.Y, align.X, align.Y };
                     }
-                    double angle = e.rotation * Math.PI / 180;
-                    Vec2 rotated = t.vector(new Vec2(Math.Cos(angle), Math.Sin(angle)));
-                    Vec2 perpendicular = t.vector(new Vec2(-Math.Sin(angle), Math.Cos(angle)));
-                    double xscale = Math.Sqrt(rotated.x * rotated.x + rotated.y * rotated.y);
-                    double yscale = Math.Sqrt(perpendicular.x * perpendicular.x + perpendicular.y * perpendicular.y);
-                    e.rotation = Math.Atan2(rotated.y, rotated.x) * 180 / Math.PI;
+                    double angle = e.Rotation * Math.PI / 180;
+                    CadPoint rotated = t.vector(new CadPoint(Math.Cos(angle), Math.Sin(angle)));
+                    CadPoint perpendicular = t.vector(new CadPoint(-Math.Sin(angle), Math.Cos(angle)));
+                    double xscale = Math.Sqrt(rotated.X * rotated.X + rotated.Y * rotated.Y);
+                    double yscale = Math.Sqrt(perpendicular.X * perpendicular.X + perpendicular.Y * perpendicular.Y);
+                    e.Rotation = Math.Atan2(rotated.Y, rotated.X) * 180 / Math.PI;
                     // Height follows the scale perpendicular to the baseline, and the width factor
                     // absorbs the ratio between the two axes.
-                    e.widthFactor *= yscale == 0 ? 1 : xscale / yscale;
-                    e.height *= yscale;
-                    if (e.mtext && e.wrapWidth > 0) {
-                        e.wrapWidth *= xscale;
+                    e.WidthFactor *= yscale == 0 ? 1 : xscale / yscale;
+                    e.TextHeight *= yscale;
+                    if (e.IsMText && e.BoxWidth > 0) {
+                        e.BoxWidth *= xscale;
                     }
                 }
-                if (e.type == "CIRCLE" || e.type == "ARC") {
+                if (e.EntityType == "CIRCLE" || e.EntityType == "ARC") {
                     // A circle or arc under a non-uniform scale becomes an ellipse, so it is
                     // flattened to a polyline.
                     if (!uniformClosed) {
-                        e.pts = e.boundarySegments();
-                        e.closed = e.type == "CIRCLE";
-                        e.type = "LWPOLYLINE";
+                        e.Points = e.GetOutlinePoints();
+                        e.Closed = e.EntityType == "CIRCLE";
+                        e.EntityType = "LWPOLYLINE";
                     } else {
-                        if (e.type == "ARC") {
-                            double r0 = e.a0 * Math.PI / 180, r1 = e.a1 * Math.PI / 180;
-                            Vec2 p0 = t.vector(new Vec2(Math.Cos(r0), Math.Sin(r0))),
-                                p1 = t.vector(new Vec2(Math.Cos(r1), Math.Sin(r1)));
-                            double b0 = Math.Atan2(p0.y, p0.x) * 180 / Math.PI, b1 = Math.Atan2(p1.y, p1.x) * 180 / Math.PI;
+                        if (e.EntityType == "ARC") {
+                            double r0 = e.StartAngle * Math.PI / 180, r1 = e.EndAngle * Math.PI / 180;
+                            CadPoint p0 = t.vector(new CadPoint(Math.Cos(r0), Math.Sin(r0))),
+                                p1 = t.vector(new CadPoint(Math.Cos(r1), Math.Sin(r1)));
+                            double b0 = Math.Atan2(p0.Y, p0.X) * 180 / Math.PI, b1 = Math.Atan2(p1.Y, p1.X) * 180 / Math.PI;
                             // A mirror reverses the direction of the arc, so the start and end
                             // angles are swapped.
-                            e.a0 = cross < 0 ? b1 : b0; e.a1 = cross < 0 ? b0 : b1;
+                            e.StartAngle = cross < 0 ? b1 : b0; e.EndAngle = cross < 0 ? b0 : b1;
                         }
-                        e.r *= colA;
+                        e.Radius *= colA;
                     }
                 }
-                for (int i = 0; i < e.pts.Count; i++) {
-                    e.pts[i] = t.apply(e.pts[i]);
+                for (int i = 0; i < e.Points.Count; i++) {
+                    e.Points[i] = t.apply(e.Points[i]);
                 }
-                foreach (List<Vec2> loop in e.loops) {
+                foreach (List<CadPoint> loop in e.Loops) {
                     for (int i = 0; i < loop.Count; i++) {
                         loop[i] = t.apply(loop[i]);
                     }
                 }
-                foreach (Hatch h in e.hatches) {
-                    h.basePoint = t.apply(h.basePoint);
-                    h.offset = t.vector(h.offset);
-                    Vec2 d = t.vector(h.direction);
-                    double scale = Math.Sqrt(d.x * d.x + d.y * d.y);
+                foreach (Hatch h in e.PatternLines) {
+                    h.Origin = t.apply(h.Origin);
+                    h.Offset = t.vector(h.Offset);
+                    CadPoint d = t.vector(h.Direction);
+                    double scale = Math.Sqrt(d.X * d.X + d.Y * d.Y);
                     // The direction is normalised and the dash lengths are scaled by the same
                     // factor.
-                    if (scale > 0) { h.direction = new Vec2(d.x / scale, d.y / scale); h.patternDefinition = h.patternDefinition.Select(v => v * scale).ToArray(); }
+                    if (scale > 0) { h.Direction = new CadPoint(d.X / scale, d.Y / scale); h.Dashes = h.Dashes.Select(v => v * scale).ToArray(); }
                 }
             }
 
@@ -883,39 +885,39 @@ namespace CyveRel {
                 }
             }
 
-            private Prim normalize3dPrototype(Record r) {
+            private CadEntity normalize3dPrototype(Record r) {
                 if (r.type == "WIPEOUT") {
-                    Vec2 origin = r.point(10), u = r.point(11), v = r.point(12);
-                    List<Vec2> raw = pointsFrom(r.values, 14);
+                    CadPoint origin = r.point(10), u = r.point(11), v = r.point(12);
+                    List<CadPoint> raw = pointsFrom(r.values, 14);
                     if (raw.Count < 3) { warn("遮罩边界无效。"); return null; }
                     double width = r.af(13, 1), height = r.af(23, 1);
                     // Clip points are in pixel units with the origin at the image center and y
                     // pointing down. The +0.5 and 0.5 - y shifts map them onto the u and v
                     // vectors.
-                    List<Vec2> points = raw.Select(p => new Vec2(origin.x + u.x * (p.x + 0.5) / width + v.x * (0.5 - p.y) / height,
-                        origin.y + u.y * (p.x + 0.5) / width + v.y * (0.5 - p.y) / height)).ToList();
-                    return new Prim { type = "WIPEOUT", pts = points, loops = new List<List<Vec2>> { points }, closed = true };
+                    List<CadPoint> points = raw.Select(p => new CadPoint(origin.X + u.X * (p.X + 0.5) / width + v.X * (0.5 - p.Y) / height,
+                        origin.Y + u.Y * (p.X + 0.5) / width + v.Y * (0.5 - p.Y) / height)).ToList();
+                    return new CadEntity { EntityType = "WIPEOUT", Points = points, Loops = new List<List<CadPoint>> { points }, Closed = true };
                 }
                 if (r.type == "MTEXT") {
-                    Prim e = new Prim { type = "TEXT", mtext = true };
-                    e.pts.Add(r.point(10)); e.height = r.af(40, 20); if (e.height <= 0) { warn("多行文字高度无效。"); return null; }
-                    e.wrapWidth = r.af(41, 0);
+                    CadEntity e = new CadEntity { EntityType = "TEXT", IsMText = true };
+                    e.Points.Add(r.point(10)); e.TextHeight = r.af(40, 20); if (e.TextHeight <= 0) { warn("多行文字高度无效。"); return null; }
+                    e.BoxWidth = r.af(41, 0);
                     // A direction vector (11/21) takes priority over the rotation angle (50).
-                    e.rotation = r.values.Any(p => p.c == 11) ? Math.Atan2(r.af(21, 0), r.af(11, 1)) * 180 / Math.PI : r.af(50, 0);
+                    e.Rotation = r.values.Any(p => p.c == 11) ? Math.Atan2(r.af(21, 0), r.af(11, 1)) * 180 / Math.PI : r.af(50, 0);
                     // Attachment points 1..9 give a horizontal index (column) and a vertical index
                     // (row).
                     int attachment = Math.Max(1, Math.Min(9, r.num(71, 1))) - 1;
-                    e.textHa = attachment % 3; e.textVa = attachment / 3;
+                    e.HorizontalAlignment = attachment % 3; e.VerticalAlignment = attachment / 3;
                     // The line spacing factor is clamped to at least 0.25 and scaled by 1.2.
-                    e.lineScale = Math.Max(.25, r.af(44, 1)) * 1.2;
+                    e.LineSpacing = Math.Max(.25, r.af(44, 1)) * 1.2;
                     string raw = String.Concat(r.values.Where(p => p.c == 3 || p.c == 1).Select(p => p.v));
                     applyStyle(e, r.s(7, "Standard"));
                     Match fontOverride = Regex.Match(raw, @"\\[fF]([^;|]+)");
                     if (fontOverride.Success) {
-                        e.fontFile = fontOverride.Groups[1].Value;
-                        e.fontFamily = resolveFont(e.fontFile, ""); e.fontMissing = isShx(e.fontFile) || !isInstalled(e.fontFamily);
+                        e.FontFile = fontOverride.Groups[1].Value;
+                        e.FontName = resolveFont(e.FontFile, ""); e.FontSubstituted = isShx(e.FontFile) || !isInstalled(e.FontName);
                     }
-                    e.text = mtextToPlain(raw);
+                    e.Text = mtextToPlain(raw);
                     applyGlyphs(e);
                     return e;
                 }
@@ -926,10 +928,10 @@ namespace CyveRel {
                         if (hex.Length > 128 << 20 || hex.Length % 2 != 0) { throw new InvalidDataException("OLE 数据长度无效"); }
                         byte[] bytes = new byte[hex.Length / 2];
                         for (int i = 0; i < bytes.Length; i++) { bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16); }
-                        Prim e = new Prim { type = "IMAGE", image = WmfImage.frame(bytes) };
-                        Vec2 a = r.point(10), b = r.point(11);
+                        CadEntity e = new CadEntity { EntityType = "IMAGE", ImageData = OleImageDecoder.FindPackedDib(bytes) };
+                        CadPoint a = r.point(10), b = r.point(11);
                         // Points are stored as top-left, bottom-right, bottom-left.
-                        e.pts.AddRange(new[] { new Vec2(a.x, b.y), b, a }); e.sourceProps = r.values.Where(p => p.c != 5 && p.c != 330).Select(p => new KeyValuePair<int, string>(p.c, p.v)).ToList(); e.sourceProps.Insert(0, new KeyValuePair<int, string>(0, "OLE2FRAME")); return e;
+                        e.Points.AddRange(new[] { new CadPoint(a.X, b.Y), b, a }); e.RawCodes = r.values.Where(p => p.c != 5 && p.c != 330).Select(p => new KeyValuePair<int, string>(p.c, p.v)).ToList(); e.RawCodes.Insert(0, new KeyValuePair<int, string>(0, "OLE2FRAME")); return e;
                     } catch (Exception ex) { warn("WMF OLE image unavailable: " + ex.Message); return null; }
                 } else if (r.type == "IMAGE") {
                     string imageFile; if (!images.TryGetValue(r.s(340, ""), out imageFile)) { warn("缺少图片定义：" + r.s(340, "")); return null; }
@@ -937,32 +939,32 @@ namespace CyveRel {
                         // A relative image path is resolved against the drawing's folder. If the
                         // file is missing there, a file with the same name next to the drawing is
                         // used.
-                        imageFile = Path.Combine(Path.GetDirectoryName(data.filePath), imageFile);
+                        imageFile = Path.Combine(Path.GetDirectoryName(data.FilePath), imageFile);
                     }
                     if (!File.Exists(imageFile)) {
-                        string sibling = Path.Combine(Path.GetDirectoryName(data.filePath), Path.GetFileName(imageFile));
+                        string sibling = Path.Combine(Path.GetDirectoryName(data.FilePath), Path.GetFileName(imageFile));
                         if (File.Exists(sibling)) { imageFile = sibling; }
                         else { issue("缺少外部图片：" + imageFile); }
                     }
-                    Vec2 o = r.point(10), u = r.point(11), v = r.point(12);
+                    CadPoint o = r.point(10), u = r.point(11), v = r.point(12);
                     double width = r.af(13, 1), height = r.af(23, 1);
-                    Prim e = new Prim { type = "IMAGE", imageFile = imageFile };
-                    e.pts.AddRange(new[] { o, new Vec2(o.x + u.x * width, o.y + u.y * width), new Vec2(o.x + v.x * height, o.y + v.y * height) });
+                    CadEntity e = new CadEntity { EntityType = "IMAGE", ImageFile = imageFile };
+                    e.Points.AddRange(new[] { o, new CadPoint(o.X + u.X * width, o.Y + u.Y * width), new CadPoint(o.X + v.X * height, o.Y + v.Y * height) });
                     if (r.num(280, 0) != 0) { issue("裁剪图片按完整图片边界近似。"); }
                     return e;
                 } else if (r.type == "LEADER") {
-                    Prim e = new Prim { type = "LWPOLYLINE", pts = pointsFrom(r.values, 10) };
-                    if (e.pts.Count < 2) return null;
+                    CadEntity e = new CadEntity { EntityType = "LWPOLYLINE", Points = pointsFrom(r.values, 10) };
+                    if (e.Points.Count < 2) return null;
                     if (r.num(71, 1) != 0) { issue("引线按 AutoCAD 常用 ARROW 0.09 外观近似。"); }
                     return e;
                 } else if (r.type == "POINT") {
-                    Prim e = new Prim { type = "POINT" }; e.pts.Add(r.point(10)); return e;
+                    CadEntity e = new CadEntity { EntityType = "POINT" }; e.Points.Add(r.point(10)); return e;
                 } else if (r.type == "SOLID" || r.type == "TRACE") {
-                    Prim e = new Prim { type = "FILL" };
+                    CadEntity e = new CadEntity { EntityType = "FILL" };
                     // Without point 13 the fourth corner repeats point 12. The corners are kept in
                     // the file's own 1-2-4-3 order.
-                    List<Vec2> pts = new List<Vec2> { r.point(10), r.point(11), r.values.Any(x => x.c == 13) ? r.point(13) : r.point(12), r.point(12) }; e.loops.Add(pts);
-                    e.pts = pts;
+                    List<CadPoint> pts = new List<CadPoint> { r.point(10), r.point(11), r.values.Any(x => x.c == 13) ? r.point(13) : r.point(12), r.point(12) }; e.Loops.Add(pts);
+                    e.Points = pts;
                     return e;
                 } else if (r.type == "REGION") {
                     return sat(r);
@@ -978,17 +980,17 @@ namespace CyveRel {
             /// An x value starts a point and the next y value completes it. A y without an x before
             /// it is ignored.
             /// </summary>
-            private static List<Vec2> pointsFrom(List<Pair> pairs, int code) {
-                List<Vec2> points = new List<Vec2>(); double px = 0; bool started = false;
+            private static List<CadPoint> pointsFrom(List<Pair> pairs, int code) {
+                List<CadPoint> points = new List<CadPoint>(); double px = 0; bool started = false;
                 foreach (Pair p in pairs) {
                     if (p.c == code) { px = parseNumber(p.v); started = true; }
-                    else if (p.c == code + 10 && started) { points.Add(new Vec2(px, parseNumber(p.v))); started = false; }
+                    else if (p.c == code + 10 && started) { points.Add(new CadPoint(px, parseNumber(p.v))); started = false; }
                 }
                 return points;
             }
 
-            private Prim fitSpline(Record r) {
-                List<Vec2> fit = pointsFrom(r.values, 11);
+            private CadEntity fitSpline(Record r) {
+                List<CadPoint> fit = pointsFrom(r.values, 11);
                 int count = fit.Count;
                 // The degree is limited to count - 1. Closed or periodic fits (flags 1 and 2) are
                 // rejected.
@@ -1001,7 +1003,7 @@ namespace CyveRel {
                 // Chord-length parameters normalised to [0,1]. Points (0,0), (3,0), (3,4) give 0,
                 // 3/7, 1.
                 for (int i = 1; i < count; i++) {
-                    param[i] = param[i - 1] + Prim.distance(fit[i], fit[i - 1]);
+                    param[i] = param[i - 1] + CadEntity.Distance(fit[i], fit[i - 1]);
                 }
                 if (param[count - 1] < 1e-12) {
                     warn("拟合样条点重合。");
@@ -1044,8 +1046,8 @@ namespace CyveRel {
                     for (int k = 0; k < count; k++) {
                         system[row, k] = basis[k];
                     }
-                    system[row, count] = fit[row].x;
-                    system[row, count + 1] = fit[row].y;
+                    system[row, count] = fit[row].X;
+                    system[row, count + 1] = fit[row].Y;
                 }
                 // Gauss-Jordan elimination with partial pivoting solves both coordinates at once.
                 for (int col = 0; col < count; col++) {
@@ -1087,15 +1089,15 @@ namespace CyveRel {
                     result.values.Add(new Pair { c = 20, v = system[i, count + 1].ToString("R", CultureInfo.InvariantCulture) });
                 }
                 // Fit tangents are not supported, so those splines are rejected after solving.
-                if (Prim.distance(r.point(12), new Vec2(0, 0)) > 1e-12 || Prim.distance(r.point(13), new Vec2(0, 0)) > 1e-12) {
-                    warn(ImportMessages.FitTangents);
+                if (CadEntity.Distance(r.point(12), new CadPoint(0, 0)) > 1e-12 || CadEntity.Distance(r.point(13), new CadPoint(0, 0)) > 1e-12) {
+                    warn(UiText.FitTangents);
                     return null;
                 }
                 return spline(result);
             }
 
-            private Prim spline(Record r) {
-                List<Vec2> control = pointsFrom(r.values, 10);
+            private CadEntity spline(Record r) {
+                List<CadPoint> control = pointsFrom(r.values, 10);
                 double[] knots = r.values.Where(v => v.c == 40).Select(v => parseNumber(v.v)).ToArray();
                 double[] rational = r.values.Where(v => v.c == 41).Select(v => parseNumber(v.v)).ToArray();
                 int degree = r.num(71, 3);
@@ -1112,7 +1114,7 @@ namespace CyveRel {
                         warn("样条节点非递增。"); return null;
                     }
                 }
-                Prim e = new Prim { type = "LWPOLYLINE", closed = (r.num(70, 0) & 1) != 0 };
+                CadEntity e = new CadEntity { EntityType = "LWPOLYLINE", Closed = (r.num(70, 0) & 1) != 0 };
                 for (int span = degree; span < control.Count; span++) {
                     double start = knots[span], end = knots[span + 1];
                     if (end <= start) {
@@ -1121,7 +1123,7 @@ namespace CyveRel {
                     // Each non-empty span is sampled 13 times. The first sample is shared with the
                     // previous span.
                     for (int s = 0; s <= 12; s++) {
-                        if (s == 0 && e.pts.Count > 0) {
+                        if (s == 0 && e.Points.Count > 0) {
                             continue;
                         }
                         double u = start + (end - start) * s / 12.0;
@@ -1131,8 +1133,8 @@ namespace CyveRel {
                         for (int i = 0; i <= degree; i++) {
                             int point = span - degree + i;
                             weights[i] = rational.Length == control.Count ? rational[point] : 1;
-                            paramX[i] = control[point].x * weights[i];
-                            paramY[i] = control[point].y * weights[i];
+                            paramX[i] = control[point].X * weights[i];
+                            paramY[i] = control[point].Y * weights[i];
                         }
                         for (int level = 1; level <= degree; level++) {
                             for (int i = degree; i >= level; i--) {
@@ -1145,11 +1147,11 @@ namespace CyveRel {
                             }
                         }
                         if (Math.Abs(weights[degree]) > 1e-12) {
-                            e.pts.Add(new Vec2(paramX[degree] / weights[degree], paramY[degree] / weights[degree]));
+                            e.Points.Add(new CadPoint(paramX[degree] / weights[degree], paramY[degree] / weights[degree]));
                         }
                     }
                 }
-                return e.pts.Count <= 1 ? null : e;
+                return e.Points.Count <= 1 ? null : e;
             }
 
             /// <summary>
@@ -1182,7 +1184,7 @@ namespace CyveRel {
                 return result;
             }
 
-            private void collectRoot(List<Record> records, List<Clip> clips) {
+            private void collectRoot(List<Record> records, List<ClipBoundary> clips) {
                 collect(records, Tr.identity, null, Color.White, true, new List<string> { "\u0001space:" + importSpace },
                     new HashSet<string>(StringComparer.OrdinalIgnoreCase), clips);
             }
@@ -1204,12 +1206,12 @@ namespace CyveRel {
                 List<Record> model = records.Where(r => string.Equals(resolveSpace(r), "Model", StringComparison.OrdinalIgnoreCase) &&
                     r.type != "VIEWPORT").ToList();
                 importSpace = "Model";
-                collectRoot(model, new List<Clip>());
-                modelPrims = data.prims.ToArray();
-                if (modelPrims.Length != 0) { data.spaces.Add("Model"); data.collectedSpaces.Add("Model"); }
+                collectRoot(model, new List<ClipBoundary>());
+                modelPrims = data.Entities.ToArray();
+                if (modelPrims.Length != 0) { data.Layouts.Add("Model"); data.LoadedLayouts.Add("Model"); }
                 spaces = records.Where(r => !string.Equals(resolveSpace(r), "Model", StringComparison.OrdinalIgnoreCase))
                     .GroupBy(resolveSpace).ToDictionary(g => g.Key, g => g.ToList());
-                foreach (string space in spaces.Keys) { data.spaces.Add(space); }
+                foreach (string space in spaces.Keys) { data.Layouts.Add(space); }
                 if (!lazy) {
                     foreach (string space in spaces.Keys) {
                         collectSpace(space);
@@ -1218,24 +1220,25 @@ namespace CyveRel {
                     // In lazy mode other spaces are collected on demand. If the model is empty,
                     // spaces are collected until one produces shapes.
                     if (spaces.Count > 0) {
-                        data.lazySpaceCollector = collectSpace;
+                        data.LayoutLoader = collectSpace;
                     }
                     if (modelPrims.Length == 0) {
                         foreach (string space in spaces.Keys) {
                             collectSpace(space);
-                            if (data.prims.Count > 0) { break; }
+                            if (data.Entities.Count > 0) { break; }
                         }
                     }
                 }
-                data.initialSpace = !data.spaces.Contains("Model") ?
-                    data.collectedSpaces.FirstOrDefault() ?? "Model" : "Model";
+                data.CurrentSpace = !data.Layouts.Contains("Model") ?
+                    data.LoadedLayouts.FirstOrDefault() ?? "Model" : "Model";
             }
 
             private void collectSpace(string name) {
-                if (data.collectedSpaces.Contains(name)) {
+                if (data.LoadedLayouts.Contains(name)) {
                     return;
                 }
-                int start = data.prims.Count;
+                int start = data.Entities.Count;
+                lastId = data.Entities.Select(p => p.Id).DefaultIfEmpty().Max();
                 List<Record> records = spaces[name];
                 importSpace = name;
                 try {
@@ -1246,7 +1249,7 @@ namespace CyveRel {
                         // Perspective views, non-plan directions and negative view settings are
                         // reported and skipped.
                         if ((vp.num(90, 0) & 1) != 0 || Math.Abs(vp.af(16, 0)) > 1e-9 || Math.Abs(vp.af(26, 0)) > 1e-9 || vp.af(36, 1) < 0) {
-                            issue(ImportMessages.ViewportView + importSpace);
+                            issue(UiText.ViewportView + importSpace);
                             continue;
                         }
                         // The scale is viewport height over view height. The twist is reversed so
@@ -1255,73 +1258,74 @@ namespace CyveRel {
                         double twist = -vp.af(51, 0) * Math.PI / 180;
                         double cos = Math.Cos(twist) * scale, sin = Math.Sin(twist) * scale;
                         Tr view = new Tr { m00 = cos, m10 = sin, m01 = -sin, m11 = cos };
-                        Vec2 target = view.vector(vp.point(17));
-                        Vec2 center = vp.point(10);
-                        Vec2 viewCenter = vp.point(12);
-                        view.m02 = center.x - target.x - viewCenter.x * scale;
-                        view.m12 = center.y - target.y - viewCenter.y * scale;
+                        CadPoint target = view.vector(vp.point(17));
+                        CadPoint center = vp.point(10);
+                        CadPoint viewCenter = vp.point(12);
+                        view.m02 = center.X - target.X - viewCenter.X * scale;
+                        view.m12 = center.Y - target.Y - viewCenter.Y * scale;
                         double halfWidth = vp.af(40, 1) / 2, halfHeight = vp.af(41, 1) / 2;
-                        Clip frame = new Clip(new List<Vec2> {
-                            new Vec2(center.x - halfWidth, center.y - halfHeight), new Vec2(center.x + halfWidth, center.y - halfHeight),
-                            new Vec2(center.x + halfWidth, center.y + halfHeight), new Vec2(center.x - halfWidth, center.y + halfHeight) });
-                        List<Clip> frameClips = new List<Clip> { frame };
+                        ClipBoundary frame = new ClipBoundary(new List<CadPoint> {
+                            new CadPoint(center.X - halfWidth, center.Y - halfHeight), new CadPoint(center.X + halfWidth, center.Y - halfHeight),
+                            new CadPoint(center.X + halfWidth, center.Y + halfHeight), new CadPoint(center.X - halfWidth, center.Y + halfHeight) });
+                        List<ClipBoundary> frameClips = new List<ClipBoundary> { frame };
                         string clipHandle = vp.s(340, "");
                         if (clipHandle != "" && clipHandle != "0") {
                             Record clipRecord;
                             if (!entitiesByHandle.TryGetValue(clipHandle, out clipRecord)) { issue("布局视口裁剪边界缺失：" + importSpace); continue; }
-                            Prim boundary = normalize(clipRecord);
-                            if (boundary == null || !boundary.closed) { issue(ImportMessages.ViewportClip + importSpace); continue; }
-                            frameClips.Add(new Clip(boundary.boundarySegments()));
+                            CadEntity boundary = normalize(clipRecord);
+                            if (boundary == null || !boundary.Closed) { issue(UiText.ViewportClip + importSpace); continue; }
+                            frameClips.Add(new ClipBoundary(boundary.GetOutlinePoints()));
                         }
                         HashSet<string> frozen = new HashSet<string>(vp.values.Where(p => p.c == 331).Select(p => {
                             Record layerDef; return entitiesByHandle.TryGetValue(p.v, out layerDef) ? layerDef.s(2, "") : "";
                         }));
                         // Clip lists are shared per source list, so each list is transformed only
                         // once per viewport.
-                        Dictionary<List<Clip>, List<Clip>> added = new Dictionary<List<Clip>, List<Clip>>();
+                        Dictionary<List<ClipBoundary>, List<ClipBoundary>> added = new Dictionary<List<ClipBoundary>, List<ClipBoundary>>();
                         if (modelBounds == null) {
-                            modelBounds = modelPrims.Select(e => e.bounds).ToArray();
+                            modelBounds = modelPrims.Select(e => e.Bounds).ToArray();
                         }
                         for (int n = 0; n < modelPrims.Length; n++) {
-                            Prim source = modelPrims[n];
+                            CadEntity source = modelPrims[n];
                             checkMemory();
-                            if (frozen.Contains(source.layer) || source.visibility.Any(frozen.Contains)) {
+                            if (frozen.Contains(source.Layer) || source.OwnerLayers.Any(frozen.Contains)) {
                                 continue;
                             }
-                            Rect2D b = modelBounds[n];
+                            CadRect b = modelBounds[n];
                             // The box is tested after the view transform before cloning, which
                             // avoids copying shapes that are not visible.
-                            Rect2D moved = Rect2D.fromPoints(new[] { view.apply(new Vec2(b.MinX, b.MinY)), view.apply(new Vec2(b.MaxX, b.MinY)),
-                                view.apply(new Vec2(b.MaxX, b.MaxY)), view.apply(new Vec2(b.MinX, b.MaxY)) });
-                            if (moved.MaxX < frame.bounds.MinX || moved.MinX > frame.bounds.MaxX ||
-                                    moved.MaxY < frame.bounds.MinY || moved.MinY > frame.bounds.MaxY) {
+                            CadRect moved = CadRect.FromPoints(new[] { view.apply(new CadPoint(b.Left, b.Top)), view.apply(new CadPoint(b.Right, b.Top)),
+                                view.apply(new CadPoint(b.Right, b.Bottom)), view.apply(new CadPoint(b.Left, b.Bottom)) });
+                            if (moved.Right < frame.Bounds.Left || moved.Left > frame.Bounds.Right ||
+                                    moved.Bottom < frame.Bounds.Top || moved.Top > frame.Bounds.Bottom) {
                                 continue;
                             }
-                            Prim copy = source.clone();
-                            copy.space = importSpace;
-                            copy.visibility = source.visibility.Where(l => !l.StartsWith("\u0001space:"))
+                            CadEntity copy = source.Clone();
+                            copy.LayoutName = importSpace;
+                            copy.OwnerLayers = source.OwnerLayers.Where(l => !l.StartsWith("\u0001space:"))
                                 .Concat(new[] { "\u0001space:" + importSpace }).ToList();
-                            List<Clip> childClips;
-                            if (!added.TryGetValue(source.clips, out childClips)) {
-                                childClips = source.clips.Select(c => new Clip(c.pts.Select(view.apply).ToList())).Concat(frameClips).ToList();
-                                added[source.clips] = childClips;
+                            List<ClipBoundary> childClips;
+                            if (!added.TryGetValue(source.Clips, out childClips)) {
+                                childClips = source.Clips.Select(c => new ClipBoundary(c.Points.Select(view.apply).ToList())).Concat(frameClips).ToList();
+                                added[source.Clips] = childClips;
                             }
-                            copy.clips = childClips;
+                            copy.Clips = childClips;
                             transformed(copy, view);
-                            Rect2D placed = copy.currentBounds;
-                            if (placed.MaxX < frame.bounds.MinX || placed.MinX > frame.bounds.MaxX ||
-                                    placed.MaxY < frame.bounds.MinY || placed.MinY > frame.bounds.MaxY) {
+                            CadRect placed = copy.GeometryBounds;
+                            if (placed.Right < frame.Bounds.Left || placed.Left > frame.Bounds.Right ||
+                                    placed.Bottom < frame.Bounds.Top || placed.Top > frame.Bounds.Bottom) {
                                 continue;
                             }
-                            data.prims.Add(copy);
+                            copy.Id = ++lastId;
+                            data.Entities.Add(copy);
                         }
                     }
-                    collectRoot(records.Where(r => r.type != "VIEWPORT").ToList(), new List<Clip>());
-                    data.collectedSpaces.Add(name);
+                    collectRoot(records.Where(r => r.type != "VIEWPORT").ToList(), new List<ClipBoundary>());
+                    data.LoadedLayouts.Add(name);
                 } catch {
                     // On failure the shapes added for this space are removed, so a retry starts
                     // clean.
-                    data.prims.RemoveRange(start, data.prims.Count - start);
+                    data.Entities.RemoveRange(start, data.Entities.Count - start);
                     throw;
                 }
             }
@@ -1330,13 +1334,13 @@ namespace CyveRel {
                 r.values.Add(new Pair { c = code, v = Convert.ToString(value, CultureInfo.InvariantCulture) });
             }
 
-            private static void addPoint(Record r, int code, Vec2 p) {
-                add(r, code, p.x);
-                add(r, code + 10, p.y);
+            private static void addPoint(Record r, int code, CadPoint p) {
+                add(r, code, p.X);
+                add(r, code + 10, p.Y);
             }
 
             private List<Record> leaderSub(Record r) {
-                List<Vec2> points = pointsFrom(r.values, 10);
+                List<CadPoint> points = pointsFrom(r.values, 10);
                 List<Record> result = new List<Record>();
                 if (points.Count < 2) {
                     return result;
@@ -1344,12 +1348,12 @@ namespace CyveRel {
                 Record line = new Record { type = "LWPOLYLINE" };
                 add(line, 62, 0);
                 add(line, 70, 0);
-                foreach (Vec2 point in points) {
+                foreach (CadPoint point in points) {
                     addPoint(line, 10, point);
                 }
                 result.Add(line);
                 if (r.num(72, 0) != 0) {
-                    issue(ImportMessages.LeaderSpline);
+                    issue(UiText.LeaderSpline);
                 }
                 if (r.num(71, 1) == 0) {
                     return result;
@@ -1382,17 +1386,17 @@ namespace CyveRel {
                 if (arrow <= 0) {
                     return result;
                 }
-                Vec2 tip = points[0];
+                CadPoint tip = points[0];
                 int next = 1;
                 // The first distinct point after the tip sets the arrow's direction.
-                while (next < points.Count && Prim.distance(tip, points[next]) < 1e-12) {
+                while (next < points.Count && CadEntity.Distance(tip, points[next]) < 1e-12) {
                     next++;
                 }
                 if (next == points.Count) {
                     return result;
                 }
-                double length = Prim.distance(tip, points[next]);
-                double dx = (points[next].x - tip.x) / length, dy = (points[next].y - tip.y) / length;
+                double length = CadEntity.Distance(tip, points[next]);
+                double dx = (points[next].X - tip.X) / length, dy = (points[next].Y - tip.Y) / length;
                 if (arrowBlock != "" && arrowBlock != "0") {
                     string blockName;
                     if (blockNames.TryGetValue(arrowBlock, out blockName) && blocks.ContainsKey(blockName)) {
@@ -1412,8 +1416,8 @@ namespace CyveRel {
                 Record head = new Record { type = "SOLID" };
                 // The arrow is a triangle of length arrow and width arrow/3, pointing back to the
                 // tip.
-                Vec2 left = new Vec2(tip.x + dx * arrow - dy * arrow / 6, tip.y + dy * arrow + dx * arrow / 6);
-                Vec2 right = new Vec2(tip.x + dx * arrow + dy * arrow / 6, tip.y + dy * arrow - dx * arrow / 6);
+                CadPoint left = new CadPoint(tip.X + dx * arrow - dy * arrow / 6, tip.Y + dy * arrow + dx * arrow / 6);
+                CadPoint right = new CadPoint(tip.X + dx * arrow + dy * arrow / 6, tip.Y + dy * arrow - dx * arrow / 6);
                 addPoint(head, 10, tip);
                 addPoint(head, 11, left);
                 addPoint(head, 12, right);
@@ -1483,45 +1487,45 @@ namespace CyveRel {
                 styleFonts[name] = resolveFont(file, family);
             }
 
-            private void applyStyle(Prim e, string name) {
-                e.styleName = name;
+            private void applyStyle(CadEntity e, string name) {
+                e.TextStyle = name;
                 string family;
                 if (!styleFonts.TryGetValue(name, out family)) {
                     issue("缺少文字样式：" + name + "，使用系统字体代替。");
-                    e.fontMissing = true;
+                    e.FontSubstituted = true;
                     return;
                 }
-                e.fontFamily = family;
+                e.FontName = family;
                 Record style;
                 if (styles.TryGetValue(name, out style)) {
-                    e.fontFile = style.s(3, "");
-                    e.bigFontFile = style.s(4, "");
+                    e.FontFile = style.s(3, "");
+                    e.BigFontFile = style.s(4, "");
                 }
                 // A TrueType font is missing only when it is neither installed nor found next to
                 // the drawing.
-                e.fontMissing = isShx(e.fontFile) ? FontFiles.findShx(e.fontFile) == null :
-                    !isInstalled(family) && FontFiles.findFont(e.fontFile, family) == null;
-                if (!isShx(e.fontFile) && !isInstalled(family)) {
-                    if (e.fontMissing) {
+                e.FontSubstituted = isShx(e.FontFile) ? AATFontHelper.FindShx(e.FontFile) == null :
+                    !isInstalled(family) && AATFontHelper.FindFont(e.FontFile, family) == null;
+                if (!isShx(e.FontFile) && !isInstalled(family)) {
+                    if (e.FontSubstituted) {
                         issue("缺少系统字体：" + family + "（样式 " + name + "），显示为替代字体。");
                         return;
                     }
-                    e.textBasis = TextLayout.normalizeTextBasis(e);
+                    e.TextBasis = TextGlyphRenderer.GlyphMatrix(e);
                 }
             }
 
-            private void applyGlyphs(Prim e) {
-                if (!isShx(e.fontFile)) {
+            private void applyGlyphs(CadEntity e) {
+                if (!isShx(e.FontFile)) {
                     return;
                 }
-                ShxText glyphs = TextLayout.shxGlyphs(e);
-                e.fontMissing = glyphs == null || !glyphs.complete;
-                if (e.fontMissing) {
-                    issue("文字样式 " + e.styleName + " 的 " + e.fontFile + (e.bigFontFile == "" ? "" : " + " + e.bigFontFile) + ImportMessages.ShxMissing);
+                TextOutline glyphs = TextGlyphRenderer.GetOutline(e);
+                e.FontSubstituted = glyphs == null || !glyphs.IsComplete;
+                if (e.FontSubstituted) {
+                    issue("文字样式 " + e.TextStyle + " 的 " + e.FontFile + (e.BigFontFile == "" ? "" : " + " + e.BigFontFile) + UiText.ShxMissing);
                 }
             }
 
-            private Prim sat(Record r) {
+            private CadEntity sat(Record r) {
                 try {
                     // Each character above the space is mapped to 159 minus its code before
                     // parsing, and spaces and control characters stay unchanged. Code 1 and code 3
@@ -1535,7 +1539,7 @@ namespace CyveRel {
                     List<string[]> nodes = new List<string[]>();
                     int headerAt = chunks[0].IndexOf("asmheader ", StringComparison.Ordinal);
                     if (headerAt < 0) {
-                        throw new InvalidDataException(ImportMessages.SatHeader);
+                        throw new InvalidDataException(UiText.SatHeader);
                     }
                     nodes.Add(chunks[0].Substring(headerAt).Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
                     for (int i = 1; i < chunks.Length; i++) {
@@ -1553,7 +1557,7 @@ namespace CyveRel {
                         }
                         return nodes[id];
                     };
-                    Func<int, Vec2> vertex = id => {
+                    Func<int, CadPoint> vertex = id => {
                         string[] vertexNode = node(id);
                         if (vertexNode[0] != "vertex" && vertexNode[0] != "tvertex-vertex") {
                             throw new InvalidDataException("SAT 顶点类型不支持");
@@ -1565,14 +1569,14 @@ namespace CyveRel {
                         if (pointNode[0] != "point") {
                             throw new InvalidDataException("SAT 顶点缺少坐标");
                         }
-                        return new Vec2(parseNumber(pointNode[4]), parseNumber(pointNode[5]));
+                        return new CadPoint(parseNumber(pointNode[4]), parseNumber(pointNode[5]));
                     };
-                    Prim region = new Prim { type = "REGION", closed = true };
+                    CadEntity region = new CadEntity { EntityType = "REGION", Closed = true };
                     foreach (string[] loop in nodes.Where(n => n[0] == "loop")) {
                         int first = reference(loop[5]);
                         int current = first;
                         HashSet<int> seen = new HashSet<int>();
-                        List<Vec2> ring = new List<Vec2>();
+                        List<CadPoint> ring = new List<CadPoint>();
                         // Walks the coedge ring until it comes back to the first coedge. The seen
                         // set stops a ring that never returns to its start, and the 100000 cap
                         // limits how many coedges are walked.
@@ -1582,18 +1586,18 @@ namespace CyveRel {
                             }
                             string[] coedge = node(current);
                             if (coedge[0] != "coedge") {
-                                throw new InvalidDataException(ImportMessages.SatCoedge);
+                                throw new InvalidDataException(UiText.SatCoedge);
                             }
                             string[] edge = node(reference(coedge[7]));
                             if (edge[0] != "edge") {
                                 throw new InvalidDataException("SAT edge 无效");
                             }
-                            Vec2 start = vertex(reference(edge[4]));
-                            Vec2 end = vertex(reference(edge[6]));
+                            CadPoint start = vertex(reference(edge[4]));
+                            CadPoint end = vertex(reference(edge[6]));
                             double t0 = parseNumber(edge[5]);
                             double t1 = parseNumber(edge[7]);
                             string[] curve = node(reference(edge[9]));
-                            List<Vec2> part = new List<Vec2>();
+                            List<CadPoint> part = new List<CadPoint>();
                             if (curve[0] == "straight-curve") {
                                 part.Add(start);
                                 part.Add(end);
@@ -1605,7 +1609,7 @@ namespace CyveRel {
                                 // Only ellipses in the XY plane with a normal near +Z or -Z are
                                 // accepted. Any tilt would make the flattened 2D outline wrong.
                                 if (Math.Abs(normalX) > 1e-9 || Math.Abs(normalY) > 1e-9 || Math.Abs(majorZ) > 1e-8 || Math.Abs(normalZ) < 0.9) {
-                                    throw new InvalidDataException(ImportMessages.SatEllipse);
+                                    throw new InvalidDataException(UiText.SatEllipse);
                                 }
                                 // The minor axis is the major axis turned 90 degrees toward the
                                 // normal's sign and scaled by ratio. For example, major (2,0),
@@ -1617,16 +1621,16 @@ namespace CyveRel {
                                 int steps = Math.Max(2, Math.Min(2048, (int)Math.Ceiling(Math.Abs(t1 - t0) * 90 / Math.PI)));
                                 for (int k = 0; k <= steps; k++) {
                                     double t = t0 + (t1 - t0) * k / steps;
-                                    part.Add(new Vec2(centerX + majorX * Math.Cos(t) + minorX * Math.Sin(t),
+                                    part.Add(new CadPoint(centerX + majorX * Math.Cos(t) + minorX * Math.Sin(t),
                                         centerY + majorY * Math.Cos(t) + minorY * Math.Sin(t)));
                                 }
                                 // The tolerance grows with distance from the origin, so large
                                 // coordinates with rounding noise still pass. A center at 1e6
                                 // gives a tolerance of 10, and small drawings keep a 0.001 floor.
                                 double tolerance = Math.Max(0.001, Math.Max(Math.Abs(centerX), Math.Abs(centerY)) * 1e-5);
-                                if (Prim.distance(part[0], start) > tolerance || Prim.distance(part[part.Count - 1], end) > tolerance) {
-                                    throw new InvalidDataException(ImportMessages.SatEllipseEnds + Prim.distance(part[0], start).ToString("G5") +
-                                        "/" + Prim.distance(part[part.Count - 1], end).ToString("G5"));
+                                if (CadEntity.Distance(part[0], start) > tolerance || CadEntity.Distance(part[part.Count - 1], end) > tolerance) {
+                                    throw new InvalidDataException(UiText.SatEllipseEnds + CadEntity.Distance(part[0], start).ToString("G5") +
+                                        "/" + CadEntity.Distance(part[part.Count - 1], end).ToString("G5"));
                                 }
                                 // Snaps the sampled ends to the exact edge vertices, so adjacent
                                 // edges meet without a gap in the continuity check below.
@@ -1640,7 +1644,7 @@ namespace CyveRel {
                             if (coedge[8] == "reversed" || coedge[8] == "I") {
                                 part.Reverse();
                             }
-                            if (ring.Count > 0 && Prim.distance(ring[ring.Count - 1], part[0]) > 0.001) {
+                            if (ring.Count > 0 && CadEntity.Distance(ring[ring.Count - 1], part[0]) > 0.001) {
                                 throw new InvalidDataException("SAT 边界不连续");
                             }
                             // The first point of each later part duplicates the last point of the
@@ -1652,15 +1656,15 @@ namespace CyveRel {
                             }
                             current = reference(coedge[4]);
                         } while (current != first);
-                        if (ring.Count < 3 || Prim.distance(ring[0], ring[ring.Count - 1]) > 0.001) {
+                        if (ring.Count < 3 || CadEntity.Distance(ring[0], ring[ring.Count - 1]) > 0.001) {
                             throw new InvalidDataException("SAT 边界未闭合");
                         }
-                        region.loops.Add(ring);
+                        region.Loops.Add(ring);
                     }
-                    if (region.loops.Count == 0) {
+                    if (region.Loops.Count == 0) {
                         throw new InvalidDataException("SAT 没有边界");
                     }
-                    region.pts = region.loops.SelectMany(p => p).ToList();
+                    region.Points = region.Loops.SelectMany(p => p).ToList();
                     return region;
                 } catch (Exception ex) {
                     // Only data-shape failures become a warning and a null. Any other exception
@@ -1673,8 +1677,8 @@ namespace CyveRel {
                 }
             }
 
-            private Prim widePolyline(Record r) {
-                List<Vec2> verts = new List<Vec2>();
+            private CadEntity widePolyline(Record r) {
+                List<CadPoint> verts = new List<CadPoint>();
                 List<double> startWidths = new List<double>(), endWidths = new List<double>();
                 List<double> bulges = new List<double>();
                 double constant = r.af(43, 0);
@@ -1689,7 +1693,7 @@ namespace CyveRel {
                     double px = 0, py = 0, sw = constant, ew = constant, wd = 0; bool started = false;
                     foreach (Pair p in r.values) {
                         if (p.c == 10) {
-                            if (started) { verts.Add(new Vec2(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(wd); }
+                            if (started) { verts.Add(new CadPoint(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(wd); }
                             px = parseNumber(p.v); py = 0; sw = ew = constant; wd = 0; started = true;
                         } else if (started) {
                             if (p.c == 20) { py = parseNumber(p.v); }
@@ -1698,7 +1702,7 @@ namespace CyveRel {
                             else if (p.c == 42) { wd = parseNumber(p.v); }
                         }
                     }
-                    if (started) { verts.Add(new Vec2(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(wd); }
+                    if (started) { verts.Add(new CadPoint(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(wd); }
                 }
                 // Returns null unless there are at least two vertices and some nonzero width.
                 if (verts.Count < 2 || !startWidths.Concat(endWidths).Any(w => w > 0)) {
@@ -1708,39 +1712,39 @@ namespace CyveRel {
                 int segments = closed ? verts.Count : verts.Count - 1;
                 List<Edge> edges = new List<Edge>();
                 for (int i = 0; i < segments; i++) {
-                    Vec2 from = verts[i];
-                    Vec2 to = verts[(i + 1) % verts.Count];
-                    if (Prim.distance(from, to) < 1e-12) {
+                    CadPoint from = verts[i];
+                    CadPoint to = verts[(i + 1) % verts.Count];
+                    if (CadEntity.Distance(from, to) < 1e-12) {
                         continue;
                     }
                     if (startWidths[i] < 0 || endWidths[i] < 0) {
                         return null;
                     }
                     if (startWidths[i] + endWidths[i] <= 0) {
-                        issue(ImportMessages.ZeroWidth);
+                        issue(UiText.ZeroWidth);
                         return null;
                     }
-                    List<Vec2> path = new List<Vec2> { from };
+                    List<CadPoint> path = new List<CadPoint> { from };
                     addBulge(path, from, to, bulges[i]);
                     path.Add(to);
                     for (int k = 0; k + 1 < path.Count; k++) {
-                        Vec2 a = path[k];
-                        Vec2 b = path[k + 1];
-                        double length = Prim.distance(a, b);
+                        CadPoint a = path[k];
+                        CadPoint b = path[k + 1];
+                        double length = CadEntity.Distance(a, b);
                         if (length < 1e-12) {
                             continue;
                         }
-                        double nx = -(b.y - a.y) / length;
-                        double ny = (b.x - a.x) / length;
+                        double nx = -(b.Y - a.Y) / length;
+                        double ny = (b.X - a.X) / length;
                         // Width is interpolated linearly along the sampled arc points and halved
                         // on each side.
                         double wa = (startWidths[i] + (endWidths[i] - startWidths[i]) * k / (path.Count - 1)) * 0.5;
                         double wb = (startWidths[i] + (endWidths[i] - startWidths[i]) * (k + 1) / (path.Count - 1)) * 0.5;
                         edges.Add(new Edge {
-                            leftStart = new Vec2(a.x + nx * wa, a.y + ny * wa),
-                            leftEnd = new Vec2(b.x + nx * wb, b.y + ny * wb),
-                            rightStart = new Vec2(a.x - nx * wa, a.y - ny * wa),
-                            rightEnd = new Vec2(b.x - nx * wb, b.y - ny * wb),
+                            leftStart = new CadPoint(a.X + nx * wa, a.Y + ny * wa),
+                            leftEnd = new CadPoint(b.X + nx * wb, b.Y + ny * wb),
+                            rightStart = new CadPoint(a.X - nx * wa, a.Y - ny * wa),
+                            rightEnd = new CadPoint(b.X - nx * wb, b.Y - ny * wb),
                             halfWidth = Math.Max(wa, wb)
                         });
                     }
@@ -1748,46 +1752,46 @@ namespace CyveRel {
                 if (edges.Count == 0) {
                     return null;
                 }
-                List<Vec2> left = ribbonSide(edges, true, closed);
-                List<Vec2> right = ribbonSide(edges, false, closed);
+                List<CadPoint> left = ribbonSide(edges, true, closed);
+                List<CadPoint> right = ribbonSide(edges, false, closed);
                 if (closed) {
                     // A closed ribbon has two separate loops, the outer and inner sides.
-                    return new Prim { type = "FILL", closed = true, pts = left.Concat(right).ToList(), loops = new List<List<Vec2>> { left, right } };
+                    return new CadEntity { EntityType = "FILL", Closed = true, Points = left.Concat(right).ToList(), Loops = new List<List<CadPoint>> { left, right } };
                 }
                 // An open ribbon goes up the left side and back down the right side as one loop.
                 right.Reverse();
                 left.AddRange(right);
-                return new Prim { type = "FILL", closed = true, pts = left, loops = new List<List<Vec2>> { left } };
+                return new CadEntity { EntityType = "FILL", Closed = true, Points = left, Loops = new List<List<CadPoint>> { left } };
             }
 
-            private static List<Vec2> ribbonSide(List<Edge> edges, bool left, bool closed) {
-                List<Vec2> result = new List<Vec2>();
+            private static List<CadPoint> ribbonSide(List<Edge> edges, bool left, bool closed) {
+                List<CadPoint> result = new List<CadPoint>();
                 for (int i = 0; i < edges.Count; i++) {
                     Edge edge = edges[i];
-                    Vec2 start = left ? edge.leftStart : edge.rightStart;
+                    CadPoint start = left ? edge.leftStart : edge.rightStart;
                     if (i == 0 && !closed) {
                         result.Add(start);
                         continue;
                     }
                     Edge previous = edges[(i + edges.Count - 1) % edges.Count];
-                    Vec2 previousEnd = left ? previous.leftEnd : previous.rightEnd;
-                    Vec2 previousStart = left ? previous.leftStart : previous.rightStart;
-                    Vec2 end = left ? edge.leftEnd : edge.rightEnd;
-                    double dx1 = previousEnd.x - previousStart.x, dy1 = previousEnd.y - previousStart.y;
-                    double dx2 = end.x - start.x, dy2 = end.y - start.y;
+                    CadPoint previousEnd = left ? previous.leftEnd : previous.rightEnd;
+                    CadPoint previousStart = left ? previous.leftStart : previous.rightStart;
+                    CadPoint end = left ? edge.leftEnd : edge.rightEnd;
+                    double dx1 = previousEnd.X - previousStart.X, dy1 = previousEnd.Y - previousStart.Y;
+                    double dx2 = end.X - start.X, dy2 = end.Y - start.Y;
                     double det = dx1 * dy2 - dy1 * dx2;
                     if (Math.Abs(det) > 1e-15) {
-                        double t = ((start.x - previousStart.x) * dy2 - (start.y - previousStart.y) * dx2) / det;
-                        Vec2 corner = new Vec2(previousStart.x + t * dx1, previousStart.y + t * dy1);
+                        double t = ((start.X - previousStart.X) * dy2 - (start.Y - previousStart.Y) * dx2) / det;
+                        CadPoint corner = new CadPoint(previousStart.X + t * dx1, previousStart.Y + t * dy1);
                         // Corners are mitred unless the miter would extend more than 20
                         // half-widths. In that case the gap is bevelled.
-                        if (Prim.distance(corner, previousEnd) <= 20 * Math.Max(edge.halfWidth, previous.halfWidth) + 1e-9) {
+                        if (CadEntity.Distance(corner, previousEnd) <= 20 * Math.Max(edge.halfWidth, previous.halfWidth) + 1e-9) {
                             result.Add(corner);
                             continue;
                         }
                     }
                     result.Add(previousEnd);
-                    if (Prim.distance(previousEnd, start) > 1e-12) {
+                    if (CadEntity.Distance(previousEnd, start) > 1e-12) {
                         result.Add(start);
                     }
                 }
@@ -1813,7 +1817,7 @@ namespace CyveRel {
                 return null;
             }
 
-            private Clip insertClip(Record insert, Tr transform) {
+            private ClipBoundary insertClip(Record insert, Tr transform) {
                 Record extension;
                 if (!entitiesByHandle.TryGetValue(insert.s(360, ""), out extension)) {
                     return null;
@@ -1822,12 +1826,12 @@ namespace CyveRel {
                 if (filter == null || filter.num(71, 0) == 0) {
                     return null;
                 }
-                List<Vec2> points = pointsFrom(filter.values, 10);
+                List<CadPoint> points = pointsFrom(filter.values, 10);
                 // Two points form a rectangle.
                 if (points.Count == 2) {
-                    Vec2 a = points[0];
-                    Vec2 b = points[1];
-                    points = new List<Vec2> { a, new Vec2(b.x, a.y), b, new Vec2(a.x, b.y) };
+                    CadPoint a = points[0];
+                    CadPoint b = points[1];
+                    points = new List<CadPoint> { a, new CadPoint(b.X, a.Y), b, new CadPoint(a.X, b.Y) };
                 }
                 if (points.Count < 3) {
                     issue("块裁剪边界无效。");
@@ -1840,12 +1844,12 @@ namespace CyveRel {
                     Tr clipSpace = new Tr { m00 = matrix[12], m01 = matrix[13], m02 = matrix[15], m10 = matrix[16], m11 = matrix[17], m12 = matrix[19] };
                     transform = transform.then(inverseBlock).then(clipSpace);
                 } else {
-                    issue(ImportMessages.ClipMatrix);
+                    issue(UiText.ClipMatrix);
                 }
-                return new Clip(points.Select(transform.apply).ToList());
+                return new ClipBoundary(points.Select(transform.apply).ToList());
             }
 
-            private Prim fill(Record r) {
+            private CadEntity fill(Record r) {
                 try {
                     // Boundary data is read in strict order starting at the first 91.
                     GroupReader reader = new GroupReader { values = r.values, position = r.values.FindIndex(p => p.c == 91) };
@@ -1853,23 +1857,23 @@ namespace CyveRel {
                         throw new InvalidDataException("填充没有边界数量。");
                     }
                     int loopCount = reader.count(91, 10000);
-                    List<List<Vec2>> loops = new List<List<Vec2>>();
+                    List<List<CadPoint>> loops = new List<List<CadPoint>>();
                     for (int n = 0; n < loopCount; n++) {
                         int flags = (int)reader.number(92);
-                        List<Vec2> ring = new List<Vec2>();
+                        List<CadPoint> ring = new List<CadPoint>();
                         // Bit 2 marks a polyline boundary, with optional bulges per vertex.
                         if ((flags & 2) != 0) {
                             reader.number(72);
                             bool isClosed = reader.number(73) != 0;
                             int vertexCount = reader.count(93, 100000);
-                            List<Vec2> vertices = new List<Vec2>();
+                            List<CadPoint> vertices = new List<CadPoint>();
                             List<double> bulges = new List<double>();
                             for (int k = 0; k < vertexCount; k++) {
                                 vertices.Add(reader.point(10));
                                 bulges.Add(reader.code == 42 ? reader.number(42) : 0);
                             }
                             if (!isClosed) {
-                                issue(ImportMessages.OpenBoundary);
+                                issue(UiText.OpenBoundary);
                             }
                             for (int k = 0; k < vertices.Count; k++) {
                                 ring.Add(vertices[k]);
@@ -1879,13 +1883,13 @@ namespace CyveRel {
                             int edgeCount = reader.count(93, 100000);
                             for (int s = 0; s < edgeCount; s++) {
                                 int kind = (int)reader.number(72);
-                                List<Vec2> part = new List<Vec2>();
+                                List<CadPoint> part = new List<CadPoint>();
                                 if (kind == 1) {
                                     part.Add(reader.point(10));
                                     part.Add(reader.point(11));
                                 } else if (kind == 2 || kind == 3) {
-                                    Vec2 center = reader.point(10);
-                                    Vec2 major = kind == 2 ? new Vec2(reader.number(40), 0) : reader.point(11);
+                                    CadPoint center = reader.point(10);
+                                    CadPoint major = kind == 2 ? new CadPoint(reader.number(40), 0) : reader.point(11);
                                     double ratio = kind == 2 ? 1 : reader.number(40);
                                     double start = reader.number(50) * Math.PI / 180;
                                     double end = reader.number(51) * Math.PI / 180;
@@ -1904,8 +1908,8 @@ namespace CyveRel {
                                     int steps = Math.Max(8, (int)Math.Ceiling(Math.Abs(sweep) * 90 / Math.PI));
                                     for (int k = 0; k <= steps; k++) {
                                         double t = start + sweep * k / steps;
-                                        part.Add(new Vec2(center.x + major.x * Math.Cos(t) - major.y * ratio * Math.Sin(t),
-                                            center.y + major.y * Math.Cos(t) + major.x * ratio * Math.Sin(t)));
+                                        part.Add(new CadPoint(center.X + major.X * Math.Cos(t) - major.Y * ratio * Math.Sin(t),
+                                            center.Y + major.Y * Math.Cos(t) + major.X * ratio * Math.Sin(t)));
                                     }
                                 } else if (kind == 4) {
                                     int degree = reader.count(94, 10);
@@ -1919,9 +1923,9 @@ namespace CyveRel {
                                         splineRecord.values.Add(new Pair { c = 40, v = reader.number(40).ToString("R", CultureInfo.InvariantCulture) });
                                     }
                                     for (int k = 0; k < controlCount; k++) {
-                                        Vec2 control = reader.point(10);
-                                        splineRecord.values.Add(new Pair { c = 10, v = control.x.ToString("R", CultureInfo.InvariantCulture) });
-                                        splineRecord.values.Add(new Pair { c = 20, v = control.y.ToString("R", CultureInfo.InvariantCulture) });
+                                        CadPoint control = reader.point(10);
+                                        splineRecord.values.Add(new Pair { c = 10, v = control.X.ToString("R", CultureInfo.InvariantCulture) });
+                                        splineRecord.values.Add(new Pair { c = 20, v = control.Y.ToString("R", CultureInfo.InvariantCulture) });
                                         if (reader.code == 42) {
                                             splineRecord.values.Add(new Pair { c = 41, v = reader.number(42).ToString("R", CultureInfo.InvariantCulture) });
                                         }
@@ -1932,7 +1936,7 @@ namespace CyveRel {
                                         splineRecord.values.Add(new Pair { c = 41, v = reader.number(42).ToString("R", CultureInfo.InvariantCulture) });
                                     }
                                     if (rational && splineRecord.values.Count(p => p.c == 41) != controlCount) {
-                                        throw new InvalidDataException(ImportMessages.SplineWeights);
+                                        throw new InvalidDataException(UiText.SplineWeights);
                                     }
                                     if (reader.code == 97) {
                                         int fitCount = reader.count(97, 100000);
@@ -1946,19 +1950,19 @@ namespace CyveRel {
                                             reader.point(13);
                                         }
                                     }
-                                    Prim curve = spline(splineRecord);
+                                    CadEntity curve = spline(splineRecord);
                                     if (curve == null) {
                                         throw new InvalidDataException("填充样条边界无效。");
                                     }
-                                    part = curve.pts;
+                                    part = curve.Points;
                                 } else {
                                     throw new InvalidDataException("不支持的填充边类型：" + kind.ToString());
                                 }
                                 // An edge whose far end is nearer to the ring's end is reversed so
                                 // the boundary chains.
                                 if (ring.Count > 0 && part.Count > 1) {
-                                    Vec2 last = ring[ring.Count - 1];
-                                    if (Prim.distance(last, part[part.Count - 1]) < Prim.distance(last, part[0])) {
+                                    CadPoint last = ring[ring.Count - 1];
+                                    if (CadEntity.Distance(last, part[part.Count - 1]) < CadEntity.Distance(last, part[0])) {
                                         part.Reverse();
                                     }
                                 }
@@ -1983,53 +1987,53 @@ namespace CyveRel {
                     if (style < 0 || style > 2) {
                         style = 0;
                     }
-                    Prim e = new Prim {
-                        type = r.num(70, 0) == 1 ? "FILL" : "HATCH",
-                        patternName = r.s(2, "USER"),
-                        hatchStyle = style,
-                        loops = HatchIslands.apply(loops, style),
-                        closed = true
+                    CadEntity e = new CadEntity {
+                        EntityType = r.num(70, 0) == 1 ? "FILL" : "HATCH",
+                        HatchPattern = r.s(2, "USER"),
+                        HatchStyle = style,
+                        Loops = HatchIslands.Apply(loops, style),
+                        Closed = true
                     };
-                    e.pts = e.loops.SelectMany(p => p).ToList();
-                    e.gradient = r.num(450, 0) == 1;
-                    if (e.gradient) {
-                        e.gradientName = r.s(470, "LINEAR");
-                        e.gradientAngle = r.af(460, 0);
-                        e.gradientShift = r.af(461, 0);
-                        e.gradientColors = r.values.Where(p => p.c == 421).Select(p => (int)((long)parseNumber(p.v) & 0xFFFFFF)).ToArray();
-                        issue(ImportMessages.Gradient);
-                        if (e.gradientColors.Length != 2 || !new[] { "LINEAR", "CYLINDER", "INVCYLINDER", "SPHERICAL", "HEMISPHERICAL",
-                                "CURVED", "INVSPHERICAL", "INVHEMISPHERICAL", "INVCURVED" }.Contains(e.gradientName)) {
-                            issue("不支持的渐变定义：" + e.gradientName);
+                    e.Points = e.Loops.SelectMany(p => p).ToList();
+                    e.IsGradient = r.num(450, 0) == 1;
+                    if (e.IsGradient) {
+                        e.GradientName = r.s(470, "LINEAR");
+                        e.GradientAngle = r.af(460, 0);
+                        e.GradientShift = r.af(461, 0);
+                        e.GradientColors = r.values.Where(p => p.c == 421).Select(p => (int)((long)parseNumber(p.v) & 0xFFFFFF)).ToArray();
+                        issue(UiText.Gradient);
+                        if (e.GradientColors.Length != 2 || !new[] { "LINEAR", "CYLINDER", "INVCYLINDER", "SPHERICAL", "HEMISPHERICAL",
+                                "CURVED", "INVSPHERICAL", "INVHEMISPHERICAL", "INVCURVED" }.Contains(e.GradientName)) {
+                            issue("不支持的渐变定义：" + e.GradientName);
                         }
                     }
-                    if (e.type == "HATCH") {
+                    if (e.EntityType == "HATCH") {
                         int patternAt = r.values.FindIndex(p => p.c == 78);
                         if (patternAt < 0) {
-                            throw new InvalidDataException(ImportMessages.PatternLines);
+                            throw new InvalidDataException(UiText.PatternLines);
                         }
                         reader.position = patternAt;
                         int lineCount = reader.count(78, 10000);
                         for (int k = 0; k < lineCount; k++) {
                             double angle = reader.number(53) * Math.PI / 180;
                             Hatch line = new Hatch {
-                                direction = new Vec2(Math.Cos(angle), Math.Sin(angle)),
-                                basePoint = new Vec2(reader.number(43), reader.number(44)),
-                                offset = new Vec2(reader.number(45), reader.number(46))
+                                Direction = new CadPoint(Math.Cos(angle), Math.Sin(angle)),
+                                Origin = new CadPoint(reader.number(43), reader.number(44)),
+                                Offset = new CadPoint(reader.number(45), reader.number(46))
                             };
                             int dashCount = reader.count(79, 10000);
-                            line.patternDefinition = new double[dashCount];
+                            line.Dashes = new double[dashCount];
                             for (int dash = 0; dash < dashCount; dash++) {
-                                line.patternDefinition[dash] = reader.number(49);
+                                line.Dashes[dash] = reader.number(49);
                             }
                             // A zero perpendicular spacing would draw infinite lines.
-                            if (Math.Abs(-line.direction.y * line.offset.x + line.direction.x * line.offset.y) < 1e-12) {
+                            if (Math.Abs(-line.Direction.Y * line.Offset.X + line.Direction.X * line.Offset.Y) < 1e-12) {
                                 throw new InvalidDataException("图案线间距为零。");
                             }
-                            if (dashCount > 0 && line.patternDefinition.Sum(d => Math.Abs(d)) < 1e-12) {
+                            if (dashCount > 0 && line.Dashes.Sum(d => Math.Abs(d)) < 1e-12) {
                                 throw new InvalidDataException("图案虚线周期为零。");
                             }
-                            e.hatches.Add(line);
+                            e.PatternLines.Add(line);
                         }
                         if (lineCount == 0) {
                             throw new InvalidDataException("图案填充没有图案线。");
@@ -2046,7 +2050,7 @@ namespace CyveRel {
             public Dictionary<string, string> styleFonts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, Record> styles = new Dictionary<string, Record>(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, string> images = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            public Dictionary<Record, Prim> normalizedPrototypes = new Dictionary<Record, Prim>();
+            public Dictionary<Record, CadEntity> normalizedPrototypes = new Dictionary<Record, CadEntity>();
             public Dictionary<string, Block> blocks = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase);
             public string importSpace = "Model";
             public Dictionary<string, Record> dimStyles = new Dictionary<string, Record>(StringComparer.OrdinalIgnoreCase);
@@ -2059,10 +2063,10 @@ namespace CyveRel {
                 new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
             private sealed class Edge {
-                public Vec2 leftStart;
-                public Vec2 leftEnd;
-                public Vec2 rightStart;
-                public Vec2 rightEnd;
+                public CadPoint leftStart;
+                public CadPoint leftEnd;
+                public CadPoint rightStart;
+                public CadPoint rightEnd;
                 public double halfWidth;
             }
 
@@ -2099,8 +2103,8 @@ namespace CyveRel {
                 }
                 return value;
             }
-            public Vec2 point(int expected) {
-                return new Vec2(number(expected), number(expected + 10));
+            public CadPoint point(int expected) {
+                return new CadPoint(number(expected), number(expected + 10));
             }
         }
 

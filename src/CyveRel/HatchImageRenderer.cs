@@ -12,14 +12,14 @@ namespace CyveRel
 /// </summary>
 public static class HatchImageRenderer
 {
-    public static bool TryDraw(Graphics g,Entity2D e,Func<Vertex,PointF> screen)
+    public static bool TryDraw(Graphics g,CadEntity e,Func<CadPoint,PointF> screen)
     {
         // HatchImage holds exactly two packed colours, start and end. Any other shape returns
         // false so the caller can draw it another way.
-        if(!e.IsHatch||e.HatchImage==null||e.HatchImage.Length!=2) return false;
-        RotatedBounds b=e.Bounds;
-        PointF p0=screen(new Vertex(b.MinX,b.MinY));
-        PointF p1=screen(new Vertex(b.MaxX,b.MaxY));
+        if(!e.IsGradient||e.GradientColors==null||e.GradientColors.Length!=2) return false;
+        CadRect b=e.Bounds;
+        PointF p0=screen(new CadPoint(b.Left,b.Top));
+        PointF p1=screen(new CadPoint(b.Right,b.Bottom));
         float left=Math.Min(p0.X,p1.X),top=Math.Min(p0.Y,p1.Y),w=Math.Abs(p1.X-p0.X),h=Math.Abs(p1.Y-p0.Y);
         // Returns true with nothing drawn when the shape is under 0.1 pixel, or when it lies
         // wholly off the visible clip.
@@ -32,8 +32,8 @@ public static class HatchImageRenderer
         // areas are drawn at lower resolution.
         int width=Math.Max(1,Math.Min(1024,target.Width)),height=Math.Max(1,Math.Min(1024,target.Height));
         byte[] pixels=new byte[width*height*4];
-        double cos=Math.Cos(e.HatchAngle),sin=Math.Sin(e.HatchAngle);
-        int c0=e.HatchImage[0],c1=e.HatchImage[1];
+        double cos=Math.Cos(e.GradientAngle),sin=Math.Sin(e.GradientAngle);
+        int c0=e.GradientColors[0],c1=e.GradientColors[1];
         for(int y=0;y<height;y++)for(int x=0;x<width;x++)
         {
             double screenX=target.Left+(x+0.5)*target.Width/width;
@@ -42,7 +42,7 @@ public static class HatchImageRenderer
             // the gradient stays steady while panning.
             double u=(screenX-left)/w*2-1, v=1-(screenY-top)/h*2;
             double ru=u*cos+v*sin,rv=-u*sin+v*cos,value;
-            string n=e.HatchName; bool inverse=n.StartsWith("INV"); if(inverse)n=n.Substring(3);
+            string n=e.GradientName; bool inverse=n.StartsWith("INV"); if(inverse)n=n.Substring(3);
             if(n=="LINEAR")value=(ru+1)/2;
             else if(n=="CYLINDER")value=1-Math.Abs(ru);
             else if(n=="SPHERICAL")value=1-Math.Sqrt(ru*ru+rv*rv);
@@ -52,7 +52,7 @@ public static class HatchImageRenderer
             value=Math.Max(0,Math.Min(1,value));
             // Fade blends the shape toward a plain linear ramp; at Fade 1 the result is fully
             // linear.
-            if(e.Fade!=0)value=(1-e.Fade)*value+e.Fade*(ru+1)/2;
+            if(e.GradientShift!=0)value=(1-e.GradientShift)*value+e.GradientShift*(ru+1)/2;
             if(inverse)value=1-value;
             value=Math.Max(0,Math.Min(1,value));
             int i=(y*width+x)*4;
@@ -64,7 +64,7 @@ public static class HatchImageRenderer
         // The Alternate fill mode makes inner loops cut holes in the clip.
         using(GraphicsPath clip=new GraphicsPath(FillMode.Alternate))
         {
-            foreach(List<CyveRel.Vertex> loop in e.HatchBoundaryLoops)
+            foreach(List<CyveRel.CadPoint> loop in e.Loops)
                 if(loop.Count>=3)
                     clip.AddPolygon(loop.ConvertAll(p=>screen(p)).ToArray());
             // The clip and interpolation mode are changed on the caller's Graphics, so

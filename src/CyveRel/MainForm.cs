@@ -3,13 +3,13 @@ namespace CyveRel
     /// <summary>图层列表（CheckedListBox）随 LAYER 表同步勾选时，用标志压制回调，避免把开关写回绘图。</summary>
     public sealed class MainForm : global::System.Windows.Forms.Form
     {
-        private readonly GlDrawingView _view;
+        private readonly DrawingView _view;
         private readonly global::System.Windows.Forms.Label _status;
         private readonly global::System.Windows.Forms.CheckedListBox _layerList;
-        private readonly CadDrawing _drawing;
+        private readonly Viewport _drawing;
         private bool _syncing;
 
-        public MainForm(CadDrawing drawing, RenderScene scene)
+        public MainForm(Viewport drawing, RenderCache scene)
         {
             _drawing = drawing;
             Text = UiText.MainFormTitle; ClientSize = new global::System.Drawing.Size(1300, 850);
@@ -30,13 +30,13 @@ namespace CyveRel
                 BackColor = global::System.Drawing.Color.FromArgb(12, 22, 34), ForeColor = global::System.Drawing.Color.White, BorderStyle = global::System.Windows.Forms.BorderStyle.None,
             };
             Controls.Add(_layerList);
-            foreach (var layer in _drawing.Tables.Layers.Values)
-                _layerList.Items.Add(layer.Name, layer.IsOn && !_drawing.HiddenLayers.Contains(layer.Name));
-            _view = new GlDrawingView(_drawing, scene);
+            foreach (var layer in _drawing.Document.Layers.Values)
+                _layerList.Items.Add(layer.Name, layer.Visible && !_drawing.HiddenLayers.Contains(layer.Name));
+            _view = new DrawingView(_drawing, scene);
             Controls.Add(_view);
             _view.BringToFront();
-            fit.Click += (s, e) => _view.FitAll();
-            white.CheckedChanged += (s, e) => { _view.WhiteBackground = white.Checked; _view.RefreshTheme(); _view.Invalidate(); };
+            fit.Click += (s, e) => _view.ZoomExtents();
+            white.CheckedChanged += (s, e) => { _view.LightBackground = white.Checked; _view.ClearCache(); _view.Invalidate(); };
             _layerList.ItemCheck += (s, e) =>
             {
                 // SyncLayers sets _syncing while it re-checks items, so those programmatic changes
@@ -51,18 +51,18 @@ namespace CyveRel
             };
             _view.CameraChanged += () => UpdateStatus();
             // The view is fitted once the form is shown, when the view has its final size.
-            Shown += (s, e) => { _view.FitAll(); UpdateStatus(); };
+            Shown += (s, e) => { _view.ZoomExtents(); UpdateStatus(); };
         }
 
         private void UpdateStatus()
         {
-            _status.Text = "OpenGL: " + _view.RendererName + "    帧 " + _view.FrameCount + "    上次提交 " + _view.LastCommitMs.ToString("0.0") + "ms    资源构建 " + _view.BuildMs;
+            _status.Text = "OpenGL: " + _view.GlInfo + "    帧 " + _view.FrameCount + "    上次提交 " + _view.FrameMs.ToString("0.0") + "ms    资源构建 " + _view.BuildMs;
         }
 
         /// <summary>LAYER 表变化时同步图层列表（勾选态与开关一致，有回调压制）。</summary>
         public void SyncLayers()
         {
-            _view.RefreshTheme();
+            _view.ClearCache();
             _syncing = true;
             // The checked state mirrors HiddenLayers only. The layer's own IsOn flag is not
             // consulted here.
@@ -71,7 +71,7 @@ namespace CyveRel
             _view.Invalidate();
         }
 
-        public GlDrawingView View { get { return _view; } }
+        public DrawingView View { get { return _view; } }
     }
 
     public sealed class NativeCanvasHost : global::System.IDisposable
@@ -91,9 +91,9 @@ namespace CyveRel
         private int _tickCount;
         private global::System.Windows.Forms.MouseEventArgs _lastMove;
 
-        public GlDrawingView View { get; private set; }
+        public DrawingView View { get; private set; }
 
-        public NativeCanvasHost(CadDrawing source, RenderScene scene, global::System.IntPtr parent, global::System.Action<object> send)
+        public NativeCanvasHost(Viewport source, RenderCache scene, global::System.IntPtr parent, global::System.Action<object> send)
         {
             if (!NativeMethods.IsWindow(parent)) throw new global::System.ArgumentException("主窗口已关闭。");
             _send = send;
@@ -106,7 +106,7 @@ namespace CyveRel
                 ClientSize = new global::System.Drawing.Size(1, 1)
             };
             // Embedded mode is set before the view is added to the host.
-            View = new GlDrawingView(source, scene) { Embedded = true };
+            View = new DrawingView(source, scene) { CommandMode = true };
             _host.Controls.Add(View);
             _host.Show();
             // SetParent needs the host handle, which exists once Show has run. EnsureParent then
@@ -136,7 +136,7 @@ namespace CyveRel
                 _host.Hide();
                 _send(new { type = "error", message = error.Message });
             };
-            View.OverlayPainter = DrawOverlays;
+            View.Overlay = DrawOverlays;
             _timer = new global::System.Windows.Forms.Timer { Interval = 16 };
             // The timer runs about every 16 ms and flushes coalesced events. Every 16th tick
             // (about a quarter second), if the host should be visible, nothing has failed and the
@@ -165,7 +165,7 @@ namespace CyveRel
 
         private object ViewState()
         {
-            return new { x = View.Center.X, y = View.Center.Y, scale = View.Scale, width = View.Width, height = View.Height };
+            return new { x = View.Center.X, y = View.Center.Y, scale = View.Zoom, width = View.Width, height = View.Height };
         }
 
         /// <summary>把指针事件连同世界坐标、按键、修饰键和当前视口一起发给宿主。</summary>
@@ -217,16 +217,16 @@ namespace CyveRel
             // Rejects NaN or infinite coordinates and any scale of 0 or below before the view is
             // touched, so a bad message leaves the camera unchanged.
             if (double.IsNaN(x) || double.IsInfinity(x) || double.IsNaN(y) || double.IsInfinity(y) || double.IsNaN(scale) || double.IsInfinity(scale) || scale <= 0) throw new global::System.ArgumentException("原生视口坐标无效。");
-            View.Center = new Vec2(x, y);
-            View.Scale = scale;
+            View.Center = new CadPoint(x, y);
+            View.Zoom = scale;
             View.Invalidate();
         }
 
         /// <summary>换场景前先释放覆盖层文字资源，再交给视图。</summary>
-        public void SetScene(RenderScene scene)
+        public void SetScene(RenderCache scene)
         {
             ClearOverlays();
-            View.SetScene(scene);
+            View.ReplaceScene(scene);
         }
 
         /// <summary>主题有变化时才重建视图资源；同时按工具切换光标。</summary>
@@ -234,12 +234,12 @@ namespace CyveRel
         {
             // RefreshTheme rebuilds view resources, so it runs only when one of the three theme
             // flags actually differs.
-            if (View.WhiteBackground != white || View.ClassicTheme != classic || View.Monochrome != monochrome)
+            if (View.LightBackground != white || View.BlackBackground != classic || View.Monochrome != monochrome)
             {
-                View.WhiteBackground = white;
-                View.ClassicTheme = classic;
+                View.LightBackground = white;
+                View.BlackBackground = classic;
                 View.Monochrome = monochrome;
-                View.RefreshTheme();
+                View.ClearCache();
             }
             View.Tool = tool;
             // "pan" shows a hand cursor and "select" the default cursor. Every other tool name
@@ -252,7 +252,7 @@ namespace CyveRel
         {
             // A TextId of 0 means the overlay has no label, so there is no text resource to
             // delete.
-            foreach (var layer in _overlays) if (layer.TextId != 0) View.DeleteText(layer.TextId);
+            foreach (var layer in _overlays) if (layer.TextId != 0) View.DeleteList(layer.TextId);
             _overlays.Clear();
         }
 
@@ -267,18 +267,18 @@ namespace CyveRel
                 {
                     Color = e.TryGetValue("color", out v) ? global::System.Drawing.ColorTranslator.FromHtml(global::System.Convert.ToString(v)) : global::System.Drawing.Color.Cyan,
                     Fill = e.TryGetValue("fill", out v) && global::System.Convert.ToBoolean(v),
-                    Paths = new global::System.Collections.Generic.List<global::System.Collections.Generic.List<Vec2>>()
+                    Paths = new global::System.Collections.Generic.List<global::System.Collections.Generic.List<CadPoint>>()
                 };
                 if (e.TryGetValue("paths", out v)) foreach (global::System.Collections.IEnumerable path in (global::System.Collections.IEnumerable)v)
                     {
-                        var pts = new global::System.Collections.Generic.List<Vec2>();
+                        var pts = new global::System.Collections.Generic.List<CadPoint>();
                         foreach (object p in path)
                         {
                             var n = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Cast<object>((global::System.Collections.IEnumerable)p), global::System.Convert.ToDouble));
                             // Each point must be exactly two finite numbers, for example [10.5,
                             // -3]. Anything else throws.
                             if (n.Length != 2 || global::System.Linq.Enumerable.Any(n, d => double.IsNaN(d) || double.IsInfinity(d))) throw new global::System.ArgumentException("无效覆盖层坐标。");
-                            pts.Add(new Vec2(n[0], n[1]));
+                            pts.Add(new CadPoint(n[0], n[1]));
                         }
                         layer.Paths.Add(pts);
                     }
@@ -290,8 +290,8 @@ namespace CyveRel
                     // A "label" needs a matching "at" entry. Its first two numbers give the label
                     // position in world coordinates.
                     var at = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Cast<object>((global::System.Collections.IEnumerable)e["at"]), global::System.Convert.ToDouble));
-                    layer.LabelAt = new Vec2(at[0], at[1]);
-                    layer.TextId = View.CreateText(layer.Label);
+                    layer.LabelAt = new CadPoint(at[0], at[1]);
+                    layer.TextId = View.CreateLabelList(layer.Label);
                 }
                 _overlays.Add(layer);
             }
@@ -303,7 +303,7 @@ namespace CyveRel
             foreach (var layer in _overlays)
             {
                 if (layer.Paths.Count > 0) View.DrawPaths(layer.Paths, layer.Color, layer.Fill);
-                if (layer.TextId != 0) View.DrawText(layer.TextId, layer.LabelAt, layer.Color);
+                if (layer.TextId != 0) View.DrawLabel(layer.TextId, layer.LabelAt, layer.Color);
             }
         }
 
@@ -312,12 +312,12 @@ namespace CyveRel
             var parentHandle = NativeMethods.GetParent(_host.Handle);
             return new
             {
-                renderer = View.RendererName,
+                renderer = View.GlInfo,
                 frames = View.FrameCount,
                 buildMs = View.BuildMs,
-                commitMs = View.LastCommitMs,
+                commitMs = View.FrameMs,
                 view = ViewState(),
-                triangles = View.TriangleStats,
+                triangles = View.ListCount,
                 child = _host.Handle.ToInt64().ToString(),
                 parent = parentHandle.ToInt64().ToString(),
                 childShown = _host.Visible,
@@ -338,11 +338,11 @@ namespace CyveRel
 
         private sealed class Overlay
         {
-            public global::System.Collections.Generic.List<global::System.Collections.Generic.List<Vec2>> Paths;
+            public global::System.Collections.Generic.List<global::System.Collections.Generic.List<CadPoint>> Paths;
             public bool Fill;
             public global::System.Drawing.Color Color;
             public string Label;
-            public Vec2 LabelAt;
+            public CadPoint LabelAt;
             public uint TextId;
         }
     }

@@ -15,7 +15,7 @@ namespace CyveRel
         /// read and write happens inside lock(_cache); entries are never evicted.
         /// </summary>
         private static readonly Dictionary<string, TextOutline> _cache = new Dictionary<string, TextOutline>();
-        public static TextOutline Layout(Entity2D e)
+        public static TextOutline Layout(CadEntity e)
         {
             lock (_cache)
             {
@@ -23,13 +23,13 @@ namespace CyveRel
                 // out would return a stale outline. Doubles use "R" so that values which differ
                 // only in later digits do not share an entry.
                 string key = "outline|" + string.Join("|",
-                    e.FileName, e.FontName, e.Text, e.IsMText.ToString(), e.Width.ToString("R"), e.Height.ToString("R"),
-                    e.WidthFactor.ToString("R"), e.Sz.ToString(), e.Sx.ToString());
+                    e.FontFile, e.FontName, e.Text, e.IsMText.ToString(), e.BoxWidth.ToString("R"), e.TextHeight.ToString("R"),
+                    e.WidthFactor.ToString("R"), e.HorizontalAlignment.ToString(), e.VerticalAlignment.ToString());
                 TextOutline cached;
                 if (_cache.TryGetValue(key, out cached)) return cached;
                 TextOutline outline = new TextOutline();
                 // When the named font cannot be found, Microsoft YaHei UI is used instead.
-                FontFamily family = AATFontHelper.GetFont(e.FileName, e.FontName) ?? AATFontHelper.GetFont("", "Microsoft YaHei UI");
+                FontFamily family = AATFontHelper.GetFont(e.FontFile, e.FontName) ?? AATFontHelper.GetFont("", "Microsoft YaHei UI");
                 using (GraphicsPath sizePath = new GraphicsPath())
                 using (Bitmap bitmap = new Bitmap(1, 1))
                 using (Graphics graphics = Graphics.FromImage(bitmap))
@@ -44,7 +44,7 @@ namespace CyveRel
                     double fontSize = 1.0 / unitH;
                     // Wrap width is given in text-height units. Without a positive MText width,
                     // 1000000 acts as no wrapping.
-                    double wrap = e.IsMText && e.Width > 0 ? e.Width / (e.Height * e.WidthFactor) : 1000000;
+                    double wrap = e.IsMText && e.BoxWidth > 0 ? e.BoxWidth / (e.TextHeight * e.WidthFactor) : 1000000;
                     format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
                     // Measuring and drawing are done at 100 times size because GDI+ rounds small
                     // sizes coarsely. The 0.01 matrix below scales back down and flips Y to point
@@ -54,13 +54,13 @@ namespace CyveRel
                         SizeF measured = graphics.MeasureString(e.Text, f, new SizeF((float)(wrap*100), 1000000),format);
                         double measuredWidth = measured.Width / 100f;
                         double measuredHeight = measured.Height / 100f;
-                        double dx = e.Sz == 1 ? -measuredWidth / 2 : e.Sz == 2 ? -measuredWidth : 0;
+                        double dx = e.HorizontalAlignment == 1 ? -measuredWidth / 2 : e.HorizontalAlignment == 2 ? -measuredWidth : 0;
                         // MText Sx values 0, 1 and others mean top, middle and bottom. Single-line
                         // text is first shifted up by the ascent so the baseline sits at 0, then
                         // Sx 2 and 3 add 0.5 and 1.
-                        double dy = e.IsMText ? e.Sx == 0 ? 0 : e.Sx == 1 ? -measuredHeight / 2 : -measuredHeight :
+                        double dy = e.IsMText ? e.VerticalAlignment == 0 ? 0 : e.VerticalAlignment == 1 ? -measuredHeight / 2 : -measuredHeight :
                             -fontSize * family.GetCellAscent(FontStyle.Regular) / family.GetEmHeight(FontStyle.Regular) +
-                            (e.Sx == 3 ? 1 : e.Sx == 2 ? 0.5 : 0);
+                            (e.VerticalAlignment == 3 ? 1 : e.VerticalAlignment == 2 ? 0.5 : 0);
                         outline.Fill = new GraphicsPath();
                         outline.Fill.AddString(e.Text, family, 0, (float)(fontSize*100),
                             new RectangleF((float)(dx*100), (float)(dy*100),
@@ -77,27 +77,27 @@ namespace CyveRel
             }
         }
 
-        public static TextOutline GetOutline(Entity2D e)
+        public static TextOutline GetOutline(CadEntity e)
         {
             // The outline is cached on the entity, so later changes to the entity's text fields
             // are not seen until _TextOutline is cleared.
-            if (e._TextOutline != null) return e._TextOutline;
+            if (e.CachedOutline != null) return e.CachedOutline;
             lock (_cache)
             {
                 // The "outline|" prefix used by Layout keeps these keys apart from its entries in
                 // the shared cache.
-                string key = string.Join("|", e.FileName, e.BigFont, e.FontName, (e.TextMatrix != null).ToString(),
-                    e.Text, e.IsMText.ToString(), e.Width.ToString("R"), e.Height.ToString("R"),
-                    e.Sz.ToString(), e.Sx.ToString(), e.LineSpace.ToString("R"));
+                string key = string.Join("|", e.FontFile, e.BigFontFile, e.FontName, (e.TextBasis != null).ToString(),
+                    e.Text, e.IsMText.ToString(), e.BoxWidth.ToString("R"), e.TextHeight.ToString("R"),
+                    e.HorizontalAlignment.ToString(), e.VerticalAlignment.ToString(), e.LineSpacing.ToString("R"));
                 TextOutline result;
                 if (_cache.TryGetValue(key, out result))
                 {
-                    e._TextOutline = result;
+                    e.CachedOutline = result;
                     return result;
                 }
                 result = BuildOutline(e);
                 _cache[key] = result;
-                e._TextOutline = result;
+                e.CachedOutline = result;
                 return result;
             }
         }
@@ -107,17 +107,17 @@ namespace CyveRel
         /// baseline at y=0. Missing characters fall back to system-font paths in Fill. Returns null
         /// for a non-SHX font when there is no TextMatrix, and callers must handle that.
         /// </summary>
-        private static TextOutline BuildOutline(Entity2D e)
+        public static TextOutline BuildOutline(CadEntity e)
         {
             TextOutline outline = new TextOutline();
-            ShxFont shx = e.FileName.EndsWith(".shx", StringComparison.OrdinalIgnoreCase) ? AATFontHelper.GetShxFont(e.FileName) : null;
-            ShxFont bigShx = string.IsNullOrEmpty(e.BigFont) ? null : AATFontHelper.GetShxFont(e.BigFont);
-            FontFamily font = AATFontHelper.GetFont(e.FileName, e.FontName) ??
+            ShxFont shx = e.FontFile.EndsWith(".shx", StringComparison.OrdinalIgnoreCase) ? AATFontHelper.GetShxFont(e.FontFile) : null;
+            ShxFont bigShx = string.IsNullOrEmpty(e.BigFontFile) ? null : AATFontHelper.GetShxFont(e.BigFontFile);
+            FontFamily font = AATFontHelper.GetFont(e.FontFile, e.FontName) ??
                               AATFontHelper.GetFont("", "Microsoft YaHei UI");
-            if (shx == null && !e.FileName.EndsWith(".shx", StringComparison.OrdinalIgnoreCase) && e.TextMatrix == null) return null;
+            if (shx == null && !e.FontFile.EndsWith(".shx", StringComparison.OrdinalIgnoreCase) && e.TextBasis == null) return null;
 
-            double lineX = 0, lineY = 0, width = 0, lineSpace = e.LineSpace;
-            double wrapWidth = e.IsMText && e.Width > 0 ? e.Width / e.Height : double.PositiveInfinity;
+            double lineX = 0, lineY = 0, width = 0, lineSpace = e.LineSpacing;
+            double wrapWidth = e.IsMText && e.BoxWidth > 0 ? e.BoxWidth / e.TextHeight : double.PositiveInfinity;
             int lineCount = 1;
             using (GraphicsPath textPath = new GraphicsPath())
             {
@@ -139,7 +139,7 @@ namespace CyveRel
                             if (bigGlyph != null) { glyph = bigGlyph; source = bigShx; }
                         }
                     }
-                    catch (Exception ex) { AATFontHelper.Trace(e.FileName + ": " + ex.Message); }
+                    catch (Exception ex) { AATFontHelper.Trace(e.FontFile + ": " + ex.Message); }
                     double advance = 0; GraphicsPath fallback = null;
                     if (glyph != null)
                     {
@@ -150,8 +150,8 @@ namespace CyveRel
                     }
                     else
                     {
-                        if (e.FileName.EndsWith(".shx", StringComparison.OrdinalIgnoreCase))
-                        { outline.IsComplete = false; AATFontHelper.Trace("缺字 " + (source == null ? e.FileName : source.FontName) + " U+" + ((int)ch).ToString("X4")); }
+                        if (e.FontFile.EndsWith(".shx", StringComparison.OrdinalIgnoreCase))
+                        { outline.IsComplete = false; AATFontHelper.Trace("缺字 " + (source == null ? e.FontFile : source.FontName) + " U+" + ((int)ch).ToString("X4")); }
                         // 缺字时使用系统字体轮廓；先统一量出字形高度，再同比例缩放后取得宽度，避免文字过平或过瘦。
                         fallback = new GraphicsPath();
                         fallback.AddString(ch.ToString(), font, 0, 100, PointF.Empty, StringFormat.GenericTypographic);
@@ -187,8 +187,8 @@ namespace CyveRel
                     if (glyph != null)
                     {
                         double scale = 1.0 / source.UnitsPerEm;
-                        foreach (Vertex[] contour in glyph.Contours)
-                            outline.Contours.Add(Array.ConvertAll(contour, p => new Vertex(lineX + p.X * scale, lineY + p.Y * scale)));
+                        foreach (CadPoint[] contour in glyph.Contours)
+                            outline.Contours.Add(Array.ConvertAll(contour, p => new CadPoint(lineX + p.X * scale, lineY + p.Y * scale)));
                     }
                     else using (fallback) using (Matrix move = new Matrix(1, 0, 0, 1, (float)lineX, (float)lineY)) { fallback.Transform(move); if (fallback.PointCount > 0) textPath.AddPath(fallback, false); }
                     lineX += advance;
@@ -197,19 +197,19 @@ namespace CyveRel
                 // The height is one line plus a line-space for each extra line. For example, 3
                 // lines at LineSpace 1.6 give 1 + 2×1.6 = 4.2.
                 outline.Width = width; outline.Height = 1 + (lineCount - 1) * lineSpace;
-                double dx = e.Sz == 1 ? -width / 2 : e.Sz == 2 ? -width : 0;
+                double dx = e.HorizontalAlignment == 1 ? -width / 2 : e.HorizontalAlignment == 2 ? -width : 0;
                 // The Y shift puts the top line's cap top, or the middle or bottom of the block,
                 // at the insert point, to match how Sx is read.
-                double dy = e.IsMText ? e.Sx == 0 ? -1 : e.Sx == 1 ? outline.Height / 2 - 1 : outline.Height - 1 :
-                    e.Sx == 3 ? -1 : e.Sx == 2 ? -0.5 : 0;
+                double dy = e.IsMText ? e.VerticalAlignment == 0 ? -1 : e.VerticalAlignment == 1 ? outline.Height / 2 - 1 : outline.Height - 1 :
+                    e.VerticalAlignment == 3 ? -1 : e.VerticalAlignment == 2 ? -0.5 : 0;
                 if (dx != 0 || dy != 0)
                 {
-                    for (int i = 0; i < outline.Contours.Count; i++) outline.Contours[i] = Array.ConvertAll(outline.Contours[i], p => new Vertex(p.X + dx, p.Y + dy));
+                    for (int i = 0; i < outline.Contours.Count; i++) outline.Contours[i] = Array.ConvertAll(outline.Contours[i], p => new CadPoint(p.X + dx, p.Y + dy));
                     using (Matrix move = new Matrix(1, 0, 0, 1, (float)dx, (float)dy)) textPath.Transform(move);
                 }
                 if (textPath.PointCount > 0) outline.Fill = (GraphicsPath)textPath.Clone();
                 outline.Stroke = new GraphicsPath();
-                foreach (Vertex[] contour in outline.Contours) if (contour.Length > 1)
+                foreach (CadPoint[] contour in outline.Contours) if (contour.Length > 1)
                 {
                     // 将一个字体轮廓作为一个图形，避免外轮廓与镂空内轮廓彼此闭合
                     outline.Stroke.StartFigure();
@@ -217,38 +217,38 @@ namespace CyveRel
                 }
                 // Bounds take in both the SHX contours and the fallback fill points. With no
                 // points at all, they fall back to the nominal box.
-                List<Vertex> points = outline.Contours.SelectMany(p => p).ToList();
-                if (outline.Fill != null) points.AddRange(Array.ConvertAll(outline.Fill.PathPoints,p=>new Vertex(p.X,p.Y)));
-                outline.Bounds = points.Count > 0 ? RotatedBounds.Enclose(points) : new RotatedBounds(dx, dy, width, outline.Height);
+                List<CadPoint> points = outline.Contours.SelectMany(p => p).ToList();
+                if (outline.Fill != null) points.AddRange(Array.ConvertAll(outline.Fill.PathPoints,p=>new CadPoint(p.X,p.Y)));
+                outline.Bounds = points.Count > 0 ? CadRect.FromPoints(points) : new CadRect(dx, dy, width, outline.Height);
             }
             return outline;
         }
 
-        public static double[] GlyphMatrix(Entity2D e)
+        public static double[] GlyphMatrix(CadEntity e)
         {
-            if (e.TextMatrix != null) return e.TextMatrix;
+            if (e.TextBasis != null) return e.TextBasis;
             // RotateAngle is in degrees. The columns give the glyph x-axis (scaled by height and
             // width factor) and y-axis (scaled by height).
-            double angle = e.RotateAngle*Math.PI/180;
-            return new[] { Math.Cos(angle)*e.Height*e.WidthFactor, Math.Sin(angle)*e.Height*e.WidthFactor,
-                -Math.Sin(angle)*e.Height, Math.Cos(angle)*e.Height };
+            double angle = e.Rotation*Math.PI/180;
+            return new[] { Math.Cos(angle)*e.TextHeight*e.WidthFactor, Math.Sin(angle)*e.TextHeight*e.WidthFactor,
+                -Math.Sin(angle)*e.TextHeight, Math.Cos(angle)*e.TextHeight };
         }
-        public static Vertex Transform(Entity2D e, Vertex p)
+        public static CadPoint Transform(CadEntity e, CadPoint p)
         {
             double[] m = GlyphMatrix(e);
-            return new Vertex(e.InsertPoint[0].X + m[0]*p.X + m[2]*p.Y,
-                e.InsertPoint[0].Y + m[1]*p.X + m[3]*p.Y);
+            return new CadPoint(e.Points[0].X + m[0]*p.X + m[2]*p.Y,
+                e.Points[0].Y + m[1]*p.X + m[3]*p.Y);
         }
-        public static bool DrawVector(Graphics g, Entity2D e, Color color, Func<Vertex, System.Drawing.PointF> screen)
+        public static bool DrawVector(Graphics g, CadEntity e, Color color, Func<CadPoint, System.Drawing.PointF> screen)
         {
             // Text under 0.7 pixels tall on screen is skipped but reported as drawn (true).
-            if (e.Height*Math.Sqrt(Math.Pow(screen(new Vertex(0,1)).X-screen(new Vertex(0,0)).X,2)+
-                Math.Pow(screen(new Vertex(0,1)).Y-screen(new Vertex(0,0)).Y,2))<0.7) return true;
+            if (e.TextHeight*Math.Sqrt(Math.Pow(screen(new CadPoint(0,1)).X-screen(new CadPoint(0,0)).X,2)+
+                Math.Pow(screen(new CadPoint(0,1)).Y-screen(new CadPoint(0,0)).Y,2))<0.7) return true;
             TextOutline outline = GetOutline(e);
             if (outline == null) return false;
-            System.Drawing.PointF origin = screen(e.InsertPoint[0]);
-            System.Drawing.PointF xAxis = screen(Transform(e, new Vertex(1, 0)));
-            System.Drawing.PointF yAxis = screen(Transform(e, new Vertex(0, 1)));
+            System.Drawing.PointF origin = screen(e.Points[0]);
+            System.Drawing.PointF xAxis = screen(Transform(e, new CadPoint(1, 0)));
+            System.Drawing.PointF yAxis = screen(Transform(e, new CadPoint(0, 1)));
             // An affine map is built from three mapped points, so any rotation, skew or mirroring
             // in screen() carries over to the paths.
             using (Matrix m = new Matrix(xAxis.X-origin.X, xAxis.Y-origin.Y, yAxis.X-origin.X,
