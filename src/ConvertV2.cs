@@ -126,8 +126,8 @@ public static void Convert(CyveRel.CadDocument d,string output,bool compact=fals
    w.Write(",\"activeSpace\":");w.Write(json.Serialize(d.CurrentSpace));
    w.Write(",\"spaces\":");var orig=d.CurrentSpace;
    var spaceBounds=new System.Collections.Generic.Dictionary<string,object>();
-   // ActiveSpace is switched to read each space's bounds and restored afterwards. With a viewport
-   // filter, spaces not in MappedSpaces get null bounds.
+   // CurrentSpace is switched to read each space's bounds and restored afterwards. With a viewport
+   // filter, spaces not in LoadedLayouts get null bounds.
    w.Write(json.Serialize(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(d.Layouts,s=>{ d.CurrentSpace=s; var b=d.LayoutLoader!=null&&!d.LoadedLayouts.Contains(s)?null:Box(d.Bounds); spaceBounds[s]=b;return new {name=s,loaded=d.LayoutLoader==null||d.LoadedLayouts.Contains(s),bounds=b};}))));
    d.CurrentSpace=orig;
    w.Write(",\"nextId\":1000000000");
@@ -138,7 +138,7 @@ public static void Convert(CyveRel.CadDocument d,string output,bool compact=fals
    w.Write(",\"stats\":");w.Write(json.Serialize(new {total=d.Entities.Count+d.UnsupportedCount,imported=d.Entities.Count,skipped=d.UnsupportedCount,types=System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.GroupBy(d.Entities,e=>e.EntityType),g=>g.Key,g=>g.Count())}));
    w.Write(",\"entities\":[");
    bool first=true;
-   // Entities with no vertices are left out, and this includes types that would index Vertices[0].
+   // Entities with no vertices are left out, and this includes types that would index Points[0].
    foreach(var e in ents){if(e.Points.Count==0)continue;if(!first)w.Write(',');first=false;
      // Entities go through WriteValue rather than the serializer, so doubles keep full G17
      // precision.

@@ -212,7 +212,7 @@ namespace CyveRel
                 int pointIndex;
                 if (pointListIndices.TryGetValue(p.Clips, out pointIndex)) { Writer.Write(pointIndex); return; }
                 // Point-source lists are shared by reference identity, not by content, because the
-                // dictionary uses the default comparer for List. Primitives holding the same list
+                // dictionary uses the default comparer for List. Entities holding the same list
                 // instance write it once, and later primitives refer back to it by index. The
                 // negative-index scheme is the same as the one used for strings.
                 Writer.Write(~pointListIndices.Count); pointListIndices[p.Clips] = pointListIndices.Count;

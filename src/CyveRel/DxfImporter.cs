@@ -166,7 +166,7 @@ namespace CyveRel {
                         block.records.Add(item);
                     }
                 }
-                // POLYLINE vertices have to be grouped before blockSizes is taken, so the counts
+                // POLYLINE vertices have to be grouped before BlockSizes is taken, so the counts
                 // leave out VERTEX and SEQEND records.
                 foreach (Block defined in collector.blocks.Values) {
                     groupPolylines(defined.records);
@@ -521,7 +521,7 @@ namespace CyveRel {
             /// </summary>
             public void collect(List<Record> records, Tr transform, string parentLayer, Color parentColor,
                 bool visible, List<string> visibility, HashSet<string> stack, List<ClipBoundary> clips) {
-                // Each distinct nesting path of block names gets one index into clipPaths, shared
+                // Each distinct nesting path of block names gets one index into BlockGroups, shared
                 // by every shape inside it. Top-level shapes get -1.
                 int stackRoot = -1;
                 if (stack.Count > 0) {
@@ -633,7 +633,7 @@ namespace CyveRel {
                         continue;
                     }
                     // The geometry is built once per Record and then copied per placement. The
-                    // unsupportedCount is restored afterwards and one count per null use is added
+                    // UnsupportedCount is restored afterwards and one count per null use is added
                     // back below.
                     CadEntity prototype;
                     if (!normalizedPrototypes.TryGetValue(r, out prototype)) {

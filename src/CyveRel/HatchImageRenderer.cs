@@ -14,7 +14,7 @@ public static class HatchImageRenderer
 {
     public static bool TryDraw(Graphics g,CadEntity e,Func<CadPoint,PointF> screen)
     {
-        // HatchImage holds exactly two packed colours, start and end. Any other shape returns
+        // GradientColors holds exactly two packed colours, start and end. Any other shape returns
         // false so the caller can draw it another way.
         if(!e.IsGradient||e.GradientColors==null||e.GradientColors.Length!=2) return false;
         CadRect b=e.Bounds;
@@ -50,7 +50,7 @@ public static class HatchImageRenderer
             else if(n=="CURVED")value=Math.Sqrt(Math.Max(0,1-ru*ru));
             else return false;
             value=Math.Max(0,Math.Min(1,value));
-            // Fade blends the shape toward a plain linear ramp; at Fade 1 the result is fully
+            // GradientShift blends the shape toward a plain linear ramp; at GradientShift 1 the result is fully
             // linear.
             if(e.GradientShift!=0)value=(1-e.GradientShift)*value+e.GradientShift*(ru+1)/2;
             if(inverse)value=1-value;

@@ -64,7 +64,7 @@ namespace CyveRel
         {
             _view.ClearCache();
             _syncing = true;
-            // The checked state mirrors HiddenLayers only. The layer's own IsOn flag is not
+            // The checked state mirrors HiddenLayers only. The layer's own Visible flag is not
             // consulted here.
             try { for (int i = 0; i < _layerList.Items.Count; i++) _layerList.SetItemChecked(i, !_drawing.HiddenLayers.Contains(global::System.Convert.ToString(_layerList.Items[i]))); }
             finally { _syncing = false; }
@@ -105,7 +105,7 @@ namespace CyveRel
                 AutoScaleMode = global::System.Windows.Forms.AutoScaleMode.None,
                 ClientSize = new global::System.Drawing.Size(1, 1)
             };
-            // Embedded mode is set before the view is added to the host.
+            // CommandMode is set before the view is added to the host.
             View = new DrawingView(source, scene) { CommandMode = true };
             _host.Controls.Add(View);
             _host.Show();
@@ -232,7 +232,7 @@ namespace CyveRel
         /// <summary>主题有变化时才重建视图资源；同时按工具切换光标。</summary>
         public void SetTheme(bool white, bool classic, bool monochrome, string tool)
         {
-            // RefreshTheme rebuilds view resources, so it runs only when one of the three theme
+            // ClearCache rebuilds view resources, so it runs only when one of the three theme
             // flags actually differs.
             if (View.LightBackground != white || View.BlackBackground != classic || View.Monochrome != monochrome)
             {

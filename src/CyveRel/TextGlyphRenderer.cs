@@ -55,9 +55,9 @@ namespace CyveRel
                         double measuredWidth = measured.Width / 100f;
                         double measuredHeight = measured.Height / 100f;
                         double dx = e.HorizontalAlignment == 1 ? -measuredWidth / 2 : e.HorizontalAlignment == 2 ? -measuredWidth : 0;
-                        // MText Sx values 0, 1 and others mean top, middle and bottom. Single-line
+                        // MText VerticalAlignment values 0, 1 and others mean top, middle and bottom. Single-line
                         // text is first shifted up by the ascent so the baseline sits at 0, then
-                        // Sx 2 and 3 add 0.5 and 1.
+                        // VerticalAlignment 2 and 3 add 0.5 and 1.
                         double dy = e.IsMText ? e.VerticalAlignment == 0 ? 0 : e.VerticalAlignment == 1 ? -measuredHeight / 2 : -measuredHeight :
                             -fontSize * family.GetCellAscent(FontStyle.Regular) / family.GetEmHeight(FontStyle.Regular) +
                             (e.VerticalAlignment == 3 ? 1 : e.VerticalAlignment == 2 ? 0.5 : 0);
@@ -80,7 +80,7 @@ namespace CyveRel
         public static TextOutline GetOutline(CadEntity e)
         {
             // The outline is cached on the entity, so later changes to the entity's text fields
-            // are not seen until _TextOutline is cleared.
+            // are not seen until CachedOutline is cleared.
             if (e.CachedOutline != null) return e.CachedOutline;
             lock (_cache)
             {
@@ -105,7 +105,7 @@ namespace CyveRel
         /// <summary>
         /// Builds an outline from SHX contours in units of text height (1 = one em), with the
         /// baseline at y=0. Missing characters fall back to system-font paths in Fill. Returns null
-        /// for a non-SHX font when there is no TextMatrix, and callers must handle that.
+        /// for a non-SHX font when there is no TextBasis, and callers must handle that.
         /// </summary>
         public static TextOutline BuildOutline(CadEntity e)
         {
@@ -195,11 +195,11 @@ namespace CyveRel
                 }
                 width = Math.Max(width, lineX);
                 // The height is one line plus a line-space for each extra line. For example, 3
-                // lines at LineSpace 1.6 give 1 + 2×1.6 = 4.2.
+                // lines at LineSpacing 1.6 give 1 + 2×1.6 = 4.2.
                 outline.Width = width; outline.Height = 1 + (lineCount - 1) * lineSpace;
                 double dx = e.HorizontalAlignment == 1 ? -width / 2 : e.HorizontalAlignment == 2 ? -width : 0;
                 // The Y shift puts the top line's cap top, or the middle or bottom of the block,
-                // at the insert point, to match how Sx is read.
+                // at the insert point, to match how VerticalAlignment is read.
                 double dy = e.IsMText ? e.VerticalAlignment == 0 ? -1 : e.VerticalAlignment == 1 ? outline.Height / 2 - 1 : outline.Height - 1 :
                     e.VerticalAlignment == 3 ? -1 : e.VerticalAlignment == 2 ? -0.5 : 0;
                 if (dx != 0 || dy != 0)
@@ -227,7 +227,7 @@ namespace CyveRel
         public static double[] GlyphMatrix(CadEntity e)
         {
             if (e.TextBasis != null) return e.TextBasis;
-            // RotateAngle is in degrees. The columns give the glyph x-axis (scaled by height and
+            // Rotation is in degrees. The columns give the glyph x-axis (scaled by height and
             // width factor) and y-axis (scaled by height).
             double angle = e.Rotation*Math.PI/180;
             return new[] { Math.Cos(angle)*e.TextHeight*e.WidthFactor, Math.Sin(angle)*e.TextHeight*e.WidthFactor,

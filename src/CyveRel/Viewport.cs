@@ -99,7 +99,7 @@ namespace CyveRel
             {
                 if (!batch.Visible) continue;
                 if (Document.Layers.ContainsKey(batch.Layer) && !Document.Layers[batch.Layer].Visible) continue;
-                // Ancestors tagged with the space prefix hide the batch when their space differs
+                // ParentLayerNames tagged with the space prefix hide the batch when their space differs
                 // from the active space, with the prefix stripped. Any other ancestor is treated
                 // as a layer name and hides the batch when that layer is off.
                 if (batch.ParentLayerNames.Any(n => n.StartsWith("\u0001space:") ? n.Substring(7) != Document.CurrentSpace : (Document.Layers.ContainsKey(n) && !Document.Layers[n].Visible))) continue;
@@ -287,7 +287,7 @@ namespace CyveRel
                 foreach (var index in _prepared.QueryGroups(e.Bounds))
                 {
                     var batch = _prepared.Groups[index];
-                    // Batches are found by querying the tree with the entity bounds and then
+                    // Groups are found by querying the tree with the entity bounds and then
                     // matching by reference, so only batches that hold this exact record are
                     // rebuilt.
                     if (batch.Records.Any(item => ReferenceEquals(item.Entity, e))) dirty.Add(batch);
@@ -722,7 +722,7 @@ namespace CyveRel
                 // 依水平對齊把文字移到左 / 中 / 右。
                 var dx = e.HorizontalAlignment == 1 ? -size.Width / 2 : e.HorizontalAlignment == 2 ? -size.Width : 0;
                 // Non-paired text puts its baseline at the insertion point by subtracting the
-                // ascent. VAlign 2 and 3 then shift it down by half or all of the height.
+                // ascent. VerticalAlignment 2 and 3 then shift it down by half or all of the height.
                 var dy = e.IsMText
                     ? (e.VerticalAlignment == 0 ? 0F : e.VerticalAlignment == 1 ? -size.Height / 2 : -size.Height)
                     : -(scale * (f2.FontFamily.GetCellAscent(FontStyle.Regular) / (float)f2.FontFamily.GetEmHeight(FontStyle.Regular))) + (e.VerticalAlignment == 3 ? height : e.VerticalAlignment == 2 ? height / 2F : 0F);
