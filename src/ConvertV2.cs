@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-class ConvertV2{
+public class ConvertV2{
 static bool _compact,_packStyles;
 static object Pt(CyveRel.CadPoint p){
   return new double[]{p.X,p.Y};
