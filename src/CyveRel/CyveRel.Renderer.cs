@@ -63,7 +63,7 @@ foreach(var e in Entities){if(e.Points.Count==0)continue;if(e.EntityType=="IMAGE
 // IMAGE entities are written back from their stored group codes, with only the insertion point and
 // the U vector replaced: codes 10/20 take Points[2] and codes 11/21 take Points[1].
 foreach(var kv in e.RawCodes){if(kv.Key==10)p(10,e.Points[2].X);else if(kv.Key==20)p(20,e.Points[2].Y);else if(kv.Key==11)p(11,e.Points[1].X);else if(kv.Key==21)p(21,e.Points[1].Y);else p(kv.Key,kv.Value);}continue;}
-if(e.EntityType=="POINT"){p(0,"POINT");p(8,e.Layer);p(420,CadColorUtil.ToRgb(e.DisplayColor));p(10,e.Points[0].X);p(20,e.Points[0].Y);continue;}
+if(e.EntityType=="POINT"){p(0,"POINT");p(8,e.Layer);p(420,CadColorUtil.ToRgb(e.DisplayColor));if(!e.Visible||e.OwnerLayers.Any(l=>Layers.ContainsKey(l)&&!Layers[l].Visible))p(60,1);p(10,e.Points[0].X);p(20,e.Points[0].Y);continue;}
 if(e.EntityType=="FILL"||e.EntityType=="HATCH"){p(0,"HATCH");p(100,"AcDbEntity");p(8,e.Layer);p(420,CadColorUtil.ToRgb(e.DisplayColor));if(!e.Visible||e.OwnerLayers.Any(l=>Layers.ContainsKey(l)&&!Layers[l].Visible))p(60,1);p(100,"AcDbHatch");p(10,0);p(20,0);p(30,0);p(210,0);p(220,0);p(230,1);p(2,e.EntityType=="FILL"?"SOLID":e.HatchPattern);p(70,e.EntityType=="FILL"?1:0);p(71,0);p(91,e.Loops.Count);
 foreach(var loop in e.Loops){p(92,2);p(72,0);p(73,1);p(93,loop.Count);foreach(var v in loop){p(10,v.X);p(20,v.Y);}p(97,0);}p(75,e.HatchStyle);p(76,0);
 if(e.EntityType=="HATCH"){p(52,0);p(41,1);p(77,0);p(78,e.PatternLines.Count);foreach(var d in e.PatternLines){p(53,Math.Atan2(d.Direction.Y,d.Direction.X)*180/Math.PI);p(43,d.Origin.X);p(44,d.Origin.Y);p(45,d.Offset.X);p(46,d.Offset.Y);p(79,d.Dashes.Length);foreach(var gap in d.Dashes)p(49,gap);}}
