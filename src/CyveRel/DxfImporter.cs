@@ -762,10 +762,13 @@ namespace CyveRel {
                         e.Points[0] = r.point(11);
                     }
                     // Fit alignment (4) is drawn as centered on the middle, with the fit flag set.
+                    // Other modes above 2 are drawn left-aligned, from the first point (10) when
+                    // there is no vertical alignment.
                     if (e.HorizontalAlignment == 4) {
                         e.Fit = true; e.HorizontalAlignment = 1; e.VerticalAlignment = 2;
                     } else if (e.HorizontalAlignment > 2) {
                         issue("文字水平对齐模式异常，已按左对齐处理。"); e.HorizontalAlignment = 0;
+                        e.Points[0] = r.point(e.VerticalAlignment == 0 ? 10 : 11);
                     }
                     applyStyle(e, r.s(7, "Standard"));
                     applyGlyphs(e);
@@ -930,7 +933,8 @@ namespace CyveRel {
                         for (int i = 0; i < bytes.Length; i++) { bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16); }
                         CadEntity e = new CadEntity { EntityType = "IMAGE", ImageData = OleImageDecoder.FindPackedDib(bytes) };
                         CadPoint a = r.point(10), b = r.point(11);
-                        // Points are stored as top-left, bottom-right, bottom-left.
+                        // 10 is the top-left and 11 the bottom-right corner. Points are stored as bottom-left,
+                        // bottom-right, top-left, the order IMAGE uses.
                         e.Points.AddRange(new[] { new CadPoint(a.X, b.Y), b, a }); e.RawCodes = r.values.Where(p => p.c != 5 && p.c != 330).Select(p => new KeyValuePair<int, string>(p.c, p.v)).ToList(); e.RawCodes.Insert(0, new KeyValuePair<int, string>(0, "OLE2FRAME")); return e;
                     } catch (Exception ex) { warn("WMF OLE image unavailable: " + ex.Message); return null; }
                 } else if (r.type == "IMAGE") {
