@@ -96,7 +96,18 @@ namespace CyveRel
                     return null;
                 }
                 ShxFont font;
-                _shxFonts.TryGetValue(path, out font);
+                if (!_shxFonts.TryGetValue(path, out font))
+                {
+                    try
+                    {
+                        font = ShxFont.Load(path);
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace(path + ": " + ex.Message);
+                    }
+                    _shxFonts[path] = font;
+                }
                 return font;
             }
         }
