@@ -112,7 +112,7 @@ namespace CyveRel
                 glyph = new ShxGlyph();
                 Pen pen = new Pen(glyph.Contours);
                 Draw(shape, pen, 0);
-                pen.Jump(pen.X, pen.Y);
+                pen.Jump(pen.X, pen.Y); // ends the last polyline
                 glyph.Advance = pen.X;
             }
             _glyphs[ch] = glyph;

@@ -13,12 +13,12 @@ namespace CyveRel.Tests
     /// The fonts are found through the drawing folder, which is shared by the whole process, so
     /// these tests do not run beside others.
     /// </summary>
-    [CollectionDefinition("DrawingFolder", DisableParallelization = true)]
-    public class DrawingFolderCollection
+    [CollectionDefinition("ShxDrawingFolder", DisableParallelization = true)]
+    public class ShxDrawingFolderCollection
     {
     }
 
-    [Collection("DrawingFolder")]
+    [Collection("ShxDrawingFolder")]
     public class ShxFontTests
     {
         /// <summary>A shape: its name, a 0, then the spec bytes (negative ones as signed bytes).</summary>
@@ -73,8 +73,9 @@ namespace CyveRel.Tests
                 ['V'] = Shape("", 1, 14, 0x44, 0x20, 15, 0x24, 0),
                 // The manual's fractional arc from 55 to 95 degrees, radius 3.
                 ['C'] = Shape("", 1, 11, 56, 28, 0, 3, 0x12, 0),
-                // A half circle up to (0,10) bulging right, then a run of one bulging back left.
-                ['B'] = Shape("", 1, 12, 0, 10, 127, 13, 0, -10, 127, 0, 0, 0),
+                // A half circle up to (0,10) bulging right, then a run of one arc back, bulging
+                // left by 64/127 of half the chord.
+                ['B'] = Shape("", 1, 12, 0, 10, 127, 13, 0, -10, 64, 0, 0, 0),
             };
         }
 
@@ -125,11 +126,11 @@ namespace CyveRel.Tests
             Assert.Equal(3 * (Math.Cos(b) - Math.Cos(a)), end.X, 1);
             Assert.Equal(3 * (Math.Sin(b) - Math.Sin(a)), end.Y, 1);
 
-            string bulges = Text(font.GetGlyph('B').Contours.Single());
-            Assert.Contains(" 5,5 ", bulges);
-            Assert.Contains(" 0,10 ", bulges);
-            Assert.Contains(" -5,5 ", bulges);
-            Assert.EndsWith(" 0,0", bulges);
+            CadPoint[] bulges = font.GetGlyph('B').Contours.Single();
+            Assert.Contains(" 5,5 ", Text(bulges));
+            Assert.Contains(" 0,10 ", Text(bulges));
+            Assert.EndsWith(" 0,0", Text(bulges));
+            Assert.Contains(bulges, p => p.X < -2.4 && p.X > -2.52);
 
             Assert.Null(font.GetGlyph('Z'));
         }
