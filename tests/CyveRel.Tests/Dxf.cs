@@ -3,6 +3,9 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 
+// The converter and the font lookup keep process-wide state, as the program does, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CyveRel.Tests
 {
     /// <summary>

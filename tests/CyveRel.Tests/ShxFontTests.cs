@@ -9,16 +9,6 @@ using Xunit;
 
 namespace CyveRel.Tests
 {
-    /// <summary>
-    /// The fonts are found through the drawing folder, which is shared by the whole process, so
-    /// these tests do not run beside others.
-    /// </summary>
-    [CollectionDefinition("ShxDrawingFolder", DisableParallelization = true)]
-    public class ShxDrawingFolderCollection
-    {
-    }
-
-    [Collection("ShxDrawingFolder")]
     public class ShxFontTests
     {
         /// <summary>A shape: its name, a 0, then the spec bytes (negative ones as signed bytes).</summary>
