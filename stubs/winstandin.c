@@ -83,9 +83,19 @@ static Window parent_of(Window w)
     return parent == root ? 0 : parent;
 }
 
-/* Formats chosen by SetPixelFormat, by window (a window's format is set once); the slot of a
-   window that is gone is taken again. */
-static struct { Window window; int format; } formats[256];
+/* A Mono control's handle is the only child of an outer X window that Mono keeps, moves and
+   watches (its size reaches the control from that window's ConfigureNotify): the window calls
+   reparent, move, size and raise that outer window, as Windows moves the one window it has. */
+static Window outer_of(Window w)
+{
+    Window p = parent_of(w);
+    return p ? p : w;
+}
+
+/* Formats chosen by SetPixelFormat, by window (a window's format is set once), with the size
+   the window had when its context was last made current; the slot of a window that is gone is
+   taken again. */
+static struct { Window window; int format, width, height; } formats[256];
 
 static int format_slot(Window w)
 {
@@ -146,6 +156,8 @@ int SetPixelFormat(void *dc, int format, const PIXELFORMATDESCRIPTOR *pfd)
     int i = format_slot((Window)dc);
     if (i < 0 || (formats[i].window == (Window)dc && formats[i].format != format))
         return 0;
+    if (formats[i].window != (Window)dc)
+        formats[i].width = formats[i].height = 0;
     formats[i].window = (Window)dc;
     formats[i].format = format;
     return 1;
@@ -168,11 +180,25 @@ void *wglCreateContext(void *dc)
     return context;
 }
 
+/* WGL draws at a window's new size at once; Mesa's software renderer takes it at the next
+   swap. So when a context is made current on a window whose size has changed since the last
+   time, the buffers are swapped once first (the frame shown before is shown again). */
 int wglMakeCurrent(void *dc, void *context)
 {
+    XWindowAttributes a;
+    int i;
     if (!dpy())
         return 0;
-    return glXMakeCurrent(display, context ? (Window)dc : None, (GLXContext)context);
+    int ok = glXMakeCurrent(display, context ? (Window)dc : None, (GLXContext)context);
+    if (ok && context && attributes((Window)dc, &a) && (i = format_slot((Window)dc)) >= 0
+        && formats[i].window == (Window)dc)
+    {
+        if (formats[i].width && (formats[i].width != a.width || formats[i].height != a.height))
+            glXSwapBuffers(display, (Window)dc);
+        formats[i].width = a.width;
+        formats[i].height = a.height;
+    }
+    return ok;
 }
 
 int wglDeleteContext(void *context)
@@ -194,21 +220,23 @@ int SwapBuffers(void *dc)
 void *SetParent(void *child, void *parent)
 {
     XWindowAttributes a;
-    Window old = parent_of((Window)child);
+    Window outer = outer_of((Window)child);
+    Window old = parent_of(outer);
     Window to = parent ? (Window)parent : DefaultRootWindow(display);
-    if (!attributes((Window)child, &a))
+    if (!attributes(outer, &a))
         return NULL;
-    XReparentWindow(display, (Window)child, to, 0, 0);
+    XReparentWindow(display, outer, to, 0, 0);
     XSync(display, False);
     return (void *)(old ? old : DefaultRootWindow(display));
 }
 
 void *GetParent(void *hwnd)
 {
-    return (void *)parent_of((Window)hwnd);
+    return (void *)parent_of(outer_of((Window)hwnd));
 }
 
-/* Only GW_CHILD is asked for: the topmost child (XQueryTree lists children bottom to top). */
+/* Only GW_CHILD is asked for: the topmost child (XQueryTree lists children bottom to top), as
+   the handle inside its outer window. */
 void *GetWindow(void *hwnd, unsigned int command)
 {
     Window root, parent, *children, top = 0;
@@ -221,6 +249,13 @@ void *GetWindow(void *hwnd, unsigned int command)
         top = children[count - 1];
     if (children)
         XFree(children);
+    if (top && XQueryTree(display, top, &root, &parent, &children, &count))
+    {
+        if (count == 1)
+            top = children[0];
+        if (children)
+            XFree(children);
+    }
     return (void *)top;
 }
 
@@ -241,7 +276,7 @@ int MoveWindow(void *hwnd, int x, int y, int width, int height, int repaint)
     XWindowAttributes a;
     if (!attributes((Window)hwnd, &a))
         return 0;
-    XMoveResizeWindow(display, (Window)hwnd, x, y, width, height);
+    XMoveResizeWindow(display, outer_of((Window)hwnd), x, y, width, height);
     XSync(display, False);
     return 1;
 }
@@ -250,15 +285,16 @@ int MoveWindow(void *hwnd, int x, int y, int width, int height, int repaint)
 int SetWindowPos(void *hwnd, void *after, int x, int y, int width, int height, unsigned int flags)
 {
     XWindowAttributes a;
-    if (!attributes((Window)hwnd, &a))
+    Window outer = outer_of((Window)hwnd);
+    if (!attributes(outer, &a))
         return 0;
     if (!(flags & SWP_NOMOVE))
-        XMoveWindow(display, (Window)hwnd, x, y);
+        XMoveWindow(display, outer, x, y);
     if (!(flags & SWP_NOSIZE))
-        XResizeWindow(display, (Window)hwnd, width, height);
+        XResizeWindow(display, outer, width, height);
     if (flags & SWP_SHOWWINDOW)
-        XMapWindow(display, (Window)hwnd);
-    XRaiseWindow(display, (Window)hwnd);
+        XMapWindow(display, outer);
+    XRaiseWindow(display, outer);
     XSync(display, False);
     return 1;
 }
