@@ -188,9 +188,9 @@ namespace CyveRel
                             var b = i.Bounds;
                             if (b.Right < area.Value.Left || b.Left > area.Value.Right ||
                                 b.Bottom < area.Value.Top || b.Top > area.Value.Bottom) return false;
-                            // Items also need at least two points, since a path figure needs a
-                            // segment.
-                            return Math.Max(b.Width, b.Height) * pixelScale >= 0.15 && i.Loop.Count > 1;
+                            // As for batches, pixelScale 0 turns the size check off. Items also
+                            // need at least two points, since a path figure needs a segment.
+                            return (pixelScale <= 0 || Math.Max(b.Width, b.Height) * pixelScale >= 0.15) && i.Loop.Count > 1;
                         }).GroupBy(i => i.Entity.DisplayColor.ToArgb()).ToArray();
                         var visiblePaths = new List<object>();
                         foreach (var group in visibleBatches)

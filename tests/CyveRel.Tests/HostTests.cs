@@ -151,10 +151,10 @@ namespace CyveRel.Tests
                 Assert.NotNull(shape["fill"] ?? shape["outline"]);
                 Assert.Equal(new object[] { 0, 100 }, ((object[])text["at"]).Select(v => (object)Convert.ToInt32(v)));
 
-                // An area query over everything (at one pixel a unit) keeps the three; with layer B
-                // hidden, its batch drops out.
+                // An area query over everything (pixelScale 0: no size cut) keeps the three; with
+                // layer B hidden, its batch drops out.
                 var area = new CadRect(-50, -50, 400, 200);
-                Func<string[]> layers = () => ((object[])Map(viewport.RenderPayload(area, 1))["batches"]).Cast<Dictionary<string, object>>().Select(b => (string)b["layer"]).ToArray();
+                Func<string[]> layers = () => ((object[])Map(viewport.RenderPayload(area))["batches"]).Cast<Dictionary<string, object>>().Select(b => (string)b["layer"]).ToArray();
                 Assert.Equal(new[] { "A", "B", "T" }, layers());
                 viewport.HiddenLayers.Add("B");
                 Assert.Equal(new[] { "A", "T" }, layers());
