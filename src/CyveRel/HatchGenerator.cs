@@ -26,8 +26,8 @@ namespace CyveRel
         /// <summary>
         /// Pattern strokes of every line family inside the boundary loops (even-odd) and the area.
         /// A positive scale (pixels per unit) draws only every n-th line where lines would lie
-        /// closer than MinPixels, and dashes whose period is that fine as a solid line; zero is full
-        /// detail. More segments and dots than the budget throw InvalidOperationException.
+        /// closer than MinPixels, and dashes whose period is that fine, or that would need more strokes
+        /// than the budget in the area, as a solid line; zero is full detail. More segments and dots than the budget throw InvalidOperationException.
         /// </summary>
         public static HatchStrokes Generate(CadEntity entity, CadRect area, double scale, int budget)
         {
@@ -57,11 +57,13 @@ namespace CyveRel
                         high = Math.Max(high, Dot(b, n));
                     }
                 }
-                double areaLow = double.MaxValue, areaHigh = double.MinValue;
+                double areaLow = double.MaxValue, areaHigh = double.MinValue, alongLow = double.MaxValue, alongHigh = double.MinValue;
                 foreach (CadPoint corner in new[] { new CadPoint(area.Left, area.Top), new CadPoint(area.Right, area.Top), new CadPoint(area.Left, area.Bottom), new CadPoint(area.Right, area.Bottom) })
                 {
                     areaLow = Math.Min(areaLow, Dot(Sub(corner, o), n));
                     areaHigh = Math.Max(areaHigh, Dot(Sub(corner, o), n));
+                    alongLow = Math.Min(alongLow, Dot(Sub(corner, o), d));
+                    alongHigh = Math.Max(alongHigh, Dot(Sub(corner, o), d));
                 }
                 low = Math.Max(low, areaLow);
                 high = Math.Min(high, areaHigh);
@@ -70,6 +72,10 @@ namespace CyveRel
                 // Lines kept at a coarse scale are the multiples of every, so they stay put while panning.
                 long first = (long)Math.Ceiling(Math.Min(low / spacing, high / spacing) / every) * every;
                 long last = (long)Math.Floor(Math.Max(low / spacing, high / spacing));
+                // At a view scale, dashes that would need more strokes in the area than the budget
+                // are too fine to draw there one by one, so the family is drawn solid.
+                if (!solid && scale > 0)
+                    solid = ((last - first) / every + 1) * (alongHigh - alongLow) / period * line.Dashes.Count(x => x >= 0) > budget;
                 for (long k = first; k <= last; k += every)
                 {
                     double v = k * spacing;

@@ -106,6 +106,12 @@ namespace CyveRel.Tests
             HatchStrokes coarse = HatchGenerator.Generate(e, area, 0.5, 30000);
             Assert.InRange(fine.Segments.Count / 2, 1, 30000);
             Assert.InRange(coarse.Segments.Count, 1, fine.Segments.Count - 1);
+
+            // The GL view asks each frame at its own scale, with no retry: a dense dashed family
+            // over a 1100 x 750 pixel view stays within the budget at every zoom.
+            CadEntity dashed = Hatched(45, 3.11, new[] { 3.175, -1.5875 }, Square(0, 0, 1000000));
+            foreach (double zoom in new[] { 0.9, 1.0, 1.3, 1.35, 2.0 })
+                HatchGenerator.Generate(dashed, new CadRect(500000, 500000, 1100 / zoom, 750 / zoom), zoom, 30000);
         }
 
         private static object[] HatchGroups(string pattern, double size)
