@@ -26,8 +26,9 @@ namespace CyveRel
         /// <summary>
         /// Pattern strokes of every line family inside the boundary loops (even-odd) and the area.
         /// A positive scale (pixels per unit) draws only every n-th line where lines would lie
-        /// closer than MinPixels, and dashes whose period is that fine, or that would need more strokes
-        /// than the budget in the area, as a solid line; zero is full detail. More segments and dots than the budget throw InvalidOperationException.
+        /// closer than MinPixels, and dashes whose period is that fine, or that would need more
+        /// strokes than the budget in the area, as a solid line; zero is full detail. More segments
+        /// and dots than the budget throw InvalidOperationException.
         /// </summary>
         public static HatchStrokes Generate(CadEntity entity, CadRect area, double scale, int budget)
         {
