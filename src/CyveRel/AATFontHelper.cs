@@ -27,6 +27,10 @@ namespace CyveRel
         private static readonly Dictionary<string, PrivateFontCollection> _files = new Dictionary<string, PrivateFontCollection>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, ShxFont> _shxFonts = new Dictionary<string, ShxFont>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, FontFamily> _families = new Dictionary<string, FontFamily>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Paths found (or null) for a file name, or for "|" and a family, in this drawing's folders.
+        /// </summary>
+        private static readonly Dictionary<string, string> _found = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public static string FontsFolder
         {
@@ -39,6 +43,9 @@ namespace CyveRel
             {
                 _drawingFolder = string.IsNullOrEmpty(path) ? "" : Path.GetDirectoryName(Path.GetFullPath(path)) ?? "";
                 _trace.Clear();
+                // What was found, or missed, beside another drawing does not hold for this one.
+                _families.Clear();
+                _found.Clear();
             }
         }
 
@@ -136,16 +143,19 @@ namespace CyveRel
             }
             if (string.IsNullOrWhiteSpace(family))
                 return null;
-            foreach (string folder in Folders())
+            return Cached("|" + family, () =>
             {
-                foreach (string path in Directory.GetFiles(folder).Where(IsTrueType).OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
+                foreach (string folder in Folders())
                 {
-                    PrivateFontCollection fonts = Load(path);
-                    if (fonts != null && fonts.Families.Any(f => string.Equals(f.Name, family, StringComparison.OrdinalIgnoreCase)))
-                        return path;
+                    foreach (string path in Directory.GetFiles(folder).Where(IsTrueType).OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
+                    {
+                        PrivateFontCollection fonts = Load(path);
+                        if (fonts != null && fonts.Families.Any(f => string.Equals(f.Name, family, StringComparison.OrdinalIgnoreCase)))
+                            return path;
+                    }
                 }
-            }
-            return null;
+                return null;
+            });
         }
 
         public static object ReportJson()
@@ -201,17 +211,34 @@ namespace CyveRel
 
         private static string Find(string name)
         {
-            foreach (string folder in Folders())
+            return Cached(name, () =>
             {
-                string path = Path.Combine(folder, name);
-                if (File.Exists(path))
-                    return path;
-                // Drawings name fonts without regard to case.
-                string match = Directory.GetFiles(folder).FirstOrDefault(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase));
-                if (match != null)
-                    return match;
+                foreach (string folder in Folders())
+                {
+                    string path = Path.Combine(folder, name);
+                    if (File.Exists(path))
+                        return path;
+                    // Drawings name fonts without regard to case.
+                    string match = Directory.GetFiles(folder).FirstOrDefault(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase));
+                    if (match != null)
+                        return match;
+                }
+                return null;
+            });
+        }
+
+        /// <summary>
+        /// The importer asks for each text's font: the folders are searched once a drawing.
+        /// </summary>
+        private static string Cached(string key, Func<string> find)
+        {
+            lock (_lock)
+            {
+                string path;
+                if (!_found.TryGetValue(key, out path))
+                    _found[key] = path = find();
+                return path;
             }
-            return null;
         }
 
         private static PrivateFontCollection Load(string path)
