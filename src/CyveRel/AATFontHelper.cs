@@ -83,7 +83,7 @@ namespace CyveRel
                 if (result == null && string.Equals(family, DefaultFace, StringComparison.OrdinalIgnoreCase))
                     result = FontFamily.GenericSansSerif;
                 if (result == null)
-                    Trace("缺少字体 " + (string.IsNullOrEmpty(file) ? family : file));
+                    Trace("缺少字体 " + (IsTrueType(file) && FindFont(file, "") == null ? file : family));
                 _families[key] = result;
                 return result;
             }

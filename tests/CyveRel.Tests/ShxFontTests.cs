@@ -213,6 +213,10 @@ namespace CyveRel.Tests
             var json = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(output));
             var text = ((object[])json["entities"]).Cast<Dictionary<string, object>>().Single();
             Assert.Equal(false, text["fontSubstituted"]);
+            // The found .shx is not reported; the face for fallback glyphs, which is missing, is.
+            var missing = (object[])((Dictionary<string, object>)json["fontInventory"])["missing"];
+            Assert.DoesNotContain("缺少字体 convert.shx", missing);
+            Assert.Contains("缺少字体 SimSun", missing);
             // L spans 0..0.6 by 0..1 and O's circle 0.8..1.4 by 0.2..0.8 of the height 2.
             var extents = (Dictionary<string, object>)json["extents"];
             Assert.Equal(new[] { 10.0, 20.0 }, ((object[])extents["min"]).Select(v => Math.Round(System.Convert.ToDouble(v), 9)));
