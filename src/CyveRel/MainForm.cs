@@ -64,9 +64,16 @@ namespace CyveRel
         {
             _view.ClearCache();
             _syncing = true;
-            // The checked state mirrors HiddenLayers only. The layer's own Visible flag is not
-            // consulted here.
-            try { for (int i = 0; i < _layerList.Items.Count; i++) _layerList.SetItemChecked(i, !_drawing.HiddenLayers.Contains(global::System.Convert.ToString(_layerList.Items[i]))); }
+            // As in the constructor, an item is checked when its layer is on and not in HiddenLayers.
+            try
+            {
+                for (int i = 0; i < _layerList.Items.Count; i++)
+                {
+                    string name = global::System.Convert.ToString(_layerList.Items[i]);
+                    CadLayerInfo layer;
+                    _layerList.SetItemChecked(i, (!_drawing.Document.Layers.TryGetValue(name, out layer) || layer.Visible) && !_drawing.HiddenLayers.Contains(name));
+                }
+            }
             finally { _syncing = false; }
             _view.Invalidate();
         }
