@@ -36,7 +36,7 @@ public void ReplaceScene(RenderCache prepared){ClearCache();if(_hglrc!=IntPtr.Ze
 /// List keys whose key/64 equals a batch index belong to that batch at any level. Its LOD chain is
 /// dropped whole so it rebuilds consistently.
 /// </summary>
-public void InvalidateEntities(IEnumerable<CadEntity> changed){_callLists=null;_viewCache.Clear();if(_hglrc==IntPtr.Zero)return;NativeMethods.wglMakeCurrent(_hdc,_hglrc);foreach(var en in changed)foreach(int index in _prepared.QueryGroups(en.Bounds))foreach(long key in _batchLists.Keys.Where(k=>k/64==index).ToArray()){var old=_batchLists[key];if(old.Batch.Records.Any(i=>ReferenceEquals(i.Entity,en))){NativeMethods.glDeleteLists(old.ListId,1);_batchLists.Remove(key);_lodChains.Remove(index);}}Invalidate();}
+public void InvalidateEntities(IEnumerable<CadEntity> changed){_callLists=null;_viewCache.Clear();if(_hglrc==IntPtr.Zero)return;NativeMethods.wglMakeCurrent(_hdc,_hglrc);foreach(var en in changed){uint tex;if(_textures.TryGetValue(en,out tex)){NativeMethods.glDeleteTextures(1,ref tex);_textures.Remove(en);}foreach(int index in _prepared.QueryGroups(en.Bounds))foreach(long key in _batchLists.Keys.Where(k=>k/64==index).ToArray()){var old=_batchLists[key];if(old.Batch.Records.Any(i=>ReferenceEquals(i.Entity,en))){NativeMethods.glDeleteLists(old.ListId,1);_batchLists.Remove(key);_lodChains.Remove(index);}}}Invalidate();}
 /// <summary>
 /// Requests a double-buffered RGBA pixel format with 24-bit depth and 8-bit stencil; the stencil is
 /// needed by ApplyClip. Any failure releases partial GL state before rethrowing.
@@ -138,7 +138,7 @@ var batch=_prepared.Groups[index];
 // textures while another list is being compiled is not allowed.
 if(!batch.Stroked)foreach(var item in batch.Records){if(item.Entity.EntityType=="TEXT")GetGlyphList(item.Entity);else if(item.Entity.EntityType=="IMAGE"||item.Entity.IsGradient)GetTexture(item.Entity);}
 uint id=NativeMethods.glGenLists(1);if(id==0)throw new InvalidOperationException(_aad5c5981876bc7._s38);
-cached=new CachedList{ListId=id,Batch=batch,LastUse=++_useCounter};
+cached=new CachedList{ListId=id,Batch=batch,LastUse=++_useCounter};bool compiled=false;
 NativeMethods.glNewList(id,0x1300);
 // Geometry is stored relative to the batch origin and translated back. This keeps float vertex
 // data precise for large world coordinates.
@@ -164,8 +164,8 @@ else if(type=="HATCH"&&!item.DynamicPattern){NativeMethods.glPushMatrix();Native
 NativeMethods.glPopMatrix();
 // Text, images and gradients are drawn after the pop, in world coordinates, because their own
 // transforms and points are not relative to the origin.
-if(!batch.Stroked)foreach(var item in batch.Records){var en=item.Entity;if(!en.Visible)continue;if(en.EntityType=="TEXT")DrawText(en);else if(en.EntityType=="IMAGE")DrawImage(en);else if(en.IsGradient)DrawGradient(en);}}
-finally{NativeMethods.glEndList();}
+if(!batch.Stroked)foreach(var item in batch.Records){var en=item.Entity;if(!en.Visible)continue;if(en.EntityType=="TEXT")DrawText(en);else if(en.EntityType=="IMAGE")DrawImage(en);else if(en.IsGradient)DrawGradient(en);}compiled=true;}
+finally{NativeMethods.glEndList();if(!compiled)NativeMethods.glDeleteLists(id,1);}
 _batchLists[key]=cached;ListBuildCount++;return cached;}
 private static void AddVertex(List<float> data,CadPoint p,CadPoint origin,Color c){data.Add((float)(p.X-origin.X));data.Add((float)(p.Y-origin.Y));data.Add(c.R/255f);data.Add(c.G/255f);data.Add(c.B/255f);}
 /// <summary>

@@ -15,25 +15,28 @@ namespace CyveRel.Tests
         private static readonly byte[] Red = { 255, 0, 0 }, Green = { 0, 255, 0 }, White = { 255, 255, 255 };
         private static readonly byte[] Background = { 7, 13, 23 }, DarkenedWhite = { 32, 40, 48 };
 
-        /// <summary>A solid HATCH square of the given size with its lower left corner at (x, 0).</summary>
-        private static Dxf Square(Dxf dxf, string layer, double x, double size)
+        /// <summary>A solid HATCH square of the given size with its lower left corner at (x, 0), then more codes.</summary>
+        private static Dxf Square(Dxf dxf, string layer, double x, double size, params object[] more)
         {
-            return dxf.Add("HATCH", 8, layer, 10, 0.0, 20, 0.0, 30, 0.0, 2, "SOLID", 70, 1, 71, 0, 91, 1, 92, 1, 93, 4,
+            return dxf.Add("HATCH", new object[] { 8, layer, 10, 0.0, 20, 0.0, 30, 0.0, 2, "SOLID", 70, 1, 71, 0, 91, 1, 92, 1, 93, 4,
                 72, 1, 10, x, 20, 0.0, 11, x + size, 21, 0.0,
                 72, 1, 10, x + size, 20, 0.0, 11, x + size, 21, size,
                 72, 1, 10, x + size, 20, size, 11, x, 21, size,
-                72, 1, 10, x, 20, size, 11, x, 21, 0.0, 97, 0, 75, 0, 76, 1, 98, 0);
+                72, 1, 10, x, 20, size, 11, x, 21, 0.0, 97, 0, 75, 0, 76, 1, 98, 0 }.Concat(more).ToArray());
         }
 
         /// <summary>
-        /// Red square on SQ at 0..100, green on KEEP at 200..300, white on PALE at 400..500.
+        /// The given drawing, or red square on SQ at 0..100, green on KEEP at 200..300, white on PALE at 400..500.
         /// </summary>
-        private static MainForm OpenViewer()
+        private static MainForm OpenViewer(out Viewport viewport, Dxf dxf = null)
         {
-            var dxf = new Dxf().Section("TABLES").Add("TABLE", 2, "LAYER")
-                .Layer("SQ", 1).Layer("KEEP", 3).Layer("PALE", 7).Add("ENDTAB").EndSection().Section("ENTITIES");
-            Square(Square(Square(dxf, "SQ", 0, 100), "KEEP", 200, 100), "PALE", 400, 100).EndSection();
-            var viewport = new Viewport { Document = CadDocument.Load(dxf.Save(Dxf.TempFolder())) };
+            if (dxf == null)
+            {
+                dxf = new Dxf().Section("TABLES").Add("TABLE", 2, "LAYER")
+                    .Layer("SQ", 1).Layer("KEEP", 3).Layer("PALE", 7).Add("ENDTAB").EndSection().Section("ENTITIES");
+                Square(Square(Square(dxf, "SQ", 0, 100), "KEEP", 200, 100), "PALE", 400, 100).EndSection();
+            }
+            viewport = new Viewport { Document = CadDocument.Load(dxf.Save(Dxf.TempFolder())) };
             var form = new MainForm(viewport, viewport.Prepared);
             bool fitted = false;
             form.View.CameraChanged += () => fitted = true;
@@ -74,7 +77,7 @@ namespace CyveRel.Tests
         [Fact]
         public void ViewerDrawsTheDrawingFittedInTheGlView()
         {
-            using (var form = OpenViewer())
+            using (var form = OpenViewer(out _))
             {
                 var view = form.View;
                 byte[] pixels = view.CapturePixels();
@@ -92,7 +95,7 @@ namespace CyveRel.Tests
         [Fact]
         public void UntickingALayerInTheListHidesItAndTickingShowsIt()
         {
-            using (var form = OpenViewer())
+            using (var form = OpenViewer(out var viewport))
             {
                 var view = form.View;
                 var list = Find<CheckedListBox>(form);
@@ -104,13 +107,35 @@ namespace CyveRel.Tests
 
                 list.SetItemChecked(index, true);
                 Assert.Equal(Red, ColorAt(view, view.CapturePixels(), 50, 50));
+
+                // A layer the LAYER table switches off shows unticked once the list is synced.
+                viewport.Document.Layers["KEEP"].Visible = false;
+                form.SyncLayers();
+                Assert.False(list.GetItemChecked(list.Items.IndexOf("KEEP")));
+                Assert.True(list.GetItemChecked(index));
+            }
+        }
+
+        [Fact]
+        public void AGradientEditedInPlaceIsRedrawnOnceInvalidated()
+        {
+            var dxf = new Dxf().Section("ENTITIES");
+            Square(dxf, "0", 0, 100, 450, 1, 470, "LINEAR", 421, 0xff0000, 421, 0xff0000).EndSection();
+            using (var form = OpenViewer(out var viewport, dxf))
+            {
+                var view = form.View;
+                Assert.Equal(Red, ColorAt(view, view.CapturePixels(), 50, 50));
+                CadEntity gradient = viewport.Document.Entities.Single();
+                gradient.GradientColors = new[] { 0x00ff00, 0x00ff00 };
+                view.InvalidateEntities(new[] { gradient });
+                Assert.Equal(Green, ColorAt(view, view.CapturePixels(), 50, 50));
             }
         }
 
         [Fact]
         public void WhiteBackgroundClearsToWhiteAndDarkensNearWhite()
         {
-            using (var form = OpenViewer())
+            using (var form = OpenViewer(out _))
             {
                 var view = form.View;
                 Find<CheckBox>(form).Checked = true;
@@ -127,7 +152,7 @@ namespace CyveRel.Tests
         [Fact]
         public void ClickSelectsTheEntityUnderItAndEscapeOrEmptyClickClears()
         {
-            using (var form = OpenViewer())
+            using (var form = OpenViewer(out _))
             {
                 var view = form.View;
                 Action<double, double> click = (x, y) =>
