@@ -87,7 +87,7 @@ namespace CyveRel
                 // The "outline|" prefix used by Layout keeps these keys apart from its entries in
                 // the shared cache.
                 string key = string.Join("|", e.FontFile, e.BigFontFile, e.FontName, (e.TextBasis != null).ToString(),
-                    e.Text, e.IsMText.ToString(), e.BoxWidth.ToString("R"), e.TextHeight.ToString("R"),
+                    e.Text, e.IsMText.ToString(), e.BoxWidth.ToString("R"), e.TextHeight.ToString("R"), e.WidthFactor.ToString("R"),
                     e.HorizontalAlignment.ToString(), e.VerticalAlignment.ToString(), e.LineSpacing.ToString("R"));
                 TextOutline result;
                 if (_cache.TryGetValue(key, out result))
@@ -117,7 +117,7 @@ namespace CyveRel
             if (shx == null && !e.FontFile.EndsWith(".shx", StringComparison.OrdinalIgnoreCase) && e.TextBasis == null) return null;
 
             double lineX = 0, lineY = 0, width = 0, lineSpace = e.LineSpacing;
-            double wrapWidth = e.IsMText && e.BoxWidth > 0 ? e.BoxWidth / e.TextHeight : double.PositiveInfinity;
+            double wrapWidth = e.IsMText && e.BoxWidth > 0 ? e.BoxWidth / (e.TextHeight * e.WidthFactor) : double.PositiveInfinity;
             int lineCount = 1;
             using (GraphicsPath textPath = new GraphicsPath())
             {

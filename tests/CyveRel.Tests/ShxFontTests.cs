@@ -195,6 +195,27 @@ namespace CyveRel.Tests
         }
 
         [Fact]
+        public void MTextInABlockStretchedInXWrapsAtItsBoxWidth()
+        {
+            string folder = Dxf.TempFolder();
+            Write(Path.Combine(folder, "wrap.shx"), "shapes", Letters());
+            string path = new Dxf()
+                .Section("TABLES").Add("TABLE", 2, "STYLE")
+                .Add("STYLE", 2, "SHX", 70, 0, 40, 0.0, 41, 1.0, 3, "wrap.shx", 4, "")
+                .Add("ENDTAB").EndSection()
+                .Section("BLOCKS").Add("BLOCK", 8, "0", 2, "W", 70, 0, 10, 0.0, 20, 0.0)
+                .Add("MTEXT", 8, "0", 10, 0.0, 20, 0.0, 40, 1.0, 41, 1.2, 1, "LL", 7, "SHX")
+                .Add("ENDBLK").EndSection()
+                .Section("ENTITIES").Add("INSERT", 8, "0", 2, "W", 10, 0.0, 20, 0.0, 41, 2.0, 42, 1.0)
+                .EndSection().Save(folder);
+
+            CadRect box = CadDocument.Load(path).Entities.Single().GeometryBounds;
+            // "LL" (1.4) is wider than its box (1.2), so the second L goes on a second line; both
+            // are drawn twice as wide.
+            Assert.Equal(new[] { 0.0, -2.2, 1.2, 0 }, new[] { box.Left, box.Top, box.Right, box.Bottom }.Select(v => Math.Round(v, 9)));
+        }
+
+        [Fact]
         public void ConvertDrawsShxTextFromTheFontBesideTheDrawing()
         {
             string folder = Dxf.TempFolder();
