@@ -953,7 +953,7 @@ namespace CyveRel
             EnsurePrepared();
             if (_surface == null || _surface.Width != Width || _surface.Height != Height)
             {
-                if (_surface != null) _surface.Dispose();
+                if (_surface != null) { _surface.Dispose(); _surface = null; }
                 if (Width <= 0 || Height <= 0) return;
                 _surface = new Bitmap(Width, Height);
             }

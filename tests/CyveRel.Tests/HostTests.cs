@@ -113,6 +113,31 @@ namespace CyveRel.Tests
         }
 
         [Fact]
+        public void ViewportPaintsAgainAfterShrinkingToNothing()
+        {
+            using (var form = Open(out var viewport, out _))
+            using (var shot = new Bitmap(500, 400))
+            {
+                Action paint = () =>
+                {
+                    using (var g = Graphics.FromImage(shot))
+                        typeof(Control).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(viewport,
+                            new object[] { new PaintEventArgs(g, new Rectangle(0, 0, 500, 400)) });
+                };
+                paint();
+                form.ClientSize = new Size(300, 400);
+                Assert.Equal(0, viewport.Width);
+                paint();
+                form.ClientSize = new Size(800, 400);
+                using (var g = Graphics.FromImage(shot))
+                    g.Clear(Color.Black);
+                paint();
+                // The first line (world y 0) is drawn again along row 200, in red.
+                Assert.Contains(Enumerable.Range(197, 7), y => shot.GetPixel(300, y).ToArgb() == Color.Red.ToArgb());
+            }
+        }
+
+        [Fact]
         public void BoxPickTakesWhatIsInsideOrWhatTheBoxCrosses()
         {
             using (var form = Open(out var viewport, out _))
