@@ -9,7 +9,7 @@ public int TrueColor=-1;public bool Visible=true;
 /// Lists and attributes get fresh copies so the two entities can be edited apart; other reference
 /// fields such as ImageData and TextBasis stay shared.
 /// </summary>
-public CadEntity Clone(){CadEntity a=(CadEntity)MemberwiseClone();a.Clips=new System.Collections.Generic.List<ClipBoundary>(Clips);a.Points=new System.Collections.Generic.List<CadPoint>(Points);a.OwnerLayers=new System.Collections.Generic.List<string>(OwnerLayers);a.Loops=Loops.Select(delegate(System.Collections.Generic.List<CadPoint> p){return new System.Collections.Generic.List<CadPoint>(p);}).ToList();a.PatternLines=PatternLines.Select(delegate(Hatch l){return l.Clone();}).ToList();return a;}
+public CadEntity Clone(){CadEntity a=(CadEntity)MemberwiseClone();a.Clips=new System.Collections.Generic.List<ClipBoundary>(Clips);a.Points=new System.Collections.Generic.List<CadPoint>(Points);a.OwnerLayers=new System.Collections.Generic.List<string>(OwnerLayers);a.Loops=Loops.Select(delegate(System.Collections.Generic.List<CadPoint> p){return new System.Collections.Generic.List<CadPoint>(p);}).ToList();a.PatternLines=PatternLines.Select(delegate(Hatch l){return l.Clone();}).ToList();if(RawCodes!=null)a.RawCodes=new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int,string>>(RawCodes);return a;}
 /// <summary>
 /// The copy keeps sharing Clips and OwnerLayers with the source; Loops and PatternLines are shared too when
 /// empty.

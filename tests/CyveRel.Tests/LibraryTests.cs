@@ -205,6 +205,8 @@ namespace CyveRel.Tests
             CadDocument original = CadDocument.Load(RichDrawing(folder));
             Assert.Equal(10, original.Entities.Count);
             string saved = Path.Combine(folder, "saved.dxf");
+            // A clone's OLE record is its own: clearing it leaves the original's to be saved.
+            original.Clone().Entities.Last().RawCodes.Clear();
 
             original.SaveDxf(saved);
             CadDocument reloaded = CadDocument.Load(saved);
