@@ -71,7 +71,7 @@ namespace CyveRel
             string temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 using (var writer = new BinaryWriter(File.Create(temporaryPath)))
                 {
                     writer.Write(Magic);
