@@ -194,15 +194,24 @@ namespace CyveRel.Tests
             Assert.Contains("文字样式 GONE 的 gone.shx" + UiText.ShxMissing, document.Messages);
         }
 
+        /// <summary>
+        /// Writes the regular font under that name beside a new drawing, whose STYLE table then
+        /// names it as style "SHX".
+        /// </summary>
+        private static Dxf ShxStyleDrawing(string folder, string fontFile)
+        {
+            Write(Path.Combine(folder, fontFile), "shapes", Letters());
+            return new Dxf()
+                .Section("TABLES").Add("TABLE", 2, "STYLE")
+                .Add("STYLE", 2, "SHX", 70, 0, 40, 0.0, 41, 1.0, 3, fontFile, 4, "")
+                .Add("ENDTAB").EndSection();
+        }
+
         [Fact]
         public void MTextInABlockStretchedInXWrapsAtItsBoxWidth()
         {
             string folder = Dxf.TempFolder();
-            Write(Path.Combine(folder, "wrap.shx"), "shapes", Letters());
-            string path = new Dxf()
-                .Section("TABLES").Add("TABLE", 2, "STYLE")
-                .Add("STYLE", 2, "SHX", 70, 0, 40, 0.0, 41, 1.0, 3, "wrap.shx", 4, "")
-                .Add("ENDTAB").EndSection()
+            string path = ShxStyleDrawing(folder, "wrap.shx")
                 .Section("BLOCKS").Add("BLOCK", 8, "0", 2, "W", 70, 0, 10, 0.0, 20, 0.0)
                 .Add("MTEXT", 8, "0", 10, 0.0, 20, 0.0, 40, 1.0, 41, 1.2, 1, "LL", 7, "SHX")
                 .Add("ENDBLK").EndSection()
@@ -219,11 +228,7 @@ namespace CyveRel.Tests
         public void ConvertDrawsShxTextFromTheFontBesideTheDrawing()
         {
             string folder = Dxf.TempFolder();
-            Write(Path.Combine(folder, "convert.shx"), "shapes", Letters());
-            string input = new Dxf()
-                .Section("TABLES").Add("TABLE", 2, "STYLE")
-                .Add("STYLE", 2, "SHX", 70, 0, 40, 0.0, 41, 1.0, 3, "convert.shx", 4, "")
-                .Add("ENDTAB").EndSection()
+            string input = ShxStyleDrawing(folder, "convert.shx")
                 .Section("ENTITIES")
                 .Add("TEXT", 8, "0", 10, 10.0, 20, 20.0, 40, 2.0, 1, "LO", 7, "SHX")
                 .EndSection().Save(folder);
