@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 namespace CyveRel {
 public sealed class DrawingView : Control {
-private readonly Viewport _document; private RenderCache _prepared; private IntPtr _hdc; private IntPtr _hglrc; private NativePolygonTesselator _tessellator;
+private readonly Viewport _viewport; private RenderCache _prepared; private IntPtr _hdc; private IntPtr _hglrc; private NativePolygonTesselator _tessellator;
 private readonly Dictionary<int,LodChain> _lodChains=new Dictionary<int,LodChain>();
 private readonly Dictionary<long,CachedList> _batchLists=new Dictionary<long,CachedList>();
 private readonly Dictionary<TextOutline,uint> _glyphLists=new Dictionary<TextOutline,uint>(); private readonly Dictionary<object,uint> _textures=new Dictionary<object,uint>();
@@ -19,9 +19,9 @@ public double QueryMs,BuildMs,DrawMs,SwapMs,LineBuildMs,TextBuildMs,OtherBuildMs
 public double DpiScale=1.0; public double Zoom{get;set;}=1.0; public string Tool="select"; public string GlInfo="",SlowestBatch=""; private string _visibleKey=""; private uint[] _callLists;
 private readonly List<CachedView> _viewCache=new List<CachedView>();private List<int> _hatchBatches; private CadRect _cachedBox; private int _cachedLevel; public CadPoint Center{get;set;} public double FrameMs{get;private set;}
 public event Action CameraChanged; public event Action<Exception> RenderFailed; public event Action<string,MouseEventArgs,int> Pointer; public event Action<KeyEventArgs,bool> Key;
-public bool IsPanning=>_panning; public string[] Layers=>_document.HiddenLayers.ToArray();
+public bool IsPanning=>_panning; public string[] Layers=>_viewport.HiddenLayers.ToArray();
 public bool IsReady=>_hglrc!=IntPtr.Zero;
-public DrawingView(Viewport document,RenderCache prepared){_document=document;_prepared=prepared;Dock=DockStyle.Fill;TabStop=true;SetStyle(ControlStyles.UserPaint|ControlStyles.Opaque|ControlStyles.AllPaintingInWmPaint,true);}
+public DrawingView(Viewport viewport,RenderCache prepared){_viewport=viewport;_prepared=prepared;Dock=DockStyle.Fill;TabStop=true;SetStyle(ControlStyles.UserPaint|ControlStyles.Opaque|ControlStyles.AllPaintingInWmPaint,true);}
 /// <summary>
 /// Sets class style 0x20 and window styles 0x02000000|0x04000000 on the window this control
 /// creates.
@@ -51,7 +51,7 @@ private void ReleaseGl(){_callLists=null;_viewCache.Clear();_lodChains.Clear();i
 /// <summary>
 /// Leaves a 50-pixel margin and guards against zero-size extents. Zoom never falls below 1e-7.
 /// </summary>
-public void ZoomExtents(){var ext=_document.ContentBounds();Center=new CadPoint(ext.Left+ext.Width/2,ext.Top+ext.Height/2);Zoom=Math.Max(1e-7,Math.Min(Math.Max(1,Width-50)/Math.Max(1e-9,ext.Width),Math.Max(1,Height-50)/Math.Max(1e-9,ext.Height)));RaiseCameraChanged();}
+public void ZoomExtents(){var ext=_viewport.ContentBounds();Center=new CadPoint(ext.Left+ext.Width/2,ext.Top+ext.Height/2);Zoom=Math.Max(1e-7,Math.Min(Math.Max(1,Width-50)/Math.Max(1e-9,ext.Width),Math.Max(1,Height-50)/Math.Max(1e-9,ext.Height)));RaiseCameraChanged();}
 public CadPoint ScreenToWorld(Point p){return new CadPoint(Center.X+(p.X-Width*0.5)/Zoom,Center.Y-(p.Y-Height*0.5)/Zoom);}
 /// <summary>
 /// Keeps the world point under the cursor fixed while zooming. Zoom is clamped to 1e-7..100000.
@@ -68,7 +68,7 @@ protected override void OnMouseDown(MouseEventArgs e){Focus();
 // Middle button, right button outside command mode, or left button with Space held or the pan tool
 // starts panning. Panning uses the camera captured at press time.
 if(e.Button==MouseButtons.Middle||(!CommandMode&&e.Button==MouseButtons.Right)||(e.Button==MouseButtons.Left&&(_spaceDown||Tool=="pan"))){_panning=true;_panStart=e.Location;_panCenter=Center;Capture=true;Cursor=Cursors.Hand;}
-else{Capture=true;int id=0;if(e.Button==MouseButtons.Left&&Tool=="select"){int hit=_document.PickIndex(ScreenToWorld(e.Location),6*DpiScale/Zoom);id=hit>=0?_prepared.Records[hit].Entity.Id:0;if(!CommandMode){SelectedId=id;Invalidate();}}Pointer?.Invoke("down",e,id);}
+else{Capture=true;int id=0;if(e.Button==MouseButtons.Left&&Tool=="select"){int hit=_viewport.PickIndex(ScreenToWorld(e.Location),6*DpiScale/Zoom);id=hit>=0?_prepared.Records[hit].Entity.Id:0;if(!CommandMode){SelectedId=id;Invalidate();}}Pointer?.Invoke("down",e,id);}
 base.OnMouseDown(e);}
 /// <summary>
 /// Panning offsets from the center at press time, not incrementally, so rounding never accumulates.
@@ -187,7 +187,7 @@ NativeMethods.glGenTextures(1,out tex);NativeMethods.glBindTexture(0x0DE1,tex);N
 BitmapData data=bmp.LockBits(new Rectangle(0,0,bmp.Width,bmp.Height),ImageLockMode.ReadOnly,PixelFormat.Format32bppArgb);
 try{NativeMethods.glPixelStorei(0x0CF5,4);NativeMethods.glTexImage2D(0x0DE1,0,0x1908,bmp.Width,bmp.Height,0,0x80E1,0x1401,data.Scan0);}finally{bmp.UnlockBits(data);}
 _textures[key]=tex;ListBuildCount++;return tex;}}
-private Bitmap LoadImage(CadEntity en){var img=_document.ImageFor(en);if(img!=null)return new Bitmap(img);return MissingImage();}
+private Bitmap LoadImage(CadEntity en){var img=_viewport.ImageFor(en);if(img!=null)return new Bitmap(img);return MissingImage();}
 private static Bitmap MissingImage(){var bmp=new Bitmap(32,32);using(var g=Graphics.FromImage(bmp)){g.Clear(Color.FromArgb(16,24,34));g.DrawRectangle(Pens.Orange,1,1,29,29);g.DrawLine(Pens.Orange,2,2,29,29);g.DrawLine(Pens.Orange,2,29,29,2);}return bmp;}
 /// <summary>
 /// The gradient is drawn into a fixed 256x256 square with Y flipped, then stretched over the
@@ -249,7 +249,7 @@ var view=new CadRect(Center.X-Width/(2*Zoom),Center.Y-Height/(2*Zoom),Width/Zoom
 // Level is ceil(log2 Zoom) clamped to -30..30. Example: Zoom 3 gives level 2. The clamp keeps the
 // batch cache key slots valid.
 int level=Math.Max(-30,Math.Min(30,(int)Math.Ceiling(Math.Log(Zoom,2))));
-string layerKey=string.Join("|",_document.HiddenLayers.OrderBy(n=>n));
+string layerKey=string.Join("|",_viewport.HiddenLayers.OrderBy(n=>n));
 bool reuse=_callLists!=null&&_cachedLevel==level&&_visibleKey==layerKey&&view.Left>=_cachedBox.Left&&view.Right<=_cachedBox.Right&&view.Top>=_cachedBox.Top&&view.Bottom<=_cachedBox.Bottom;
 // Falls back to the last 8 views, newest first, whose padded box still contains the current view
 // at the same level and layer set.
@@ -258,7 +258,7 @@ QueryMs=0;BuildMs=0;LineBuildMs=0;TextBuildMs=0;OtherBuildMs=0;SlowestBatchMs=0;
 // The cached box pads the view by 30% on each side (1.6 times the size), so small pans reuse the
 // same call lists without a new query.
 if(!reuse){_cachedBox=new CadRect(view.Left-view.Width*0.3,view.Top-view.Height*0.3,view.Width*1.6,view.Height*1.6);var calls=new List<uint>();_hatchBatches=new List<int>();
-var indices=_prepared.QueryVisibleGroups(_cachedBox,Math.Pow(2,level),_document.HiddenLayers);QueryMs=watch.Elapsed.TotalMilliseconds;
+var indices=_prepared.QueryVisibleGroups(_cachedBox,Math.Pow(2,level),_viewport.HiddenLayers);QueryMs=watch.Elapsed.TotalMilliseconds;
 foreach(int index in indices){var batch=_prepared.Groups[index];double started=watch.Elapsed.TotalMilliseconds;if(batch.Stroked)CollectLod(index,level,calls);else calls.Add(GetBatchList(index).ListId);double spent=watch.Elapsed.TotalMilliseconds-started;
 if(spent>SlowestBatchMs){SlowestBatchMs=spent;SlowestBatch=batch.Records[0].Entity.EntityType+":"+batch.Records.Count;}
 if(batch.Stroked)LineBuildMs+=spent;else if(batch.Records[0].Entity.EntityType=="TEXT")TextBuildMs+=spent;else OtherBuildMs+=spent;
