@@ -26,7 +26,7 @@ public CadDocument Clone(){return new CadDocument{Layouts=new List<string>(Layou
 /// Entities are excluded when they are hidden, belong to another space, sit on a hidden layer, or
 /// have any hidden owner layer. An empty result falls back to a 100 by 100 box at the origin.
 /// </summary>
-public CadRect Bounds{get{bool any=false;double l=0,v=0,r=0,t=0;foreach(var e in Entities){if(e.LayoutName!=CurrentSpace||!e.Visible)continue;CadLayerInfo layer;if(Layers.TryGetValue(e.Layer,out layer)&&!layer.Visible)continue;bool b=false;foreach(var c in e.OwnerLayers){if(Layers.TryGetValue(c,out layer)&&!layer.Visible){b=true;break;}}if(b)continue;var bb=e.Bounds;if(!any){l=bb.Left;v=bb.Top;r=bb.Right;t=bb.Bottom;any=true;}else{l=Math.Min(l,bb.Left);v=Math.Min(v,bb.Top);r=Math.Max(r,bb.Right);t=Math.Max(t,bb.Bottom);}}return any?new CadRect(l,v,r-l,t-v):new CadRect(0,0,100,100);}}
+public CadRect Bounds{get{bool any=false;double left=0,top=0,right=0,bottom=0;foreach(var e in Entities){if(e.LayoutName!=CurrentSpace||!e.Visible)continue;CadLayerInfo layer;if(Layers.TryGetValue(e.Layer,out layer)&&!layer.Visible)continue;bool ownerHidden=false;foreach(var c in e.OwnerLayers){if(Layers.TryGetValue(c,out layer)&&!layer.Visible){ownerHidden=true;break;}}if(ownerHidden)continue;var box=e.Bounds;if(!any){left=box.Left;top=box.Top;right=box.Right;bottom=box.Bottom;any=true;}else{left=Math.Min(left,box.Left);top=Math.Min(top,box.Top);right=Math.Max(right,box.Right);bottom=Math.Max(bottom,box.Bottom);}}return any?new CadRect(left,top,right-left,bottom-top):new CadRect(0,0,100,100);}}
 public static CadDocument CreateSample(){var d=new CadDocument{Name=_aad5c5981876bc7._s0};Action<double,double,double,double,string> line=(x,y,xx,yy,l)=>{d.Entities.Add(new CadEntity{Layer=l,Points={new CadPoint(x,y),new CadPoint(xx,yy)}});};Action<double,double,double,double,string> rect=(x,y,w,h,l)=>{d.Entities.Add(new CadEntity{EntityType="LWPOLYLINE",Layer=l,Closed=true,Points={new CadPoint(x,y),new CadPoint(x+w,y),new CadPoint(x+w,y+h),new CadPoint(x,y+h)}});};
 rect(0,0,18500,12600,"墙体 WALLS");rect(140,140,18220,12320,"墙体 WALLS");line(0,8800,18500,8800,"墙体 WALLS");line(0,3400,18500,3400,"墙体 WALLS");line(6200,8800,6200,12600,"墙体 WALLS");line(12100,8800,12100,12600,"墙体 WALLS");line(6200,0,6200,3400,"墙体 WALLS");line(14600,0,14600,3400,"墙体 WALLS");for(int i=0;i<4;i++){rect(7200+i*1500,4200,1100,2000,_aad5c5981876bc7._s1);rect(7500+i*1500,3800,500,350,_aad5c5981876bc7._s1);}rect(7500,700,2300,1600,_aad5c5981876bc7._s1);rect(10600,700,2300,1600,_aad5c5981876bc7._s1);
 foreach(double x in new double[]{3100,15200})d.Entities.Add(new CadEntity{EntityType="CIRCLE",Layer=_aad5c5981876bc7._s1,Radius=1050,Points={new CadPoint(x,10700)}});
@@ -39,7 +39,7 @@ int id=0;foreach(var e in d.Entities){e.Id=++id;e.ColorIndex=e.Layer.Contains("W
 public static CadDocument Load(string path){if(!string.Equals(Path.GetExtension(path),".dxf",StringComparison.OrdinalIgnoreCase))throw new NotSupportedException(_aad5c5981876bc7._s6);return DxfImporter.load(path);}
 // 保存为文本DXF，保留图层和几何。
 public void SaveDxf(string path){
-// Only a single model-space layout can be saved. Checks 36 to 39 reject content that this writer
+// Only a single model-space layout can be saved. The checks below reject content that this writer
 // cannot reproduce before any output is built.
 if(Layouts.Count>1||CurrentSpace!="Model")throw new NotSupportedException(_aad5c5981876bc7._s7);
 if(Entities.Any(e=>e.Clips.Count>0))throw new NotSupportedException(_aad5c5981876bc7._s8);
@@ -66,7 +66,7 @@ foreach(var kv in e.RawCodes){if(kv.Key==10)p(10,e.Points[2].X);else if(kv.Key==
 if(e.EntityType=="POINT"){p(0,"POINT");p(8,e.Layer);p(420,CadColorUtil.ToRgb(e.DisplayColor));if(!e.Visible||e.OwnerLayers.Any(l=>Layers.ContainsKey(l)&&!Layers[l].Visible))p(60,1);p(10,e.Points[0].X);p(20,e.Points[0].Y);continue;}
 if(e.EntityType=="FILL"||e.EntityType=="HATCH"){p(0,"HATCH");p(100,"AcDbEntity");p(8,e.Layer);p(420,CadColorUtil.ToRgb(e.DisplayColor));if(!e.Visible||e.OwnerLayers.Any(l=>Layers.ContainsKey(l)&&!Layers[l].Visible))p(60,1);p(100,"AcDbHatch");p(10,0);p(20,0);p(30,0);p(210,0);p(220,0);p(230,1);p(2,e.EntityType=="FILL"?"SOLID":e.HatchPattern);p(70,e.EntityType=="FILL"?1:0);p(71,0);p(91,e.Loops.Count);
 foreach(var loop in e.Loops){p(92,2);p(72,0);p(73,1);p(93,loop.Count);foreach(var v in loop){p(10,v.X);p(20,v.Y);}p(97,0);}p(75,e.HatchStyle);p(76,0);
-if(e.EntityType=="HATCH"){p(52,0);p(41,1);p(77,0);p(78,e.PatternLines.Count);foreach(var d in e.PatternLines){p(53,Math.Atan2(d.Direction.Y,d.Direction.X)*180/Math.PI);p(43,d.Origin.X);p(44,d.Origin.Y);p(45,d.Offset.X);p(46,d.Offset.Y);p(79,d.Dashes.Length);foreach(var gap in d.Dashes)p(49,gap);}}
+if(e.EntityType=="HATCH"){p(52,0);p(41,1);p(77,0);p(78,e.PatternLines.Count);foreach(var line in e.PatternLines){p(53,Math.Atan2(line.Direction.Y,line.Direction.X)*180/Math.PI);p(43,line.Origin.X);p(44,line.Origin.Y);p(45,line.Offset.X);p(46,line.Offset.Y);p(79,line.Dashes.Length);foreach(var dash in line.Dashes)p(49,dash);}}
 p(98,0);continue;}
 // Points, hatches and images have already continued above, so every other type arrives here. Group
 // 60 marks an entity hidden when either it or one of its owner layers is not visible.
