@@ -75,9 +75,9 @@ namespace CyveRel
                     || current.Layer != entity.Layer
                     || current.Visible != entity.Visible
                     || current.StrokeArgb != argb
-                    || ((object)current.ParentLayersSource != (object)entity.OwnerLayers
+                    || (current.ParentLayersSource != entity.OwnerLayers
                         && !current.ParentLayerNames.SequenceEqual(entity.OwnerLayers))
-                    || ((object)current.Clips != (object)entity.Clips
+                    || (current.Clips != entity.Clips
                         && !current.Clips.SequenceEqual(entity.Clips)))
                 {
                     current = new RenderGroup
@@ -476,7 +476,7 @@ namespace CyveRel
         private readonly GluEndCallback _end;
         private readonly GluErrorCallback _error;
         private readonly GluCombineCallback _combine;
-        private uint _error_code;
+        private uint _errorCode;
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate void GluBeginCallback(uint mode);
@@ -520,7 +520,7 @@ namespace CyveRel
             _end = NativeMethods.glEnd;
             // GLU reports errors through this callback rather than a return value, so the code is
             // stored and checked after gluTessEndPolygon.
-            _error = code => _error_code = code;
+            _error = code => _errorCode = code;
             _combine = Combine;
 
             gluTessCallback(_tess, GluTessBegin, _begin);
@@ -544,7 +544,7 @@ namespace CyveRel
 
         internal void Tessellate(IEnumerable<List<CadPoint>> loops)
         {
-            _error_code = 0;
+            _errorCode = 0;
 
             List<List<CadPoint>> contours = new List<List<CadPoint>>();
             int totalVertices = 0;
@@ -604,9 +604,9 @@ namespace CyveRel
                 }
 
                 gluTessEndPolygon(_tess);
-                if (_error_code != 0)
+                if (_errorCode != 0)
                     throw new InvalidOperationException("原生填充轮廓分解失败："
-                        + _error_code.ToString());
+                        + _errorCode.ToString());
             }
             finally
             {

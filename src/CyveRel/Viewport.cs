@@ -182,7 +182,7 @@ namespace CyveRel
                     if (area != null)
                     {
                         // 只送出與視野相交、且在畫面上夠大的圖元，依顏色合併成路徑。
-                        var visibleBatches = batch.Records.Where(i =>
+                        var colorGroups = batch.Records.Where(i =>
                         {
                             if (!i.Entity.Visible) return false;
                             var b = i.Bounds;
@@ -193,11 +193,11 @@ namespace CyveRel
                             return (pixelScale <= 0 || Math.Max(b.Width, b.Height) * pixelScale >= 0.15) && i.Loop.Count > 1;
                         }).GroupBy(i => i.Entity.DisplayColor.ToArgb()).ToArray();
                         var visiblePaths = new List<object>();
-                        foreach (var group in visibleBatches)
+                        foreach (var group in colorGroups)
                         {
                             using (var path = new GraphicsPath())
                             {
-                                var ids2 = new List<int>();
+                                var entityIds = new List<int>();
                                 foreach (var item in group)
                                 {
                                     // Points are stored relative to the batch origin, so the
@@ -206,9 +206,9 @@ namespace CyveRel
                                     path.StartFigure();
                                     path.AddLines(pts);
                                     if (item.Entity.Closed) path.CloseFigure();
-                                    ids2.Add(item.Entity.Id);
+                                    entityIds.Add(item.Entity.Id);
                                 }
-                                visiblePaths.Add(new { color = StyleCatalog.Intern(Color.FromArgb(group.Key)), path = EncodePath(path), ids = ids2.ToArray() });
+                                visiblePaths.Add(new { color = StyleCatalog.Intern(Color.FromArgb(group.Key)), path = EncodePath(path), ids = entityIds.ToArray() });
                             }
                         }
                         // A compressed batch with no item left in view is left out of the payload
@@ -641,7 +641,7 @@ namespace CyveRel
                 var b = World(_cursor);
                 // Rectangle and circle previews use screen distance. The circle radius is the
                 // pixel distance between the two points.
-                using (var dragPen = new Pen(Color.White, 1)) { dragPen.DashStyle = DashStyle.Dash; if (Tool == "矩形") g.DrawRectangle(dragPen, Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y)); else if (Tool == "圆") { float rr = (float)CadEntity.Distance((CadPoint)a, (CadPoint)b); g.DrawEllipse(dragPen, a.X - rr, a.Y - rr, 2 * rr, 2 * rr); } else g.DrawLine(dragPen, a, b); }
+                using (var dragPen = new Pen(Color.White, 1)) { dragPen.DashStyle = DashStyle.Dash; if (Tool == "矩形") g.DrawRectangle(dragPen, Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y)); else if (Tool == "圆") { float rr = (float)CadEntity.Distance(a, b); g.DrawEllipse(dragPen, a.X - rr, a.Y - rr, 2 * rr, 2 * rr); } else g.DrawLine(dragPen, a, b); }
             }
             sw.Stop(); RenderTime = sw.ElapsedMilliseconds;
             if (overlays) DrawOverlays(g);
@@ -811,7 +811,7 @@ namespace CyveRel
             // The projection is clamped to the segment. A zero-length segment measures to its
             // start point.
             double t = d == 0 ? 0 : Math.Max(0, Math.Min(1, ((p.X - a.X) * dx + (p.Y - a.Y) * dy) / d));
-            return CadEntity.Distance((CadPoint)p, (CadPoint)new PointF((float)(a.X + t * dx), (float)(a.Y + t * dy)));
+            return CadEntity.Distance(p, new PointF((float)(a.X + t * dx), (float)(a.Y + t * dy)));
         }
         protected override void OnMouseWheel(MouseEventArgs e)
         {
