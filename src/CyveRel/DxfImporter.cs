@@ -22,8 +22,7 @@ namespace CyveRel {
             return number;
         }
 
-        private static string sanitize(string s) {
-            string str = s;
+        private static string sanitize(string str) {
             // The %% codes are replaced before the \U+ scan, so an escape produced by mtextToPlain
             // is still decoded here.
             str = str.Replace("%%d", "°").Replace("%%D", "°").Replace("%%p", "±").Replace("%%P", "±")
@@ -341,8 +340,8 @@ namespace CyveRel {
             private Dictionary<int, string> index;
             private bool normalized;
             public string layer;
-            public int colorInt, aci;
-            public bool visible, extrude, mirrored;
+            public int colorIndex, trueColor;
+            public bool visible, mirrored, tilted;
 
             /// <summary>
             /// Values are cached on the first call. A Record shared by several inserts is parsed
@@ -353,15 +352,15 @@ namespace CyveRel {
                     return;
                 }
                 layer = s(8, "0");
-                colorInt = num(62, 256);
-                // The field named aci is read from group 420, and colorInt from 62 with 256 as the
-                // default. Both are passed to CadColorUtil in that order.
-                aci = num(420, -1);
+                colorIndex = num(62, 256);
+                // trueColor is read from group 420, and colorIndex from 62 with 256 as the default.
+                // Both are passed to CadColorUtil in that order.
+                trueColor = num(420, -1);
                 visible = num(60, 0) == 0;
                 // A negative group 230 on an entity is later applied as a mirror in x.
-                extrude = af(230, 1) < 0;
+                mirrored = af(230, 1) < 0;
                 // A nonzero x or y in group 210/220 makes collect skip the entity with a warning.
-                mirrored = Math.Abs(af(210, 0)) > 1e-9 || Math.Abs(af(220, 0)) > 1e-9;
+                tilted = Math.Abs(af(210, 0)) > 1e-9 || Math.Abs(af(220, 0)) > 1e-9;
                 normalized = true;
             }
 
@@ -403,15 +402,15 @@ namespace CyveRel {
             /// braces are clamped at 0.
             /// </summary>
             public string owner() {
-                int model = 0;
+                int depth = 0;
                 foreach (Pair p in values) {
                     if (p.c == 102) {
                         if (p.v.StartsWith("{")) {
-                            model++;
+                            depth++;
                         } else if (p.v == "}") {
-                            model = Math.Max(0, model - 1);
+                            depth = Math.Max(0, depth - 1);
                         }
-                    } else if (model == 0 && p.c == 330) {
+                    } else if (depth == 0 && p.c == 330) {
                         return p.v;
                     }
                 }
@@ -474,10 +473,10 @@ namespace CyveRel {
                 // The base point is scaled and rotated too, so block point basePoint lands exactly
                 // on the insertion point.
                 CadPoint baseOffset = local.vector(new CadPoint(-origin.X, -origin.Y));
-                CadPoint spacing = r.point(10);
+                CadPoint insertPoint = r.point(10);
                 double dx = column * r.af(44, 0), dy = row * r.af(45, 0);
-                local.m02 = spacing.X + baseOffset.X + cos * dx - sin * dy;
-                local.m12 = spacing.Y + baseOffset.Y + sin * dx + cos * dy;
+                local.m02 = insertPoint.X + baseOffset.X + cos * dx - sin * dy;
+                local.m12 = insertPoint.Y + baseOffset.Y + sin * dx + cos * dy;
                 return local;
             }
         }
@@ -526,16 +525,16 @@ namespace CyveRel {
                 int stackRoot = -1;
                 if (stack.Count > 0) {
                     string key = string.Join("\u001f", System.Linq.Enumerable.ToArray(stack));
-                    if (!spaceRoots.TryGetValue(key, out stackRoot)) {
+                    if (!stackRoots.TryGetValue(key, out stackRoot)) {
                         stackRoot = data.BlockGroups.Count;
-                        spaceRoots[key] = stackRoot;
+                        stackRoots[key] = stackRoot;
                         data.BlockGroups.Add(System.Linq.Enumerable.ToArray(stack));
                     }
                 }
                 foreach (Record r in records) {
                     checkMemory();
                     r.normalize();
-                    if (r.mirrored) {
+                    if (r.tilted) {
                         warn("三维挤出实体按平面 CAD 图元导入。");
                         continue;
                     }
@@ -549,7 +548,7 @@ namespace CyveRel {
                     if (!data.Layers.ContainsKey(layer)) {
                         data.Layers[layer] = new CadLayerInfo { Name = layer };
                     }
-                    Color current = CadColorUtil.FromAci(r.colorInt, r.aci, getColor(layer), parentColor);
+                    Color current = CadColorUtil.FromAci(r.colorIndex, r.trueColor, getColor(layer), parentColor);
                     bool childVisible = visible && r.visible;
                     if (r.type == "DIMENSION") {
                         string blockName = r.s(2, "");
@@ -599,7 +598,7 @@ namespace CyveRel {
                         List<string> layers = new List<string>(visibility);
                         layers.Add(layer);
                         Tr containerTransform = transform;
-                        if (r.extrude) {
+                        if (r.mirrored) {
                             // The mirror is applied before the insert transform.
                             containerTransform = containerTransform.then(new Tr { m00 = -1, m11 = 1 });
                         }
@@ -646,8 +645,8 @@ namespace CyveRel {
                         data.UnsupportedCount++;
                         continue;
                     }
-                    // A shallow copy shares the prototype's lists; transformed then reassigns or
-                    // mutates them.
+                    // The copy has its own points, loops and pattern lines; transformed then
+                    // reassigns or mutates them.
                     CadEntity e = prototype.CloneGeometry();
                     if (r.type == "ATTRIB" || r.type == "ATTDEF") {
                         childVisible = childVisible && (r.num(70, 0) & 1) == 0;
@@ -661,7 +660,7 @@ namespace CyveRel {
                     e.LayoutName = importSpace;
                     e.ParentIndex = stackRoot;
                     Tr placement = transform;
-                    if (r.extrude) {
+                    if (r.mirrored) {
                         placement = placement.then(new Tr { m00 = -1, m11 = 1 });
                     }
                     transformed(e, placement);
@@ -696,9 +695,9 @@ namespace CyveRel {
                         return null;
                     }
                     // A polyline with any nonzero width becomes a filled ribbon instead of a line.
-                    CadEntity sourceArc = widePolyline(r);
-                    if (sourceArc != null) {
-                        return sourceArc;
+                    CadEntity ribbon = widePolyline(r);
+                    if (ribbon != null) {
+                        return ribbon;
                     }
 
                     List<CadPoint> verts = new List<CadPoint>();
@@ -711,15 +710,15 @@ namespace CyveRel {
                     } else {
                         // LWPOLYLINE vertices are read in order: each 10 starts a vertex, and the
                         // 20 and 42 values after it belong to that vertex.
-                        double px = 0, py = 0, wd = 0; bool started = false;
+                        double px = 0, py = 0, bulge = 0; bool started = false;
                         foreach (Pair p in r.values) {
                             if (p.c == 10) {
-                                if (started) { verts.Add(new CadPoint(px, py)); bulges.Add(wd); }
-                                px = parseNumber(p.v); py = 0; wd = 0; started = true;
+                                if (started) { verts.Add(new CadPoint(px, py)); bulges.Add(bulge); }
+                                px = parseNumber(p.v); py = 0; bulge = 0; started = true;
                             } else if (p.c == 20 && started) { py = parseNumber(p.v); }
-                            else if (p.c == 42 && started) { wd = parseNumber(p.v); }
+                            else if (p.c == 42 && started) { bulge = parseNumber(p.v); }
                         }
-                        if (started) { verts.Add(new CadPoint(px, py)); bulges.Add(wd); }
+                        if (started) { verts.Add(new CadPoint(px, py)); bulges.Add(bulge); }
                     }
                     if (verts.Count < 2) { warn("跳过顶点不足的多段线。"); return null; }
                     e.EntityType = "LWPOLYLINE";
@@ -786,7 +785,7 @@ namespace CyveRel {
                         e.TextBasis = basis;
                     }
                 } else {
-                    return normalize3dPrototype(r);
+                    return normalizeOther(r);
                 }
                 return e;
             }
@@ -797,7 +796,7 @@ namespace CyveRel {
                     return;
                 }
                 double colA = 0, colB = 0, cross = 0;
-                bool uniformClosed = false;
+                bool uniform = false;
                 if (e.EntityType == "TEXT" || e.EntityType == "CIRCLE" || e.EntityType == "ARC") {
                     colA = Math.Sqrt(t.m00 * t.m00 + t.m10 * t.m10);
                     colB = Math.Sqrt(t.m01 * t.m01 + t.m11 * t.m11);
@@ -805,15 +804,15 @@ namespace CyveRel {
                     cross = t.m00 * t.m11 - t.m10 * t.m01;
                     // A uniform scale with rotation, with no shear, lets circles, arcs and text
                     // keep their native form.
-                    uniformClosed = Math.Abs(colA - colB) < 1e-9 * Math.Max(1, colA) && Math.Abs(dot) < 1e-9 * Math.Max(1, colA * colB);
+                    uniform = Math.Abs(colA - colB) < 1e-9 * Math.Max(1, colA) && Math.Abs(dot) < 1e-9 * Math.Max(1, colA * colB);
                 }
                 if (e.EntityType == "TEXT") {
                     double[] basis = TextGlyphRenderer.GlyphMatrix(e);
                     // A mirror, a non-uniform scale or an existing basis is kept as explicit basis
                     // vectors.
-                    if (e.TextBasis != null || cross < 0 || !uniformClosed) {
-                        CadPoint insert = t.vector(new CadPoint(basis[0], basis[1])), align = t.vector(new CadPoint(basis[2], basis[3]));
-                        e.TextBasis = new[] { insert.X, insert.Y, align.X, align.Y };
+                    if (e.TextBasis != null || cross < 0 || !uniform) {
+                        CadPoint xAxis = t.vector(new CadPoint(basis[0], basis[1])), yAxis = t.vector(new CadPoint(basis[2], basis[3]));
+                        e.TextBasis = new[] { xAxis.X, xAxis.Y, yAxis.X, yAxis.Y };
                     }
                     double angle = e.Rotation * Math.PI / 180;
                     CadPoint rotated = t.vector(new CadPoint(Math.Cos(angle), Math.Sin(angle)));
@@ -832,7 +831,7 @@ namespace CyveRel {
                 if (e.EntityType == "CIRCLE" || e.EntityType == "ARC") {
                     // A circle or arc under a non-uniform scale becomes an ellipse, so it is
                     // flattened to a polyline.
-                    if (!uniformClosed) {
+                    if (!uniform) {
                         e.Points = e.GetOutlinePoints();
                         e.Closed = e.EntityType == "CIRCLE";
                         e.EntityType = "LWPOLYLINE";
@@ -868,7 +867,7 @@ namespace CyveRel {
                 }
             }
 
-            public string fontFile(string file) {
+            public string fontFamily(string file) {
                 string key = Path.GetFileNameWithoutExtension(file).ToLowerInvariant();
                 // Any SHX font is shown with SimSun.
                 if (key.EndsWith("shx") || file.EndsWith(".shx", StringComparison.OrdinalIgnoreCase)) {
@@ -888,7 +887,7 @@ namespace CyveRel {
                 }
             }
 
-            private CadEntity normalize3dPrototype(Record r) {
+            private CadEntity normalizeOther(Record r) {
                 if (r.type == "WIPEOUT") {
                     CadPoint origin = r.point(10), u = r.point(11), v = r.point(12);
                     List<CadPoint> raw = pointsFrom(r.values, 14);
@@ -1468,9 +1467,9 @@ namespace CyveRel {
 
             private string resolveFont(string file, string family) {
                 if (isShx(file)) {
-                    return fontFile(file);
+                    return fontFamily(file);
                 }
-                return !string.IsNullOrWhiteSpace(family) ? family : fontFile(file);
+                return !string.IsNullOrWhiteSpace(family) ? family : fontFamily(file);
             }
 
             public void addStyle(Record r) {
@@ -1694,19 +1693,19 @@ namespace CyveRel {
                         bulges.Add(v.af(42, 0));
                     }
                 } else {
-                    double px = 0, py = 0, sw = constant, ew = constant, wd = 0; bool started = false;
+                    double px = 0, py = 0, sw = constant, ew = constant, bulge = 0; bool started = false;
                     foreach (Pair p in r.values) {
                         if (p.c == 10) {
-                            if (started) { verts.Add(new CadPoint(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(wd); }
-                            px = parseNumber(p.v); py = 0; sw = ew = constant; wd = 0; started = true;
+                            if (started) { verts.Add(new CadPoint(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(bulge); }
+                            px = parseNumber(p.v); py = 0; sw = ew = constant; bulge = 0; started = true;
                         } else if (started) {
                             if (p.c == 20) { py = parseNumber(p.v); }
                             else if (p.c == 40) { sw = parseNumber(p.v); }
                             else if (p.c == 41) { ew = parseNumber(p.v); }
-                            else if (p.c == 42) { wd = parseNumber(p.v); }
+                            else if (p.c == 42) { bulge = parseNumber(p.v); }
                         }
                     }
-                    if (started) { verts.Add(new CadPoint(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(wd); }
+                    if (started) { verts.Add(new CadPoint(px, py)); startWidths.Add(sw); endWidths.Add(ew); bulges.Add(bulge); }
                 }
                 // Returns null unless there are at least two vertices and some nonzero width.
                 if (verts.Count < 2 || !startWidths.Concat(endWidths).Any(w => w > 0)) {
@@ -2050,7 +2049,7 @@ namespace CyveRel {
                 }
             }
 
-            private Dictionary<string, int> spaceRoots = new Dictionary<string, int>();
+            private Dictionary<string, int> stackRoots = new Dictionary<string, int>();
             public Dictionary<string, string> styleFonts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, Record> styles = new Dictionary<string, Record>(StringComparer.OrdinalIgnoreCase);
             public Dictionary<string, string> images = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
