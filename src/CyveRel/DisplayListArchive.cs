@@ -29,43 +29,42 @@ namespace CyveRel
             using (var stream = File.OpenRead(path))
                 return Convert.ToBase64String(hasher.ComputeHash(stream));
         }
-        static string[] Dependencies(CadDocument model)
+        static string[] Dependencies(CadDocument document)
         {
-            // Paths are compared case-insensitively but symbol names ordinally, so two symbol
+            // Paths are compared case-insensitively but font file names ordinally, so two font file
             // spellings that differ only in case can still resolve to a single path entry.
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var symbols = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var primitive in model.Entities)
+            var fontFiles = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var entity in document.Entities)
             {
-                if (!string.IsNullOrEmpty(primitive.ImageFile)) paths.Add(primitive.ImageFile);
-                if (!string.IsNullOrEmpty(primitive.FontFile)) symbols.Add(primitive.FontFile);
-                if (!string.IsNullOrEmpty(primitive.BigFontFile)) symbols.Add(primitive.BigFontFile);
+                if (!string.IsNullOrEmpty(entity.ImageFile)) paths.Add(entity.ImageFile);
+                if (!string.IsNullOrEmpty(entity.FontFile)) fontFiles.Add(entity.FontFile);
+                if (!string.IsNullOrEmpty(entity.BigFontFile)) fontFiles.Add(entity.BigFontFile);
             }
-            foreach (var symbolPath in symbols)
+            foreach (var fontFile in fontFiles)
             {
-                var componentPath = AATFontHelper.FindFont(symbolPath, "");
-                if (!string.IsNullOrEmpty(componentPath)) paths.Add(componentPath);
+                var fontPath = AATFontHelper.FindFont(fontFile, "");
+                if (!string.IsNullOrEmpty(fontPath)) paths.Add(fontPath);
             }
             // The paths are sorted so that the dependency list, and so both the saved data and the
-            // input hash, do not depend on primitive or set order.
+            // input hash, do not depend on entity or set order.
             return paths.OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToArray();
         }
-        public static string ComputeInputFingerprint(CadDocument model)
+        public static string ComputeInputFingerprint(CadDocument document)
         {
             // The leading tag is hashed in with the inputs, so changing it invalidates every input
             // fingerprint computed before the change.
-            var parts = new List<string> { "display-v5", Fingerprint(model.FilePath), AATFontHelper.GetRuntimeFingerprint(),
-                model.Entities.Count.ToString(), string.Join("|", model.LoadedLayouts.OrderBy(s => s, StringComparer.OrdinalIgnoreCase)) };
-            parts.AddRange(Dependencies(model).Select(Fingerprint));
+            var parts = new List<string> { "display-v5", Fingerprint(document.FilePath), AATFontHelper.GetRuntimeFingerprint(),
+                document.Entities.Count.ToString(), string.Join("|", document.LoadedLayouts.OrderBy(s => s, StringComparer.OrdinalIgnoreCase)) };
+            parts.AddRange(Dependencies(document).Select(Fingerprint));
             using (var sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(string.Join("\n", parts))));
         }
 
-        public static bool Save(CadDocument model, string path)
+        public static bool Save(CadDocument document, string path)
         {
-            // The save is refused when any opened option is missing from the option set. The
-            // loader rebuilds the set from the opened options, so a mismatched pair would not
-            // survive a round trip.
-            if (string.IsNullOrEmpty(path) || model.Layouts.Any(option => !model.LoadedLayouts.Contains(option))) return false;
+            // The save is refused when any layout is not loaded. The loader rebuilds LoadedLayouts
+            // from Layouts, so a mismatched pair would not survive a round trip.
+            if (string.IsNullOrEmpty(path) || document.Layouts.Any(layout => !document.LoadedLayouts.Contains(layout))) return false;
             // The file is written under a unique temporary name and then moved into place, so a
             // failed write never leaves a half-written file at the target path.
             string temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -77,17 +76,17 @@ namespace CyveRel
                     writer.Write(Magic);
                     var strings = new StringTable { Writer = writer };
                     strings.Write(AATFontHelper.GetRuntimeFingerprint());
-                    var dependencies = Dependencies(model);
+                    var dependencies = Dependencies(document);
                     // Each dependency fingerprint follows the list in the same order, and Load
                     // compares them pairwise against the files as they are now.
                     strings.Write(dependencies); foreach (var dependency in dependencies) strings.Write(Fingerprint(dependency));
-                    strings.Write(model.Layouts); strings.Write(model.Name); strings.Write(model.CurrentSpace); strings.Write(model.FilePath);
-                    writer.Write(model.WipeFrame); writer.Write(model.UnsupportedCount); strings.Write(model.Messages);
-                    strings.Write(model.BlockSizes); strings.Write(model.BlockUsage);
-                    writer.Write(model.BlockGroups.Count); foreach (var run in model.BlockGroups) strings.Write(run);
-                    writer.Write(model.Layers.Count); foreach (var pose in model.Layers.Values) { strings.Write(pose.Name); writer.Write(pose.ColorIndex); writer.Write(pose.TrueColorRgb); writer.Write(pose.Visible); }
-                    writer.Write(model.Entities.Count);
-                    foreach (var p in model.Entities) strings.WritePrimitive(p);
+                    strings.Write(document.Layouts); strings.Write(document.Name); strings.Write(document.CurrentSpace); strings.Write(document.FilePath);
+                    writer.Write(document.WipeFrame); writer.Write(document.UnsupportedCount); strings.Write(document.Messages);
+                    strings.Write(document.BlockSizes); strings.Write(document.BlockUsage);
+                    writer.Write(document.BlockGroups.Count); foreach (var group in document.BlockGroups) strings.Write(group);
+                    writer.Write(document.Layers.Count); foreach (var layer in document.Layers.Values) { strings.Write(layer.Name); writer.Write(layer.ColorIndex); writer.Write(layer.TrueColorRgb); writer.Write(layer.Visible); }
+                    writer.Write(document.Entities.Count);
+                    foreach (var entity in document.Entities) strings.WriteEntity(entity);
                     // The magic number is repeated at the end so that a truncated file is detected
                     // when it is loaded.
                     writer.Write(Magic);
@@ -118,26 +117,26 @@ namespace CyveRel
                     var strings = new StringTable { Reader = reader };
                     if (strings.ReadString() != AATFontHelper.GetRuntimeFingerprint()) return null;
                     var dependencies = strings.ReadStrings(); foreach (var dependency in dependencies) if (strings.ReadString() != Fingerprint(dependency)) return null;
-                    var model = new CadDocument();
-                    model.Layouts = strings.ReadStrings().ToList();
-                    model.LoadedLayouts = new HashSet<string>(model.Layouts, StringComparer.OrdinalIgnoreCase);
-                    model.Name = strings.ReadString();
-                    model.CurrentSpace = strings.ReadString();
-                    // The stored format path must equal the one requested. Otherwise a cache file
+                    var document = new CadDocument();
+                    document.Layouts = strings.ReadStrings().ToList();
+                    document.LoadedLayouts = new HashSet<string>(document.Layouts, StringComparer.OrdinalIgnoreCase);
+                    document.Name = strings.ReadString();
+                    document.CurrentSpace = strings.ReadString();
+                    // The stored file path must equal the one requested. Otherwise a cache file
                     // that was copied or renamed could load another drawing's data.
-                    model.FilePath = strings.ReadString(); if (model.FilePath != original) return null;
-                    model.WipeFrame = reader.ReadBoolean(); model.UnsupportedCount = reader.ReadInt32();
-                    model.Messages = strings.ReadStrings().ToList();
-                    model.BlockSizes = strings.ReadIndices(); model.BlockUsage = strings.ReadIndices();
-                    int runs = strings.Count(); for (int i = 0; i < runs; i++) model.BlockGroups.Add(strings.ReadStrings());
-                    int poses = strings.Count(); for (int i = 0; i < poses; i++) { var pose = new CadLayerInfo { Name = strings.ReadString(), ColorIndex = reader.ReadInt32(), TrueColorRgb = reader.ReadInt32(), Visible = reader.ReadBoolean() }; model.Layers[pose.Name] = pose; }
-                    int count = strings.Count(); model.Entities = new List<CadEntity>(count);
-                    for (int i = 0; i < count; i++) model.Entities.Add(strings.ReadPrimitive());
-                    for (int i = 0; i < count; i++) model.Entities[i].Id = i + 1;
+                    document.FilePath = strings.ReadString(); if (document.FilePath != original) return null;
+                    document.WipeFrame = reader.ReadBoolean(); document.UnsupportedCount = reader.ReadInt32();
+                    document.Messages = strings.ReadStrings().ToList();
+                    document.BlockSizes = strings.ReadIndices(); document.BlockUsage = strings.ReadIndices();
+                    int groups = strings.Count(); for (int i = 0; i < groups; i++) document.BlockGroups.Add(strings.ReadStrings());
+                    int layers = strings.Count(); for (int i = 0; i < layers; i++) { var layer = new CadLayerInfo { Name = strings.ReadString(), ColorIndex = reader.ReadInt32(), TrueColorRgb = reader.ReadInt32(), Visible = reader.ReadBoolean() }; document.Layers[layer.Name] = layer; }
+                    int count = strings.Count(); document.Entities = new List<CadEntity>(count);
+                    for (int i = 0; i < count; i++) document.Entities.Add(strings.ReadEntity());
+                    for (int i = 0; i < count; i++) document.Entities[i].Id = i + 1;
                     // Besides the trailing magic, the stream must be fully consumed, so any extra
                     // bytes cause the cache to be rejected.
                     if (reader.ReadInt32() != Magic || reader.BaseStream.Position != reader.BaseStream.Length) return null;
-                    return model;
+                    return document;
                 }
             }
             catch { return null; }
@@ -191,64 +190,63 @@ namespace CyveRel
             public void Write(Dictionary<string, int> d) { Writer.Write(d.Count); foreach (var kv in d) { Write(kv.Key); Writer.Write(kv.Value); } }
             public Dictionary<string, int> ReadIndices() { int n = Count(); var d = new Dictionary<string, int>();
                 for (int i = 0; i < n; i++) d[ReadString()] = Reader.ReadInt32(); return d; }
-            public void WritePrimitive(CadEntity p)
+            public void WriteEntity(CadEntity e)
             {
-                Writer.Write(p.HatchStyle); Write(p.Text); Write(p.EntityType); Write(p.LayoutName); Write(p.TextStyle); Write(p.FontName);
-                Write(p.ImageFile); Write(p.Layer); Write(p.FontFile); Write(p.BigFontFile); Writer.Write(p.Fit); Write(p.TextBasis);
-                // A null sample and an empty sample are both written as 0, and both read back as
-                // null.
-                Writer.Write(p.ImageData == null ? 0 : p.ImageData.Length); if (p.ImageData != null) Writer.Write(p.ImageData);
-                Writer.Write(p.Loops.Count); foreach (var contour in p.Loops) Points(contour);
-                Write(p.HatchPattern); Writer.Write(p.ParentIndex); Writer.Write(p.IsMText); Write(p.GradientName);
-                // Here -1 again marks null, unlike the sample field above.
-                Writer.Write(p.GradientColors == null ? -1 : p.GradientColors.Length); if (p.GradientColors != null) foreach (var offset in p.GradientColors) Writer.Write(offset);
-                Writer.Write(p.GradientAngle); Writer.Write(p.GradientShift);
-                Writer.Write(p.PatternLines.Count); foreach (var arc in p.PatternLines) { Point(arc.Origin); Point(arc.Direction); Point(arc.Offset); Write(arc.Dashes); }
-                Writer.Write(p.RawCodes == null ? -1 : p.RawCodes.Count); if (p.RawCodes != null) foreach (var label in p.RawCodes) { Writer.Write(label.Key); Write(label.Value); }
-                Writer.Write(p.ColorIndex); Writer.Write(p.TrueColor); Writer.Write(p.Closed); Writer.Write(p.BoxWidth); Writer.Write(p.TextHeight); Writer.Write(p.FontSubstituted);
-                Points(p.Points); Write(p.OwnerLayers);
-                Writer.Write(p.Radius); Writer.Write(p.StartAngle); Writer.Write(p.EndAngle); Writer.Write(p.Rotation); Writer.Write(p.WidthFactor); Writer.Write(p.LineSpacing);
-                Writer.Write(p.HorizontalAlignment); Writer.Write(p.VerticalAlignment); Writer.Write(p.Visible); Writer.Write(p.IsGradient);
-                int pointIndex;
-                if (pointListIndices.TryGetValue(p.Clips, out pointIndex)) { Writer.Write(pointIndex); return; }
-                // Point-source lists are shared by reference identity, not by content, because the
+                Writer.Write(e.HatchStyle); Write(e.Text); Write(e.EntityType); Write(e.LayoutName); Write(e.TextStyle); Write(e.FontName);
+                Write(e.ImageFile); Write(e.Layer); Write(e.FontFile); Write(e.BigFontFile); Writer.Write(e.Fit); Write(e.TextBasis);
+                // Null and empty image data are both written as 0, and both read back as null.
+                Writer.Write(e.ImageData == null ? 0 : e.ImageData.Length); if (e.ImageData != null) Writer.Write(e.ImageData);
+                Writer.Write(e.Loops.Count); foreach (var loop in e.Loops) Points(loop);
+                Write(e.HatchPattern); Writer.Write(e.ParentIndex); Writer.Write(e.IsMText); Write(e.GradientName);
+                // Here -1 again marks null, unlike the image data above.
+                Writer.Write(e.GradientColors == null ? -1 : e.GradientColors.Length); if (e.GradientColors != null) foreach (var color in e.GradientColors) Writer.Write(color);
+                Writer.Write(e.GradientAngle); Writer.Write(e.GradientShift);
+                Writer.Write(e.PatternLines.Count); foreach (var line in e.PatternLines) { Point(line.Origin); Point(line.Direction); Point(line.Offset); Write(line.Dashes); }
+                Writer.Write(e.RawCodes == null ? -1 : e.RawCodes.Count); if (e.RawCodes != null) foreach (var code in e.RawCodes) { Writer.Write(code.Key); Write(code.Value); }
+                Writer.Write(e.ColorIndex); Writer.Write(e.TrueColor); Writer.Write(e.Closed); Writer.Write(e.BoxWidth); Writer.Write(e.TextHeight); Writer.Write(e.FontSubstituted);
+                Points(e.Points); Write(e.OwnerLayers);
+                Writer.Write(e.Radius); Writer.Write(e.StartAngle); Writer.Write(e.EndAngle); Writer.Write(e.Rotation); Writer.Write(e.WidthFactor); Writer.Write(e.LineSpacing);
+                Writer.Write(e.HorizontalAlignment); Writer.Write(e.VerticalAlignment); Writer.Write(e.Visible); Writer.Write(e.IsGradient);
+                int clipIndex;
+                if (clipListIndices.TryGetValue(e.Clips, out clipIndex)) { Writer.Write(clipIndex); return; }
+                // Clip lists are shared by reference identity, not by content, because the
                 // dictionary uses the default comparer for List. Entities holding the same list
-                // instance write it once, and later primitives refer back to it by index. The
+                // instance write it once, and later entities refer back to it by index. The
                 // negative-index scheme is the same as the one used for strings.
-                Writer.Write(~pointListIndices.Count); pointListIndices[p.Clips] = pointListIndices.Count;
-                Writer.Write(p.Clips.Count); foreach (var source in p.Clips) Points(source.Points);
+                Writer.Write(~clipListIndices.Count); clipListIndices[e.Clips] = clipListIndices.Count;
+                Writer.Write(e.Clips.Count); foreach (var clip in e.Clips) Points(clip.Points);
             }
-            public CadEntity ReadPrimitive()
+            public CadEntity ReadEntity()
             {
-                var p = new CadEntity(); p.HatchStyle = Reader.ReadInt32(); p.Text = ReadString(); p.EntityType = ReadString(); p.LayoutName = ReadString(); p.TextStyle = ReadString(); p.FontName = ReadString();
-                p.ImageFile = ReadString(); p.Layer = ReadString(); p.FontFile = ReadString(); p.BigFontFile = ReadString(); p.Fit = Reader.ReadBoolean(); p.TextBasis = ReadDoubles();
+                var e = new CadEntity(); e.HatchStyle = Reader.ReadInt32(); e.Text = ReadString(); e.EntityType = ReadString(); e.LayoutName = ReadString(); e.TextStyle = ReadString(); e.FontName = ReadString();
+                e.ImageFile = ReadString(); e.Layer = ReadString(); e.FontFile = ReadString(); e.BigFontFile = ReadString(); e.Fit = Reader.ReadBoolean(); e.TextBasis = ReadDoubles();
                 // ReadBytes can return fewer bytes at the end of the stream, so a short read is
                 // turned into an error.
-                int sample = Count(); if (sample > 0) { p.ImageData = Reader.ReadBytes(sample); if (p.ImageData.Length != sample) throw new EndOfStreamException(); }
-                int contours = Count(); for (int i = 0; i < contours; i++) p.Loops.Add(Points());
-                p.HatchPattern = ReadString(); p.ParentIndex = Reader.ReadInt32(); p.IsMText = Reader.ReadBoolean(); p.GradientName = ReadString();
-                int offsets = Reader.ReadInt32();
-                if (offsets >= 0) { if (offsets > 1000000) throw new InvalidDataException(); p.GradientColors = new int[offsets]; for (int i = 0; i < offsets; i++) p.GradientColors[i] = Reader.ReadInt32(); }
-                p.GradientAngle = Reader.ReadDouble(); p.GradientShift = Reader.ReadDouble();
-                int arcs = Count(); for (int i = 0; i < arcs; i++) p.PatternLines.Add(new Hatch { Origin = Point(), Direction = Point(), Offset = Point(), Dashes = ReadDoubles() });
-                int labels = Reader.ReadInt32();
-                if (labels >= 0) { if (labels > 100000000) throw new InvalidDataException(); p.RawCodes = new List<KeyValuePair<int, string>>(labels); for (int i = 0; i < labels; i++) p.RawCodes.Add(new KeyValuePair<int, string>(Reader.ReadInt32(), ReadString())); }
-                p.ColorIndex = Reader.ReadInt32(); p.TrueColor = Reader.ReadInt32(); p.Closed = Reader.ReadBoolean(); p.BoxWidth = Reader.ReadDouble(); p.TextHeight = Reader.ReadDouble(); p.FontSubstituted = Reader.ReadBoolean();
-                p.Points = Points(); p.OwnerLayers = ReadStrings().ToList();
-                p.Radius = Reader.ReadDouble(); p.StartAngle = Reader.ReadDouble(); p.EndAngle = Reader.ReadDouble(); p.Rotation = Reader.ReadDouble(); p.WidthFactor = Reader.ReadDouble(); p.LineSpacing = Reader.ReadDouble();
-                p.HorizontalAlignment = Reader.ReadInt32(); p.VerticalAlignment = Reader.ReadInt32(); p.Visible = Reader.ReadBoolean(); p.IsGradient = Reader.ReadBoolean();
-                int pointIndex = Reader.ReadInt32();
-                // A back-reference makes this primitive share the very list instance that was read
-                // earlier, which restores the sharing that existed when the model was saved.
-                if (pointIndex >= 0) p.Clips = pointLists[pointIndex];
+                int imageLength = Count(); if (imageLength > 0) { e.ImageData = Reader.ReadBytes(imageLength); if (e.ImageData.Length != imageLength) throw new EndOfStreamException(); }
+                int loops = Count(); for (int i = 0; i < loops; i++) e.Loops.Add(Points());
+                e.HatchPattern = ReadString(); e.ParentIndex = Reader.ReadInt32(); e.IsMText = Reader.ReadBoolean(); e.GradientName = ReadString();
+                int colors = Reader.ReadInt32();
+                if (colors >= 0) { if (colors > 1000000) throw new InvalidDataException(); e.GradientColors = new int[colors]; for (int i = 0; i < colors; i++) e.GradientColors[i] = Reader.ReadInt32(); }
+                e.GradientAngle = Reader.ReadDouble(); e.GradientShift = Reader.ReadDouble();
+                int lines = Count(); for (int i = 0; i < lines; i++) e.PatternLines.Add(new Hatch { Origin = Point(), Direction = Point(), Offset = Point(), Dashes = ReadDoubles() });
+                int codes = Reader.ReadInt32();
+                if (codes >= 0) { if (codes > 100000000) throw new InvalidDataException(); e.RawCodes = new List<KeyValuePair<int, string>>(codes); for (int i = 0; i < codes; i++) e.RawCodes.Add(new KeyValuePair<int, string>(Reader.ReadInt32(), ReadString())); }
+                e.ColorIndex = Reader.ReadInt32(); e.TrueColor = Reader.ReadInt32(); e.Closed = Reader.ReadBoolean(); e.BoxWidth = Reader.ReadDouble(); e.TextHeight = Reader.ReadDouble(); e.FontSubstituted = Reader.ReadBoolean();
+                e.Points = Points(); e.OwnerLayers = ReadStrings().ToList();
+                e.Radius = Reader.ReadDouble(); e.StartAngle = Reader.ReadDouble(); e.EndAngle = Reader.ReadDouble(); e.Rotation = Reader.ReadDouble(); e.WidthFactor = Reader.ReadDouble(); e.LineSpacing = Reader.ReadDouble();
+                e.HorizontalAlignment = Reader.ReadInt32(); e.VerticalAlignment = Reader.ReadInt32(); e.Visible = Reader.ReadBoolean(); e.IsGradient = Reader.ReadBoolean();
+                int clipIndex = Reader.ReadInt32();
+                // A back-reference makes this entity share the very list instance that was read
+                // earlier, which restores the sharing that existed when the document was saved.
+                if (clipIndex >= 0) e.Clips = clipLists[clipIndex];
                 else {
-                    if (~pointIndex != pointLists.Count) throw new InvalidDataException();
-                    int lists = Count(); for (int i = 0; i < lists; i++) p.Clips.Add(new ClipBoundary(Points())); pointLists.Add(p.Clips);
+                    if (~clipIndex != clipLists.Count) throw new InvalidDataException();
+                    int clips = Count(); for (int i = 0; i < clips; i++) e.Clips.Add(new ClipBoundary(Points())); clipLists.Add(e.Clips);
                 }
-                return p;
+                return e;
             }
-            readonly Dictionary<List<ClipBoundary>, int> pointListIndices = new Dictionary<List<ClipBoundary>, int>();
-            readonly List<List<ClipBoundary>> pointLists = new List<List<ClipBoundary>>();
+            readonly Dictionary<List<ClipBoundary>, int> clipListIndices = new Dictionary<List<ClipBoundary>, int>();
+            readonly List<List<ClipBoundary>> clipLists = new List<List<ClipBoundary>>();
         }
     }
 }
