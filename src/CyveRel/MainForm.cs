@@ -159,7 +159,7 @@ namespace CyveRel
             // Throws when the parent window is gone or the host is no longer its child, so later
             // calls fail loudly instead of positioning an orphaned window.
             if (!NativeMethods.IsWindow(_parent) || NativeMethods.GetParent(_host.Handle) != _parent)
-                throw new global::System.InvalidOperationException(UiText.NativeCaddyInvalid);
+                throw new global::System.InvalidOperationException(UiText.NativeCanvasInvalid);
         }
 
         private void ShowOnTop()
@@ -259,7 +259,7 @@ namespace CyveRel
         {
             // A TextId of 0 means the overlay has no label, so there is no text resource to
             // delete.
-            foreach (var layer in _overlays) if (layer.TextId != 0) View.DeleteList(layer.TextId);
+            foreach (var overlay in _overlays) if (overlay.TextId != 0) View.DeleteList(overlay.TextId);
             _overlays.Clear();
         }
 
@@ -270,7 +270,7 @@ namespace CyveRel
             foreach (var e in entries)
             {
                 object v;
-                var layer = new Overlay
+                var overlay = new Overlay
                 {
                     Color = e.TryGetValue("color", out v) ? global::System.Drawing.ColorTranslator.FromHtml(global::System.Convert.ToString(v)) : global::System.Drawing.Color.Cyan,
                     Fill = e.TryGetValue("fill", out v) && global::System.Convert.ToBoolean(v),
@@ -287,30 +287,30 @@ namespace CyveRel
                             if (n.Length != 2 || global::System.Linq.Enumerable.Any(n, d => double.IsNaN(d) || double.IsInfinity(d))) throw new global::System.ArgumentException("无效覆盖层坐标。");
                             pts.Add(new CadPoint(n[0], n[1]));
                         }
-                        layer.Paths.Add(pts);
+                        overlay.Paths.Add(pts);
                     }
                 if (e.TryGetValue("label", out v))
                 {
-                    layer.Label = global::System.Convert.ToString(v);
+                    overlay.Label = global::System.Convert.ToString(v);
                     // Labels are capped at 1024 characters before any text resource is created.
-                    if (layer.Label.Length > 1024) throw new global::System.ArgumentException("覆盖层文字过长。");
+                    if (overlay.Label.Length > 1024) throw new global::System.ArgumentException("覆盖层文字过长。");
                     // A "label" needs a matching "at" entry. Its first two numbers give the label
                     // position in world coordinates.
                     var at = global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Select(global::System.Linq.Enumerable.Cast<object>((global::System.Collections.IEnumerable)e["at"]), global::System.Convert.ToDouble));
-                    layer.LabelAt = new CadPoint(at[0], at[1]);
-                    layer.TextId = View.CreateLabelList(layer.Label);
+                    overlay.LabelAt = new CadPoint(at[0], at[1]);
+                    overlay.TextId = View.CreateLabelList(overlay.Label);
                 }
-                _overlays.Add(layer);
+                _overlays.Add(overlay);
             }
             View.Invalidate();
         }
 
         private void DrawOverlays()
         {
-            foreach (var layer in _overlays)
+            foreach (var overlay in _overlays)
             {
-                if (layer.Paths.Count > 0) View.DrawPaths(layer.Paths, layer.Color, layer.Fill);
-                if (layer.TextId != 0) View.DrawLabel(layer.TextId, layer.LabelAt, layer.Color);
+                if (overlay.Paths.Count > 0) View.DrawPaths(overlay.Paths, overlay.Color, overlay.Fill);
+                if (overlay.TextId != 0) View.DrawLabel(overlay.TextId, overlay.LabelAt, overlay.Color);
             }
         }
 

@@ -7,7 +7,7 @@ namespace CyveRel
     {
         public static readonly string MainFormTitle = "CyveRel DXF 图纸查看器";
         public static readonly string PointerMainHint = "滚轮缩放，中键或右键拖动平移，空格加左键平移，单击选择，Esc 取消选择";
-        public static readonly string NativeCaddyInvalid = "原生画布窗口已失效。";
+        public static readonly string NativeCanvasInvalid = "原生画布窗口已失效。";
         public static readonly string TessellatorInitFailed = "GLU 多边形分解器创建失败。";
         public static readonly string MissingEntities = "DXF 中没有 ENTITIES 段。";
         public static readonly string NoEntities = "DXF 中没有可显示的图元：";
