@@ -86,7 +86,7 @@ namespace CyveRel
         {
             // The first point seeds all four extremes. With no points the result is an empty
             // rectangle at the origin.
-            bool first = false;
+            bool any = false;
             double minX = 0;
             double minY = 0;
             double maxX = 0;
@@ -94,11 +94,11 @@ namespace CyveRel
 
             foreach (CadPoint p in source)
             {
-                if (!first)
+                if (!any)
                 {
                     minX = maxX = p.X;
                     minY = maxY = p.Y;
-                    first = true;
+                    any = true;
                     continue;
                 }
 
@@ -118,19 +118,19 @@ namespace CyveRel
             if (source.Count == 0)
                 return new CadRect();
 
-            CadPoint first = source[0];
-            double minX = first.X;
-            double minY = first.Y;
+            CadPoint p = source[0];
+            double minX = p.X;
+            double minY = p.Y;
             double maxX = minX;
             double maxY = minY;
 
             for (int i = 1; i < source.Count; i++)
             {
-                first = source[i];
-                minX = Math.Min(minX, first.X);
-                minY = Math.Min(minY, first.Y);
-                maxX = Math.Max(maxX, first.X);
-                maxY = Math.Max(maxY, first.Y);
+                p = source[i];
+                minX = Math.Min(minX, p.X);
+                minY = Math.Min(minY, p.Y);
+                maxX = Math.Max(maxX, p.X);
+                maxY = Math.Max(maxY, p.Y);
             }
 
             return new CadRect(minX, minY, maxX - minX, maxY - minY);
@@ -214,11 +214,11 @@ namespace CyveRel
             // Integer division runs first, so each run of ten indexes shares one hue in 15-degree
             // steps: k 0 to 9 give 0, k 10 to 19 give 15, and index 249 (k = 239) gives 345.
             double hue = k / 10 * 15.0;
-            double[] luminosity = new double[] { 1.0, 0.6470588235294118, 0.4980392156862745, 0.2980392156862745, 0.14901960784313725 };
+            double[] saturations = new double[] { 1.0, 0.6470588235294118, 0.4980392156862745, 0.2980392156862745, 0.14901960784313725 };
             // Each pair of indexes in a run of ten shares one saturation step. Even k takes full
             // value and odd k half value, so index 10 gives (255, 0, 0) and index 11 gives (255,
             // 127, 127).
-            double saturation = luminosity[(k % 10) / 2];
+            double saturation = saturations[(k % 10) / 2];
             double value = (k % 2 == 0) ? 1.0 : 0.5;
             double chroma = saturation * value;
             double hue60 = hue / 60.0;
