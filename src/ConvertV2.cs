@@ -126,8 +126,8 @@ public static void Convert(CyveRel.CadDocument d,string output,bool compact=fals
    w.Write(",\"activeSpace\":");w.Write(json.Serialize(d.CurrentSpace));
    w.Write(",\"spaces\":");var orig=d.CurrentSpace;
    var spaceBounds=new System.Collections.Generic.Dictionary<string,object>();
-   // CurrentSpace is switched to read each space's bounds and restored afterwards. With a viewport
-   // filter, spaces not in LoadedLayouts get null bounds.
+   // CurrentSpace is switched to read each space's bounds and restored afterwards. With a layout
+   // loader, spaces not in LoadedLayouts get null bounds.
    w.Write(json.Serialize(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(d.Layouts,s=>{ d.CurrentSpace=s; var b=d.LayoutLoader!=null&&!d.LoadedLayouts.Contains(s)?null:Box(d.Bounds); spaceBounds[s]=b;return new {name=s,loaded=d.LayoutLoader==null||d.LoadedLayouts.Contains(s),bounds=b};}))));
    d.CurrentSpace=orig;
    w.Write(",\"nextId\":1000000000");

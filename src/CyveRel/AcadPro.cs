@@ -32,7 +32,7 @@ namespace CyveRel
                 // In spatial-only mode circles and arcs skip tessellation into a loop, and their
                 // stored bounds are used instead.
                 List<CadPoint> loop = spatialOnly & isCircular ? null : entity.GetOutlinePoints();
-                // Circular, transformed, text and image entities take their bounds from the
+                // Circular, clipped, text and image entities take their bounds from the
                 // entity, since their loop may be null or may not cover what is drawn.
                 CadRect bounds = isCircular || entity.Clips.Count > 0 || entity.EntityType == "TEXT" || entity.EntityType == "IMAGE"
                     ? entity.Bounds
@@ -68,7 +68,7 @@ namespace CyveRel
                 int argb = stroked ? entity.DisplayColor.ToArgb() : 0;
 
                 // A new group starts for every non-stroked entity, after 256 records, or when
-                // layer, visibility, colour, parent layers or transforms differ. Reference
+                // layer, visibility, colour, parent layers or clips differ. Reference
                 // equality is tried first so that shared lists skip the element-by-element
                 // comparison.
                 if (!stroked || current == null || current.Records.Count >= 256

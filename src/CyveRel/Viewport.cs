@@ -211,7 +211,7 @@ namespace CyveRel
                                 visiblePaths.Add(new { color = StyleCatalog.Intern(Color.FromArgb(group.Key)), path = EncodePath(path), ids = entityIds.ToArray() });
                             }
                         }
-                        // A compressed batch with no item left in view is left out of the payload
+                        // A stroked batch with no item left in view is left out of the payload
                         // entirely.
                         if (visiblePaths.Count == 0) continue;
                         h["paths"] = visiblePaths;
@@ -317,7 +317,7 @@ namespace CyveRel
                 // A batch stays visible while at least one of its items is visible.
                 batch.Visible = batch.Records.Any(item => item.Entity.Visible);
                 if (!batch.Stroked) continue;
-                // Cached paths are disposed and rebuilt from the visible items. Non-compressed
+                // Cached paths are disposed and rebuilt from the visible items. Non-stroked
                 // batches have no path cache, so only their flag is updated.
                 foreach (var path in batch.PathsByColor.Values) path.Dispose();
                 batch.PathsByColor.Clear();
