@@ -622,8 +622,7 @@ namespace CyveRel {
                         continue;
                     }
                     if (r.type == "LEADER") {
-                        List<Record> sub = leaderSub(r);
-                        collect(sub, transform, layer, current, childVisible, visibility, stack, clips);
+                        collect(leaderSub(r), transform, layer, current, childVisible, visibility, stack, clips);
                         continue;
                     }
                     // Outside a block every ATTDEF is drawn. Inside one, only those with the
