@@ -31,7 +31,7 @@ namespace CyveRel
                 bool isCircular = entity.EntityType == "CIRCLE" || entity.EntityType == "ARC";
                 // In spatial-only mode circles and arcs skip tessellation into a loop, and their
                 // stored bounds are used instead.
-                List<CadPoint> loop = spatialOnly & isCircular ? null : entity.GetOutlinePoints();
+                List<CadPoint> loop = spatialOnly && isCircular ? null : entity.GetOutlinePoints();
                 // Circular, clipped, text and image entities take their bounds from the
                 // entity, since their loop may be null or may not cover what is drawn.
                 CadRect bounds = isCircular || entity.Clips.Count > 0 || entity.EntityType == "TEXT" || entity.EntityType == "IMAGE"
