@@ -95,24 +95,35 @@ namespace CyveRel.Tests
         [Fact]
         public void UntickingALayerInTheListHidesItAndTickingShowsIt()
         {
-            using (var form = OpenViewer(out var viewport))
+            // Red SQ at 0..100, white OFF at 200..300, switched off in the LAYER table (colour -7), green KEEP at 400..500.
+            var dxf = new Dxf().Section("TABLES").Add("TABLE", 2, "LAYER")
+                .Layer("SQ", 1).Layer("OFF", -7).Layer("KEEP", 3).Add("ENDTAB").EndSection().Section("ENTITIES");
+            Square(Square(Square(dxf, "SQ", 0, 100), "OFF", 200, 100), "KEEP", 400, 100).EndSection();
+            using (var form = OpenViewer(out var viewport, dxf))
             {
                 var view = form.View;
                 var list = Find<CheckedListBox>(form);
+                int off = list.Items.IndexOf("OFF");
+                Assert.False(list.GetItemChecked(off));
+                Assert.Equal(Background, ColorAt(view, view.CapturePixels(), 250, 50));
+                list.SetItemChecked(off, true);
+                Assert.Equal(White, ColorAt(view, view.CapturePixels(), 250, 50));
+
                 int index = list.Items.IndexOf("SQ");
                 list.SetItemChecked(index, false);
                 byte[] pixels = view.CapturePixels();
                 Assert.Equal(Background, ColorAt(view, pixels, 50, 50));
-                Assert.Equal(Green, ColorAt(view, pixels, 250, 50));
+                Assert.Equal(Green, ColorAt(view, pixels, 450, 50));
 
                 list.SetItemChecked(index, true);
                 Assert.Equal(Red, ColorAt(view, view.CapturePixels(), 50, 50));
 
-                // A layer the LAYER table switches off shows unticked once the list is synced.
+                // A layer the LAYER table switches off shows unticked and is not drawn once the list is synced.
                 viewport.Document.Layers["KEEP"].Visible = false;
                 form.SyncLayers();
                 Assert.False(list.GetItemChecked(list.Items.IndexOf("KEEP")));
                 Assert.True(list.GetItemChecked(index));
+                Assert.Equal(Background, ColorAt(view, view.CapturePixels(), 450, 50));
             }
         }
 
