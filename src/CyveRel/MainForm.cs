@@ -34,7 +34,7 @@ namespace CyveRel
             {
                 // A layer the LAYER table switches off joins HiddenLayers, so the view hides what shows unticked.
                 if (!layer.Visible) _drawing.HiddenLayers.Add(layer.Name);
-                _layerList.Items.Add(layer.Name, layer.Visible && !_drawing.HiddenLayers.Contains(layer.Name));
+                _layerList.Items.Add(layer.Name, !_drawing.HiddenLayers.Contains(layer.Name));
             }
             _view = new DrawingView(_drawing, scene);
             Controls.Add(_view);
@@ -68,7 +68,7 @@ namespace CyveRel
         {
             _view.ClearCache();
             _syncing = true;
-            // As in the constructor, a layer switched off joins HiddenLayers, and an item is checked when its layer is on and not in HiddenLayers.
+            // As in the constructor, a layer switched off joins HiddenLayers, and an item is checked when its layer is not in HiddenLayers.
             try
             {
                 for (int i = 0; i < _layerList.Items.Count; i++)
@@ -76,7 +76,7 @@ namespace CyveRel
                     string name = global::System.Convert.ToString(_layerList.Items[i]);
                     CadLayerInfo layer;
                     if (_drawing.Document.Layers.TryGetValue(name, out layer) && !layer.Visible) _drawing.HiddenLayers.Add(name);
-                    _layerList.SetItemChecked(i, (!_drawing.Document.Layers.TryGetValue(name, out layer) || layer.Visible) && !_drawing.HiddenLayers.Contains(name));
+                    _layerList.SetItemChecked(i, !_drawing.HiddenLayers.Contains(name));
                 }
             }
             finally { _syncing = false; }
